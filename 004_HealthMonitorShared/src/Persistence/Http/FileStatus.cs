@@ -1,0 +1,13 @@
+namespace HealthMonitor.Shared.Persistence.Http;
+
+  /// <summary>
+  /// Download state of one file; ERROR is terminal until a retry.
+  /// </summary>
+  public enum FileStatus
+  {
+    NOT_DOWNLOADED,
+    DOWNLOADING,
+    COMPLETED,
+    ERROR,
+
+  }

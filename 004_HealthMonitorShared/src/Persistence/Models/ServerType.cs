@@ -1,0 +1,12 @@
+namespace HealthMonitor.Shared.Persistence.Models;
+
+/// <summary>
+/// Kinds of server that report health.
+/// </summary>
+public enum ServerType
+{
+    Devicemanager,
+    LinuxNvr,
+    Vss,
+    WindowsNvr,
+}

@@ -1,0 +1,11 @@
+using HealthMonitor.LocalStorage.Context;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+
+#nullable disable
+
+namespace HealthMonitor.LocalStorage.Migrations
+{
+}

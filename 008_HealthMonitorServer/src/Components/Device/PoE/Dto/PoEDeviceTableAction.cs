@@ -1,0 +1,8 @@
+namespace HealthMonitor.Server.Components.Device.PoE.Dto
+{
+    public enum PoEDeviceTableAction
+    {
+        Full,
+        Selected
+    }
+}

@@ -1,0 +1,7 @@
+namespace HealthMonitor.Server.Components.Layout;
+
+public enum LayoutType
+{
+    Default,
+    Home
+}

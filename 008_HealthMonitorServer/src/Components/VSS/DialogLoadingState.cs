@@ -1,0 +1,12 @@
+namespace HealthMonitor.Server.Components.VSS;
+
+public enum DialogLoadingState
+{
+    /// <summary>
+    /// The steps run in declaration order, from Initial to Ready.
+    /// </summary>
+    Initial,
+    LoadingHeader,
+    LoadingContent,
+    Ready
+}
