@@ -7,7 +7,6 @@ using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 
 using Meltalix.Shared.Data.Data;
-using Meltalix.Shared.ServiceAPILib.Extensions;
 
 namespace Meltalix.Shared.ServiceAPILib.Services;
 

@@ -11,6 +11,9 @@ namespace Meltalix.Shared.Data.Data
         Connected = 1,
         Disconnected = 2,
         Recording = 4,
-        NotRecording = 8
+        NotRecording = 8,
+        None = All,
+        Online = Connected,
+        Offline = Disconnected
     }
 }

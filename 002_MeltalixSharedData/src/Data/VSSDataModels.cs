@@ -54,5 +54,7 @@ namespace Meltalix.Shared.Data.Data
         Server = 1,
         // 设备
         Cameras = 2,
+        Camera = Cameras,
+        Device = Cameras,
     }
 }

@@ -5,6 +5,7 @@ using System.Dynamic;
 using System.Numerics;
 using System.Text.Json.Serialization;
 using CsvHelper.Configuration.Attributes;
+using Meltalix.Shared.Data.Models;
 using DisplayAttribute = System.ComponentModel.DataAnnotations.DisplayAttribute;
 
 namespace Meltalix.Shared.Data.Dto

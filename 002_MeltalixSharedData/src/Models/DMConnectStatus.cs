@@ -14,6 +14,7 @@ namespace Meltalix.Shared.Data.Models
         RemoveLink = 2,
         RebootDevice = 3,
         findMySwitch = 4,
-        RestoreDefault = 5
+        RestoreDefault = 5,
+        Reboot = RebootDevice
     }
 }

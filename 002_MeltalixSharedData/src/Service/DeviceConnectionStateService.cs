@@ -132,7 +132,7 @@ public class DeviceConnectionStateService : IDeviceConnectionStateService
     /// <summary>
     /// 批量更新设备连接状态
     /// </summary>
-    public void UpdateStates(IEnumerable<(string DeviceId, bool Connected)> devices)
+    public void UpdateStates(IEnumerable<(string deviceId, bool connected)> devices)
     {
         // A null sequence is ignored; individual blank ids are skipped by UpdateAndGetTimestamps.
         if (devices == null)
