@@ -18,7 +18,6 @@ namespace HealthMonitor.LocalStorage
             using (var context = new StorageContext(Path.Combine(configuration.GetSection("Server:DBPath").Value!, "Health Monitoring", "HistoryStorage.db")))
             {
                 context.Database.EnsureCreated();
-                context.Database.Migrate();
             }
             services.AddSingleton<ISqlSugarClient>(s =>
             {
@@ -69,7 +68,7 @@ namespace HealthMonitor.LocalStorage
             });
 
             services.AddDbContext<StorageContext>(
-                options => options.UseSqlite(configuration.GetConnectionString(StorageContext.ConnectionString)),
+                options => options.UseSqlite(StorageContext.ConnectionString),
                 contextLifetime: ServiceLifetime.Scoped, optionsLifetime: ServiceLifetime.Scoped);
 
             services.AddScoped<IDeviceHistoryRepository, DeviceHistoryRepository>();

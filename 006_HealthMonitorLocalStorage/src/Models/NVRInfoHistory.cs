@@ -11,7 +11,7 @@ namespace HealthMonitor.LocalStorage.Models
     /// <summary>
     /// Index on node and descending time suits reading the latest entries for one recorder.
     /// </summary>
-    [Index(nameof(nodeUID), nameof(CreatedAt), IsDescending = new[] { false, true })]
+    [Microsoft.EntityFrameworkCore.Index(nameof(nodeUID), nameof(CreatedAt), IsDescending = new[] { false, true })]
     [Table("NVRInfoHistory")]
     public class NVRInfoHistory
     {

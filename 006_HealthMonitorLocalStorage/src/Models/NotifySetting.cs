@@ -73,6 +73,18 @@ namespace HealthMonitor.LocalStorage.Models
 
         public DateTime? UpdatedAt { get; set; }
 
+        public bool DailyReportEnabled { get; set; }
+
+        /// <summary>
+        /// Comma-separated hours of the day, e.g. "7,19".
+        /// </summary>
+        public string DailyReportHours { get; set; }
+
+        /// <summary>
+        /// Addresses separated by ';'.
+        /// </summary>
+        public string DailyReportRecipient { get; set; }
+
 
 
     }

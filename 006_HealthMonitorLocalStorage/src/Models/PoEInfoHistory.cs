@@ -11,7 +11,7 @@ namespace HealthMonitor.LocalStorage.Models
     /// <summary>
     /// Index on switch and descending time suits reading the latest entries for one switch.
     /// </summary>
-    [Index(nameof(PoESwitchId),nameof(CreatedAt), IsDescending = new[] { false, true })]
+    [Microsoft.EntityFrameworkCore.Index(nameof(PoESwitchId),nameof(CreatedAt), IsDescending = new[] { false, true })]
     [Table("PoEInfoHistory")]
     public class PoEInfoHistory
     {

@@ -3,9 +3,7 @@ using System.ComponentModel.DataAnnotations.Schema;
 using HealthMonitor.LocalStorage.Repository;
 using Microsoft.EntityFrameworkCore;
 using Meltalix.Shared.Data.Data;
-using Meltalix.Shared.Data.DM;
 using Meltalix.Shared.Data.Models;
-using Meltalix.Shared.Data.VSS;
 
 namespace HealthMonitor.LocalStorage.Models
 {
@@ -23,6 +21,12 @@ namespace HealthMonitor.LocalStorage.Models
 				CPU,
 				HDD,
 				[Display(Name = "S.M.A.R.T.")]
-				SMART
+				SMART,
+				[Display(Name = "S.M.A.R.T.")]
+				S_M_A_R_T = SMART,
+				[Display(Name = "CPU")]
+				SystemInfo = CPU,
+				[Display(Name = "S.M.A.R.T.")]
+				OS = SMART
 		}
 }

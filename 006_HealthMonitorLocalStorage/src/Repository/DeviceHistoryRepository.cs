@@ -285,17 +285,12 @@ namespace HealthMonitor.LocalStorage.Repository
 						rootDeviceHistory.modelName = treeResp.model;
 						rootDeviceHistory.DeviceStats = treeResp.DeviceStats;
 						rootDeviceHistory.serverType = "VSS";
-						// The root snapshot is stored only when no recording mode matches its
-						// nodeUID; when modes exist they are attached to it but it is not added to
-						// the list.
+						// Recording modes matching its nodeUID are attached to the root snapshot.
 						if(recordingModes.Any(x => x.nodeId == treeResp.nodeUID))
                         {
 							rootDeviceHistory.RecordingModes = recordingModes.Where(x => x.nodeId == treeResp.nodeUID).ToList();
 						}
-						else
-                        {
-							deviceHistories.Add(rootDeviceHistory);
-						}
+						deviceHistories.Add(rootDeviceHistory);
 					}
 				}
 
@@ -356,9 +351,8 @@ namespace HealthMonitor.LocalStorage.Repository
 			var serverType = "VSS";
 			if (rootDevice != null)
 			{
-				// isLinuxNVR.Value throws when the parent has no value set; this runs for every
-				// device below the first level.
-				serverType = rootDevice.isLinuxNVR.Value ? "LINUX_NVR" : "VSS";
+				// A parent with no isLinuxNVR value counts as a VSS server.
+				serverType = rootDevice.isLinuxNVR == true ? "LINUX_NVR" : "VSS";
 			}
 			if(!string.IsNullOrEmpty(device.mac))
 			{

@@ -1,13 +1,11 @@
  using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Meltalix.Shared.Data.VSS;
 using Microsoft.EntityFrameworkCore;
 using System.Security.Cryptography;
 using CsvHelper.Configuration.Attributes;
 using CsvHelper.TypeConversion;
 using HealthMonitor.LocalStorage.Models;
-using Meltalix.Shared.Data.NVR;
 using Meltalix.Shared.Data.Models;
 using Microsoft.Extensions.DependencyInjection;
 using SQLitePCL;
@@ -111,7 +109,7 @@ namespace HealthMonitor.LocalStorage.Repository
 				Task InsertSystemEvent(SystemEvent systemEvent);
 				Task InsertSystemEvents(List<SystemEvent> systemEvents);
 				Task<List<SystemEvent>> GetSystemEvents(string nodeUID, DateTime startTime, DateTime? endTime);
-				Task<List<SystemEvent>> GetAllSystemEvents(DateTime startTime, DateTime? endTime);
+				Task<List<SystemEvent>> GetAllSystemEvents(DateTime startTime, DateTime? endTime = null);
 		}
 
 		/// <summary>

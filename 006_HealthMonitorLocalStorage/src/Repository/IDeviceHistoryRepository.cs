@@ -6,8 +6,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using SQLitePCL;
 using Meltalix.Shared.Data.Data;
-using Meltalix.Shared.Data.DM;
-using Meltalix.Shared.Data.VSS;
 
 namespace HealthMonitor.LocalStorage.Repository
 {

@@ -286,16 +286,18 @@ namespace HealthMonitor.LocalStorage.Repository
             return null;
         }
         /// <summary>
-        /// Needs a stored configuration row; with none, the failure is logged and null is returned
-        /// and nothing is inserted.
+        /// With no stored configuration row, the defaults are stored with the new value.
         /// </summary>
         public async Task<StatusConfiguration?> UpdateNetworkSessionDefaultMin(int networkSessionDefaultMin)
         {
             try
             {
-                StatusConfiguration statusConfiguration = await this.db.Queryable<StatusConfiguration>().FirstAsync();
+                StatusConfiguration statusConfiguration = await this.db.Queryable<StatusConfiguration>().FirstAsync() ?? GetDefaultStatusConfiguration();
                 statusConfiguration.NetworkSessionDefaultMin = networkSessionDefaultMin;
-                await this.db.Updateable(statusConfiguration).ExecuteCommandAsync();
+                if (statusConfiguration.Id == 0)
+                    await this.db.Insertable(statusConfiguration).ExecuteCommandAsync();
+                else
+                    await this.db.Updateable(statusConfiguration).ExecuteCommandAsync();
                 return statusConfiguration;
             }
             catch (Exception exp)

@@ -2,6 +2,7 @@ using HealthMonitor.LocalStorage.Models;
 using HealthMonitor.LocalStorage.Service;
 using Microsoft.Extensions.Logging;
 using SqlSugar;
+using Newtonsoft.Json;
 
 namespace HealthMonitor.LocalStorage.Repository
 {
@@ -25,18 +26,24 @@ namespace HealthMonitor.LocalStorage.Repository
             {
                 // Both bounds are inclusive; a null end time reads everything from startTime
                 // onward.
+                List<SystemInfoHistory> histories;
                 if (!endTime.HasValue)
                 {
-                    return await this.db.Queryable<SystemInfoHistory>()
+                    histories = await this.db.Queryable<SystemInfoHistory>()
                    .Where(x => x.SystemInfoType == infoType && x.CreatedAt >= startTime)
                    .ToListAsync();
                 }
                 else
                 {
-                    return await this.db.Queryable<SystemInfoHistory>()
+                    histories = await this.db.Queryable<SystemInfoHistory>()
                    .Where(x => x.SystemInfoType == infoType && x.CreatedAt >= startTime && x.CreatedAt <= endTime)
                    .ToListAsync();
                 }
+                // The disk of a S.M.A.R.T. row is read back from its stored Content, with only the
+                // attributes that were stored.
+                var replace = JsonSerializer.Create(new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace });
+                histories.ForEach(x => x.hddContent = x.Content?.ToObject<HDD>(replace));
+                return histories;
             }
             catch (Exception exp)
             {

@@ -3,7 +3,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using System;
 using System.Threading.Tasks;
-using Meltalix.Shared.Data.DM;
 using System.Collections.Concurrent;
 using Microsoft.VisualBasic;
 using Microsoft.EntityFrameworkCore;

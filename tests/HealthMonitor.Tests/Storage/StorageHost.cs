@@ -1,0 +1,47 @@
+using HealthMonitor.LocalStorage;
+using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace HealthMonitor.Tests.Storage;
+
+/// <summary>
+/// The storage as the program sets it up: AddLocalContextSetup over a temp Server:DBPath.
+/// </summary>
+public sealed class StorageHost : IDisposable
+{
+    public StorageHost(string dbPath = null)
+    {
+        DbPath = dbPath ?? Directory.CreateTempSubdirectory().FullName;
+        var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string> { ["Server:DBPath"] = DbPath }).Build();
+        var services = new ServiceCollection().AddLogging();
+        services.AddLocalContextSetup(config);
+        Provider = services.BuildServiceProvider();
+        Scope = Provider.CreateScope();
+    }
+
+    public string DbPath { get; }
+    public string DbFile => Path.Combine(DbPath, "Health Monitoring", "HistoryStorage.db");
+    public ServiceProvider Provider { get; }
+    public IServiceScope Scope { get; }
+
+    public T Get<T>() => Scope.ServiceProvider.GetRequiredService<T>();
+
+    /// <summary>
+    /// Runs SQL straight on the file, beside the program, to age rows or look at columns.
+    /// </summary>
+    public object Sql(string sql)
+    {
+        using var connection = new SqliteConnection($"Data Source={DbFile}");
+        connection.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = sql;
+        return command.ExecuteScalar();
+    }
+
+    public void Dispose()
+    {
+        Scope.Dispose();
+        Provider.Dispose();
+    }
+}
