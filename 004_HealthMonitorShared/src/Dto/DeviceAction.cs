@@ -13,5 +13,7 @@ public enum DeviceAction {
     /// </summary>
     TopologyChange, // 誰的 HealthStatus TopologyType 有改變就會發此訊息
     FindMySwitch, // 尋找這張網卡有掛在哪個Switch Tag之下
-    None
+    None,
+    Add = Insert,
+    Edit = Update
 }

@@ -18,5 +18,11 @@ public enum NotificationStatus {
 
     Unhealthy = 8 , // Abnormal Status
 
+    StatusChange = 16,
+
+    Recover = 32,
+
+    Offline = 64,
+
     
 }

@@ -2,7 +2,6 @@ using HealthMonitor.LocalStorage.Models;
 using HealthMonitor.LocalStorage.Repository;
 using HealthMonitor.Shared.Dto;
 using HealthMonitor.Shared.Dto.SystemInfo;
-using HealthMonitor.Shared.Job.Context;
 using HealthMonitor.Shared.Persistence.Models;
 using HealthMonitor.Shared.Service;
 using Microsoft.Extensions.Configuration;

@@ -1,9 +1,7 @@
 using HealthMonitor.LocalStorage.Models;
 using HealthMonitor.Shared.Dto;
-using HealthMonitor.Shared.Dto.Home;
 using HealthMonitor.Shared.Dto.System;
 using HealthMonitor.Shared.Dto.SystemInfo;
-using Meltalix.Shared.ServiceAPILib.Service;
 
 
 namespace HealthMonitor.Shared.Service

@@ -8,7 +8,6 @@ using System.Management;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Configuration;
 using HealthMonitor.Shared.Dto.SystemInfo;
-using HealthMonitor.LocalStorage.Address;
 using LibreHardwareMonitor.Hardware;
 using HealthMonitor.LocalStorage.Models;
 using System.Text.Json;
@@ -75,8 +74,8 @@ namespace HealthMonitor.Shared.Service
         static extern ulong GetTickCount64();
         public static TimeSpan GetUpTime()
         {
-            // GetTickCount64 counts the milliseconds since the system started.
-            return TimeSpan.FromMilliseconds(GetTickCount64());
+            // TickCount64 counts the milliseconds since the system started.
+            return TimeSpan.FromMilliseconds(Environment.TickCount64);
         }
         #endregion
         #region Performance Fuction
@@ -472,12 +471,13 @@ namespace HealthMonitor.Shared.Service
         }
         /// <summary>
         /// The format expected is yyyyMMddHHmmss, an optional dot, optional microseconds, then a
-        /// plus sign and a three-digit offset in minutes; any other input throws FormatException.
+        /// sign and a three-digit offset from UTC in minutes; any other input throws
+        /// FormatException. The result is in UTC.
         /// </summary>
         public static DateTime ParseWmiDate(string wmiDate)
         {
             // Regex pattern to match the WMI date format
-            string pattern = @"^(?<year>\d{4})(?<month>\d{2})(?<day>\d{2})(?<hour>\d{2})(?<minute>\d{2})(?<second>\d{2})\.?(?<millis>\d{6})?\+(?<offset>\d{3})";
+            string pattern = @"^(?<year>\d{4})(?<month>\d{2})(?<day>\d{2})(?<hour>\d{2})(?<minute>\d{2})(?<second>\d{2})\.?(?<millis>\d{6})?(?<offset>[+-]\d{3})";
 
             Match match = Regex.Match(wmiDate,pattern);
 
@@ -491,11 +491,11 @@ namespace HealthMonitor.Shared.Service
                 int second = int.Parse(match.Groups["second"].Value);
                 // The six-digit microsecond field is cut to its first three digits to give
                 // milliseconds.
-                int millis = int.Parse(match.Groups["millis"].Value.Substring(0,3)); // Convert to milliseconds
+                int millis = match.Groups["millis"].Success ? int.Parse(match.Groups["millis"].Value.Substring(0,3)) : 0; // Convert to milliseconds
                 int offset = int.Parse(match.Groups["offset"].Value);
 
                 DateTime dateTime = new DateTime(year,month,day,hour,minute,second,millis,DateTimeKind.Utc);
-                dateTime = dateTime.AddMinutes(offset);
+                dateTime = dateTime.AddMinutes(-offset);
                 return dateTime;
             }
             else
@@ -755,7 +755,7 @@ namespace HealthMonitor.Shared.Service
                     {
                         byte[] bytes = (byte[])queryObj.Properties["VendorSpecific"].Value;
                         // Each pass reads one 12-byte entry of the VendorSpecific block, with the
-                        // attribute id at offset 2, the status flags at 4, the current and worst
+                        // attribute id at offset 2, the status flags at 3 and 4, the current and worst
                         // values at 5 and 6, and raw data from 7, so entry i starts at byte i *
                         // 12; for example, entry 3 has its id at byte 38 and its data at byte 43.
                         for (int i = 0; i < 30; ++i)
@@ -763,9 +763,6 @@ namespace HealthMonitor.Shared.Service
                             try
                             {
                                 int id = bytes[i * 12 + 2];
-                                // Bit 0 of the flag byte is read as a failure indication, and IsOK
-                                // is set to its inverse.
-                                bool flags = ((bytes[i * 12 + 4] & 0x1) == 0x1);
                                 int value = bytes[i * 12 + 5];
                                 int worst = bytes[i * 12 + 6];
                                 int vendordata = BitConverter.ToInt32(bytes,i * 12 + 7);
@@ -782,7 +779,6 @@ namespace HealthMonitor.Shared.Service
                                 attr.Current = value;
                                 attr.Worst = worst;
                                 attr.Data = vendordata;
-                                attr.IsOK = !flags;
                             }
                             catch
                             {
@@ -813,6 +809,9 @@ namespace HealthMonitor.Shared.Service
                                 if (id == 0) continue;
 
                                 hd.Attributes[id].Threshold = thresh;
+                                // An attribute fails when its value has fallen to its threshold; a
+                                // zero threshold never fails.
+                                hd.Attributes[id].IsOK = thresh == 0 || hd.Attributes[id].Current > thresh;
                             }
                             catch
                             {
@@ -846,6 +845,8 @@ namespace HealthMonitor.Shared.Service
                 _logger.LogError("GetHDDSMARTInfoLists error");
             }
 
+            // The pages read the cached list, so each live read refreshes it.
+            serverHDDInfos = HDDInfos;
             return HDDInfos;
         }
         private List<HDD> readTestTxtToData()

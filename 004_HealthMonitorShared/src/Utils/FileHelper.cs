@@ -66,9 +66,9 @@ public static class FileHelper
     // Get Current Free Disk Space
     public static long GetCurrentFreeDiskSpace()
     {
-        // Reports space on the drive holding the system directory, not on any folder passed
-        // elsewhere.
-        DriveInfo driveInfo = new DriveInfo(Path.GetPathRoot(Environment.SystemDirectory));
+        // Reports space on the drive holding the system directory (the program's folder where
+        // there is none), not on any folder passed elsewhere.
+        DriveInfo driveInfo = new DriveInfo(Path.GetPathRoot(string.IsNullOrEmpty(Environment.SystemDirectory) ? AppContext.BaseDirectory : Environment.SystemDirectory));
         return driveInfo.AvailableFreeSpace;
     }
 }

@@ -1,4 +1,3 @@
-using HealthMonitor.Shared.Models;
 
 namespace HealthMonitor.Shared.Utils
 {

@@ -9,5 +9,9 @@ namespace HealthMonitor.Shared.Persistence.Http;
     DOWNLOADING,
     COMPLETED,
     ERROR,
+    NotDownloaded = NOT_DOWNLOADED,
+    Downloading = DOWNLOADING,
+    Completed = COMPLETED,
+    Error = ERROR,
 
   }
