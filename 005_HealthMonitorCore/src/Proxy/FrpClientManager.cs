@@ -1,6 +1,4 @@
-using HealthMonitor.AWS.Service.Constants;
 using HealthMonitor.AWS.Service.Data;
-using HealthMonitor.Shared.Constants;
 using HealthMonitor.Shared.Persistence;
 using HealthMonitor.Shared.Utils;
 using HealthMonitor.AWS.Service.Service;

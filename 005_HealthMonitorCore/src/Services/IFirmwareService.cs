@@ -1,4 +1,3 @@
-using HealthMonitor.Shared.Constants;
 using HealthMonitor.Shared.Persistence.Http;
 using HealthMonitor.Shared.Utils;
 using Microsoft.Extensions.Hosting;

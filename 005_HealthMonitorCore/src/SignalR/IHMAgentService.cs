@@ -1,4 +1,3 @@
-using HealthMonitor.Shared.Constants;
 using HealthMonitor.Shared.Persistence;
 using HealthMonitor.Shared.Utils;
 using Microsoft.AspNetCore.SignalR.Client;
