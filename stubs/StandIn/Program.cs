@@ -1,5 +1,6 @@
 // Stand-in program for the hosts these machines lack; every listener is on 127.0.0.1 only.
-// Settings (command line or environment): StandIn:SmtpPort, StandIn:MailFolder.
+// Settings (command line or environment): StandIn:Port, StandIn:SmtpPort, StandIn:MailFolder,
+// StandIn:VssData, StandIn:VssUser, StandIn:VssPassword.
 namespace HealthMonitor.StandIn;
 
 public static class StandInProgram
@@ -20,6 +21,9 @@ public static class StandInProgram
         var app = builder.Build();
         app.Lifetime.ApplicationStarted.Register(sink.Start);
         app.Lifetime.ApplicationStopping.Register(sink.Stop);
+        app.MapVssServer();
+        app.MapVssPlugin();
+        app.MapNvrs();
         return app;
     }
 }
