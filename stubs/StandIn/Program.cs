@@ -17,6 +17,7 @@ public static class StandInProgram
         var sink = new SmtpSink(int.Parse(config["StandIn:SmtpPort"] ?? "2525"),
             config["StandIn:MailFolder"] ?? Path.Combine(AppContext.BaseDirectory, "mails"));
         builder.Services.AddSingleton(sink);
+        builder.Services.AddHostedService<PoeSwitchStandIn>();
         var app = builder.Build();
         app.Lifetime.ApplicationStarted.Register(sink.Start);
         app.Lifetime.ApplicationStopping.Register(sink.Stop);
