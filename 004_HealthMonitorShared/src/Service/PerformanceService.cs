@@ -779,6 +779,7 @@ namespace HealthMonitor.Shared.Service
                                 attr.Current = value;
                                 attr.Worst = worst;
                                 attr.Data = vendordata;
+                                attr.IsOK = true;
                             }
                             catch
                             {
