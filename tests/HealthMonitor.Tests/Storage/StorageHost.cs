@@ -10,17 +10,21 @@ namespace HealthMonitor.Tests.Storage;
 /// </summary>
 public sealed class StorageHost : IDisposable
 {
-    public StorageHost(string dbPath = null)
+    public StorageHost(string dbPath = null, Action<IServiceCollection> configure = null, Dictionary<string, string> settings = null)
     {
         DbPath = dbPath ?? Directory.CreateTempSubdirectory().FullName;
-        var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string> { ["Server:DBPath"] = DbPath }).Build();
-        var services = new ServiceCollection().AddLogging();
-        services.AddLocalContextSetup(config);
+        settings ??= new Dictionary<string, string>();
+        settings["Server:DBPath"] = DbPath;
+        Configuration = new ConfigurationBuilder().AddInMemoryCollection(settings).Build();
+        var services = new ServiceCollection().AddLogging().AddSingleton(Configuration);
+        services.AddLocalContextSetup(Configuration);
+        configure?.Invoke(services);
         Provider = services.BuildServiceProvider();
         Scope = Provider.CreateScope();
     }
 
     public string DbPath { get; }
+    public IConfiguration Configuration { get; }
     public string DbFile => Path.Combine(DbPath, "Health Monitoring", "HistoryStorage.db");
     public ServiceProvider Provider { get; }
     public IServiceScope Scope { get; }
