@@ -151,7 +151,7 @@ namespace HealthMonitor.AWS.Service.Service
                     return _hmcEndPoint;
                 }
                 var hmcEndPoint = await GetParameterAsync("/vpp/vss/parameter");
-                if (!hmcEndPoint.StartsWith("https"))
+                if (!hmcEndPoint.Contains("://"))
                 {
                     return $"https://{hmcEndPoint}";
                 }

@@ -299,7 +299,7 @@ public class FrpClientManager : IFrpClientManager
                 var sha256 = FileHelper.GetFileSha256(file);
                 // remoteAccessConfig is dereferenced without a null check here, so a null config
                 // throws.
-                if (remoteAccessConfig.ValidateFrpClient(file, sha256, _hmaCoreVersion))
+                if (remoteAccessConfig.ValidateFrpClient(Path.GetFileName(file), sha256, _hmaCoreVersion))
                 {
                     targetFrpcPath = file;
                     break;
@@ -334,6 +334,10 @@ public class FrpClientManager : IFrpClientManager
                     using (var fileStream = new FileStream(filePath, FileMode.Create, FileAccess.Write, FileShare.None))
                     {
                         await response.Content.CopyToAsync(fileStream);
+                    }
+                    if (!OperatingSystem.IsWindows())
+                    {
+                        File.SetUnixFileMode(filePath, File.GetUnixFileMode(filePath) | UnixFileMode.UserExecute);
                     }
                     var frpSha256 = FileHelper.GetFileSha256(filePath);
                     // The hash is compared without regard to case, so upper-case and lower-case

@@ -30,6 +30,7 @@ public interface IHMAgentService
 public enum HubStatus
 {
     Connected,
+    Online = Connected,
     Reconnected,
     Disconnected
 }
