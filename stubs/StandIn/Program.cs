@@ -1,5 +1,6 @@
 // Stand-in program for the hosts these machines lack; every listener is on 127.0.0.1 only.
-// Settings (command line or environment): StandIn:SmtpPort, StandIn:MailFolder.
+// Settings (command line or environment): StandIn:SmtpPort, StandIn:MailFolder; StandIn:Portal*,
+// StandIn:PipeName (PortalApi.cs and the files it names).
 namespace HealthMonitor.StandIn;
 
 public static class StandInProgram
@@ -17,7 +18,9 @@ public static class StandInProgram
         var sink = new SmtpSink(int.Parse(config["StandIn:SmtpPort"] ?? "2525"),
             config["StandIn:MailFolder"] ?? Path.Combine(AppContext.BaseDirectory, "mails"));
         builder.Services.AddSingleton(sink);
+        builder.Services.AddPortalStandIns(config);
         var app = builder.Build();
+        app.MapPortalStandIns();
         app.Lifetime.ApplicationStarted.Register(sink.Start);
         app.Lifetime.ApplicationStopping.Register(sink.Stop);
         return app;
