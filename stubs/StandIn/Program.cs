@@ -1,6 +1,7 @@
 // Stand-in program for the hosts these machines lack; every listener is on 127.0.0.1 only.
 // Settings (command line or environment): StandIn:Port, StandIn:SmtpPort, StandIn:MailFolder,
-// StandIn:VssData, StandIn:VssUser, StandIn:VssPassword.
+// StandIn:VssData, StandIn:VssUser, StandIn:VssPassword, StandIn:PoeData; StandIn:Portal*,
+// StandIn:PipeName (PortalApi.cs and the files it names).
 namespace HealthMonitor.StandIn;
 
 public static class StandInProgram
@@ -19,7 +20,9 @@ public static class StandInProgram
             config["StandIn:MailFolder"] ?? Path.Combine(AppContext.BaseDirectory, "mails"));
         builder.Services.AddSingleton(sink);
         builder.Services.AddHostedService<PoeSwitchStandIn>();
+        builder.Services.AddPortalStandIns(config);
         var app = builder.Build();
+        app.MapPortalStandIns();
         app.Lifetime.ApplicationStarted.Register(sink.Start);
         app.Lifetime.ApplicationStopping.Register(sink.Stop);
         app.MapVssServer();
