@@ -1,20 +1,13 @@
 using CsvHelper;
 using HealthMonitor.LocalStorage.Repository;
 using HealthMonitor.Server.Configuration;
-using HealthMonitor.Server.NVRInfo;
-using HealthMonitor.Shared.Persistence.miscellaneous;
 using HealthMonitor.Shared.Persistence.Models;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Caching.Memory;
-using Meltalix.Shared.ServiceAPILib.DTO.Device;
-using Meltalix.Shared.ServiceAPILib.Dto.Misc;
 using Meltalix.Shared.ServiceAPILib.Services;
 using Meltalix.Shared.ServiceAPILib.Util;
-using HealthMonitor.Shared.Persistence.Localization;
 using HealthMonitor.LocalStorage.Models;
-using static Meltalix.Shared.Common.DTO.StatusCode;
 using System.Text.Json;
-using HealthMonitor.LocalStorage.Models.Devices;
 using Meltalix.Shared.Data.Service;
 
 namespace HealthMonitor.Server.Services

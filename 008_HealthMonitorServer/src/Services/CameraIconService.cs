@@ -1,4 +1,3 @@
-using HealthMonitor.Shared.Data;
 using MudBlazor;
 using Meltalix.Shared.ServiceAPILib.Util;
 using VSSDevice = Meltalix.Shared.Data.Data.VSSDevice;

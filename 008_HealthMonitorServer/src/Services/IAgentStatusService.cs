@@ -36,11 +36,11 @@ namespace HealthMonitor.Server.Services
             );
 
         Task SendLogin(
-            CancellationToken cancellationToken
+            CancellationToken cancellationToken = default
             );
 
         Task SendSystemInfo(
-            CancellationToken cancellationToken
+            CancellationToken cancellationToken = default
             );
 
         Task SendConnectionStatus(

@@ -1,9 +1,7 @@
 using HealthMonitor.AWS.Service;
-using HealthMonitor.AWS.Service.Models;
 using HealthMonitor.Core;
 using HealthMonitor.LocalStorage.Models;
 using HealthMonitor.LocalStorage.Repository;
-using HealthMonitor.Shared.Enums;
 
 namespace HealthMonitor.Server.Services;
 

@@ -38,7 +38,7 @@ public class NotifyService : INotifyService
     /// Compares the two newest connection records from the last three minutes. It returns None and
     /// the fetched list when there are fewer than two records.
     /// </summary>
-    public async Task<(NotificationStatus status, List<DeviceHistory> deviceHistories)> CheckDeviceStatusChange(string nodeUID)
+    public async Task<(NotificationStatus notificationStatus, List<DeviceHistory> deviceHistories)> CheckDeviceStatusChange(string nodeUID)
     {
         NotificationStatus status = NotificationStatus.None;
         List<DeviceHistory> deviceHistories = [];
@@ -89,7 +89,7 @@ public class NotifyService : INotifyService
     /// Flags a change in the total count of recorder password errors between the two newest records
     /// in the last three minutes.
     /// </summary>
-    public async Task<(NotificationStatus status, List<NVRInfoHistory> deviceHistories)> CheckNVRLoginErrorEvent(string nodeUID)
+    public async Task<(NotificationStatus notificationStatus, List<NVRInfoHistory> nVRInfoHistories)> CheckNVRLoginErrorEvent(string nodeUID)
     {
         NotificationStatus status = NotificationStatus.None;
         List<NVRInfoHistory> deviceHistories = [];

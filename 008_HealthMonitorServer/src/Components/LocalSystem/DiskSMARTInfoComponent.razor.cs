@@ -1,6 +1,5 @@
 using HealthMonitor.LocalStorage;
 using HealthMonitor.LocalStorage.Models;
-using HealthMonitor.Shared.Models;
 using HealthMonitor.Shared.Service;
 using Microsoft.AspNetCore.Components;
 using MudBlazor;

@@ -1,5 +1,4 @@
 using HealthMonitor.Server.Components.Report.Dto;
-using HealthMonitor.Service.EventReport;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.SignalR.Client;

@@ -1,4 +1,3 @@
-using HealthMonitor.Shared.MemoryData;
 
 namespace HealthMonitor.Server.Components.Report
 {

@@ -8,5 +8,6 @@ public enum DialogLoadingState
     Initial,
     LoadingHeader,
     LoadingContent,
-    Ready
+    Ready,
+    Initializing = Initial
 }

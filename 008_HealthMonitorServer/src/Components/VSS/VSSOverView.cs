@@ -8,7 +8,6 @@ using Meltalix.Shared.Data.Data;
 using Meltalix.Shared.Data.Dto;
 using Meltalix.Shared.ServiceAPILib.Services;
 using HealthMonitor.Server.Components.LocalSystem.Dialog;
-using static Meltalix.Shared.Data.Constants.Constants;
 using HealthMonitor.Shared.Service;
 
 namespace HealthMonitor.Server.Components.VSS

@@ -1,4 +1,3 @@
-using HealthMonitor.AWS.Service.Services;
 using HealthMonitor.LocalStorage.Models;
 using HealthMonitor.LocalStorage.Repository;
 using HealthMonitor.Server.Configuration;
@@ -8,6 +7,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Meltalix.Shared.Data.Data;
 using Meltalix.Shared.ServiceAPILib.Services;
 using Meltalix.Shared.ServiceAPILib.Util;
+using RecordingMode = Meltalix.Shared.Data.Data.RecordingMode;
 
 namespace HealthMonitor.Server.Services.Host
 {

@@ -1,5 +1,3 @@
-using HealthMonitor.Shared.Enums;
-using HealthMonitor.Shared.Models.Device;
 using HealthMonitor.Shared.Utils;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;

@@ -1,10 +1,7 @@
 using System.Linq.Expressions;
 using HealthMonitor.Shared;
 using HealthMonitor.Shared.Utils;
-using Meltalix.Shared.Data.Const;
-using Meltalix.Shared.Data.Extensions;
 using Meltalix.Shared.Data.Models;
-using Meltalix.Shared.Data.Utils;
 using Microsoft.AspNetCore.SignalR.Client;
 using Meltalix.Shared.ServiceAPILib.Services;
 using MudBlazor;

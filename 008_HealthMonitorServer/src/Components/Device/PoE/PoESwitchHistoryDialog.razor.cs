@@ -4,12 +4,9 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Meltalix.Shared.ServiceAPILib.Services;
-using Meltalix.Shared.ServiceAPILib.Utils;
-using Meltalix.Shared.Data.Const;
 using Meltalix.Shared.Data.Models;
 using Meltalix.Shared.Data.Dto;
 using HealthMonitor.Shared.Utils;
-using Meltalix.Shared.Data.Utils;
 using HealthMonitor.LocalStorage.Repository;
 
 namespace HealthMonitor.Server.Components.Device.PoE;

@@ -1,8 +1,6 @@
-using HealthMonitor.Server.Components.Configuration;
 using HealthMonitor.Server.Components.VSS;
 using HealthMonitor.Server.Components.VSS.Table;
 using HealthMonitor.Server.Configuration;
-using HealthMonitor.Server.Service;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Server;
@@ -14,7 +12,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Meltalix.Shared.Data.Constant;
 using Meltalix.Shared.Data.Data;
 using Meltalix.Shared.ServiceAPILib.Services;
 using Meltalix.Shared.ServiceAPILib.Util;

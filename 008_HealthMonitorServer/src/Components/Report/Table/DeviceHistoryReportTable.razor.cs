@@ -3,7 +3,6 @@ using HealthMonitor.LocalStorage.Models;
 using HealthMonitor.Server.Components.Report.Dto;
 using HealthMonitor.Shared.Service;
 using HealthMonitor.Shared.Utils;
-using HealthMonitor.Shared.Views.Routes;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.Extensions.Logging;

@@ -2,7 +2,6 @@ using System.Web;
 using HealthMonitor.LocalStorage;
 using HealthMonitor.Server.Components.Layout;
 using HealthMonitor.Server.Services;
-using HealthMonitor.Shared.Constants;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
@@ -13,7 +12,7 @@ using Newtonsoft.Json.Bson;
 using Meltalix.Shared.Data.Data;
 using Meltalix.Shared.ServiceAPILib;
 using Meltalix.Shared.ServiceAPILib.Util;
-using static HealthMonitor.Server.Components.VSS.DeviceTree.VSSDeviceHistoryDialogV2;
+using static HealthMonitor.Server.Components.VSS.VSSDeviceHistoryDialogV2;
 
 namespace HealthMonitor.Server.Components.VSS.DeviceTree
 {

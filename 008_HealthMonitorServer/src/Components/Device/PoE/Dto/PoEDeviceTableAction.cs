@@ -3,6 +3,7 @@ namespace HealthMonitor.Server.Components.Device.PoE.Dto
     public enum PoEDeviceTableAction
     {
         Full,
-        Selected
+        Selected,
+        TakePoETableDeviceFromApi = Full
     }
 }

@@ -1,9 +1,6 @@
 using HealthMonitor.LocalStorage.Models;
-using HealthMonitor.Server.Components.Overview.Stats;
-using HealthMonitor.Shared.Report.Service;
 using Microsoft.AspNetCore.Components;
 using MudBlazor;
-using Meltalix.Shared.Data.Utility.Refactoring;
 
 namespace HealthMonitor.Server.Components.Report.Table.Detail
 {
