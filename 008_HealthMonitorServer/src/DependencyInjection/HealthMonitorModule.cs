@@ -43,6 +43,7 @@ namespace HealthMonitor.Server.DependencyInjection
 
             services.AddScoped<IHMCService, HMCService>();
             services.AddScoped<IStatusService, StatusService>();
+            services.AddScoped<IReportService, ReportService>();
             services.AddScoped<IAgentReportService, AgentReportService>();
             services.AddScoped<IDailyReportEmailService, DailyReportEmailService>();
             services.AddScoped<INotifyService, NotifyService>();
