@@ -27,6 +27,13 @@ namespace HealthMonitor.LocalStorage.Context
             _connectionString = ConnectionString = $"Data Source={dbFilePath}";
         }
 
+        /// <summary>
+        /// The registration LocalContext adds, with the connection string set above.
+        /// </summary>
+        public StorageContext(DbContextOptions<StorageContext> options) : base(options)
+        {
+        }
+
         public DbSet<DeviceHistory> DeviceHistory { get; set; }
         public DbSet<NVRInfoHistory> NVRInfoHistory { get; set; }
         public DbSet<PoEInfoHistory> PoEInfoHistory { get; set; }
@@ -39,7 +46,8 @@ namespace HealthMonitor.LocalStorage.Context
 
         protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
         {
-            optionsBuilder.UseSqlite(_connectionString);
+            if (!optionsBuilder.IsConfigured)
+                optionsBuilder.UseSqlite(_connectionString);
         }
 
         protected override void OnModelCreating(ModelBuilder modelBuilder)
