@@ -42,21 +42,14 @@ public class NVRService : INVRService
     }
 
     /// <summary>
-    /// The counters of the last health response, so that a rise between two runs is seen once by
-    /// comparing with the health read next; the NVR is asked only when there is none yet.
+    /// Null when the NVR does not answer; otherwise the counters of the last health response (the
+    /// NVR's own when there is none yet), so that a rise between two runs is seen once by
+    /// comparing with the health read next.
     /// </summary>
     public async Task<CyberSecurity> GetCyberSecurity(VSSDevice device)
     {
-        if (_lastCyberSecurity.TryGetValue(device.nodeUID, out var last))
-        {
-            return last;
-        }
         var cyberSecurity = await Get<CyberSecurity>(device, "cyberSecurity");
-        if (cyberSecurity != null)
-        {
-            _lastCyberSecurity[device.nodeUID] = cyberSecurity;
-        }
-        return cyberSecurity;
+        return cyberSecurity == null ? null : _lastCyberSecurity.GetOrAdd(device.nodeUID, cyberSecurity);
     }
 
     public async Task<List<ChannelStatus>> GetChannelStatuses(VSSDevice device)
