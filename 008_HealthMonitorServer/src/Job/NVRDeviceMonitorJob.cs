@@ -148,7 +148,7 @@ namespace HealthMonitor.Server.Job
 
                             // Mail is gated by the setting, but the event, forward and notify
                             // history above are always recorded when counters rise.
-                            if (notifySetting.LoginStatus) {
+                            if (notifySetting?.LoginStatus == true) {
                                 if(await reportService.SendNVRLoginNotifyMail(item, cyberSecurity, nvrHealth)) {
                                     _logger.LogInformation($"NVRDeviceMonitorJob ProcessDevice CyberSecurity Error Event : {item.nodeUID} localPasswordErrors : {cyberSecurity.localPasswordErrors} {nvrHealth.cyberSecurity.localPasswordErrors} | webPasswordErrors : {cyberSecurity.webPasswordErrors} {nvrHealth.cyberSecurity.webPasswordErrors}");
                                 }
