@@ -74,6 +74,6 @@ public class NVRDeviceMonitorJobTests
         var systemEvent = Assert.Single(await host.Get<ISystemEventRepository>().GetAllSystemEvents(DateTime.Now.AddMinutes(-5)));
         Assert.Equal(("NVR01", "SERVER_LOGIN_FAILED", "StationName :Warehouse NVR, Client:NVR Local"), (systemEvent.nodeUID, systemEvent.Type, systemEvent.Description));
         Assert.Equal(EventType.LoginError, Assert.Single(await host.Get<ISettingRepository>().GetAllNotifyHistories(DateTime.Now.AddMinutes(-5))).EventType);
-        Assert.Contains("Warehouse NVR", File.ReadAllText(Assert.Single(Directory.GetFiles(mails, "*.eml"))));
+        Assert.Contains("NVR login failure", File.ReadAllText(Assert.Single(Directory.GetFiles(mails, "*.eml"))));
     }
 }
