@@ -41,7 +41,8 @@ public class PoEServiceTests : IAsyncLifetime
         _standIn = StandInProgram.Build(new[]
         {
             $"--StandIn:PoeData={Path.Combine(temp, "poe.json")}", $"--StandIn:Port={SMTPHelperTests.FreePort()}",
-            $"--StandIn:SmtpPort={SMTPHelperTests.FreePort()}", $"--StandIn:MailFolder={Path.Combine(temp, "mails")}"
+            $"--StandIn:SmtpPort={SMTPHelperTests.FreePort()}", $"--StandIn:MailFolder={Path.Combine(temp, "mails")}",
+            $"--StandIn:VssData={HealthMonitor.Tests.VSS.VssStandIn.DataWithoutNvrs()}"
         });
         await _standIn.StartAsync();
     }

@@ -55,7 +55,7 @@ public sealed class PortalHost : IAsyncLifetime
             }
         }.ToJsonString());
         App = StandInProgram.Build([$"--StandIn:Port={port}", $"--StandIn:SmtpPort={SMTPHelperTests.FreePort()}",
-            $"--StandIn:MailFolder={folder}", $"--StandIn:PortalData={dataFile}", @"--StandIn:PipeName=healthmonitor\vss"]);
+            $"--StandIn:MailFolder={folder}", $"--StandIn:PortalData={dataFile}", @"--StandIn:PipeName=healthmonitor\vss", $"--StandIn:VssData={HealthMonitor.Tests.VSS.VssStandIn.DataWithoutNvrs()}"]);
 
         Environment.SetEnvironmentVariable("SERVER", Url);
         Environment.SetEnvironmentVariable("AWS_ENDPOINT_URL_SSM", Url);

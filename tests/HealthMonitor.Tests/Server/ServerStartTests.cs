@@ -8,6 +8,7 @@ using Quartz;
 
 namespace HealthMonitor.Tests.Server;
 
+[Collection("Machine")]
 public class ServerStartTests
 {
     [Fact]

@@ -68,6 +68,19 @@ internal sealed class VssStandIn : IAsyncDisposable
         File.WriteAllText(DataFile, data.ToJsonString());
     }
 
+    /// <summary>
+    /// The stand-in's VSS data without NVRs, for stand-ins started for other hosts, so that they
+    /// bind no NVR port.
+    /// </summary>
+    public static string DataWithoutNvrs()
+    {
+        var data = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data", "vss.json")))!;
+        data.AsObject().Remove("nvrHealth");
+        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "vss.json");
+        File.WriteAllText(file, data.ToJsonString());
+        return file;
+    }
+
     public static JsonNode Node(JsonNode data, string uid) => Nodes(data["tree"]!).First(x => (string)x["nodeUID"] == uid);
 
     private static IEnumerable<JsonNode> Nodes(JsonNode parent) =>
