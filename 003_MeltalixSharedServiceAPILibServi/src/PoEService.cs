@@ -14,9 +14,10 @@ namespace Meltalix.Shared.ServiceAPILib.Services;
 /// "cgi/set.cgi?cmd=login" and takes its session id (PoESwitch.sessid) as a "sessid" query value;
 /// a Lite switch signs in with "login.cgi" and takes the cookie it set, kept in switchCookie. A
 /// reply naming the login page (PoESwitch.needRefresh) means the session expired: the client signs
-/// in again and retries once. Kept as a singleton: the device tables and the refresh event live
-/// here. The named HttpClient must not keep cookies itself (handler UseCookies = false), as each
-/// Lite switch has its own cookie.
+/// in again and retries once. A switch of unknown type is signed in first, which finds its type.
+/// Kept as a singleton: the device tables and the refresh event live here. The named HttpClient
+/// must not keep cookies itself (handler UseCookies = false), as each Lite switch has its own
+/// cookie.
 /// </summary>
 public class PoEService : IPoEService
 {
@@ -74,6 +75,26 @@ public class PoEService : IPoEService
             case PoEType.Lite:
                 return await RefreshLiteSession(poESwitch);
             default:
+                // A switch added without a type (PoEDrawer asks for none) takes the kind that
+                // accepts its account, tried Lite first; the type found is stored with it.
+                try
+                {
+                    poESwitch.PoEType = PoEType.Lite;
+                    if (await RefreshLiteSession(poESwitch))
+                    {
+                        return true;
+                    }
+                    poESwitch.PoEType = PoEType.L2;
+                    if (await RefreshSeid(poESwitch))
+                    {
+                        return true;
+                    }
+                }
+                catch (Exception e)
+                {
+                    _logger.LogError(e, e.Message);
+                }
+                poESwitch.PoEType = PoEType.Unknown;
                 _logger.LogWarning("Unknown PoE type " + poESwitch.PoETypeInt + " for " + poESwitch.Ip);
                 return false;
         }
@@ -159,6 +180,10 @@ public class PoEService : IPoEService
     {
         try
         {
+            if (poESwitch.PoEType == PoEType.Unknown && !await VaildPoETypeAndRefreshSession(poESwitch))
+            {
+                return null;
+            }
             for (var attempt = 0; attempt < 2; attempt++)
             {
                 var sessionApi = poESwitch.PoEType == PoEType.L2 ? api + "&sessid=" + poESwitch.sessid : api;
