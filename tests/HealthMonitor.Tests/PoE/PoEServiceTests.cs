@@ -1,9 +1,6 @@
 using System.Text.Json.Nodes;
-using HealthMonitor.StandIn;
-using HealthMonitor.Tests.Shared;
 using Meltalix.Shared.Data.Models;
 using Meltalix.Shared.ServiceAPILib.Services;
-using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 
@@ -16,56 +13,21 @@ namespace HealthMonitor.Tests.PoE;
 public class PoEServiceTests : IAsyncLifetime
 {
     private readonly HttpClient _http = new();
-    private WebApplication _standIn;
-    private JsonArray _switches;
+    private PoeStandIn _standIn;
 
     private readonly PoEService _service = new(NullLogger<PoEService>.Instance, new ServiceCollection()
         .AddHttpClient(PoEService.HttpClientName).ConfigurePrimaryHttpMessageHandler(() => new SocketsHttpHandler { UseCookies = false })
         .Services.BuildServiceProvider().GetRequiredService<IHttpClientFactory>());
 
-    public async Task InitializeAsync()
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "stubs/StandIn/data/poe.json")))
-        {
-            dir = dir.Parent;
-        }
-        var data = JsonNode.Parse(await File.ReadAllTextAsync(Path.Combine(dir.FullName, "stubs/StandIn/data/poe.json")));
-        _switches = data["switches"].AsArray();
-        foreach (var sw in _switches)
-        {
-            sw["port"] = SMTPHelperTests.FreePort();
-        }
-        var temp = Directory.CreateTempSubdirectory().FullName;
-        await File.WriteAllTextAsync(Path.Combine(temp, "poe.json"), data.ToJsonString());
-        _standIn = StandInProgram.Build(new[]
-        {
-            $"--StandIn:PoeData={Path.Combine(temp, "poe.json")}", $"--StandIn:Port={SMTPHelperTests.FreePort()}",
-            $"--StandIn:SmtpPort={SMTPHelperTests.FreePort()}", $"--StandIn:MailFolder={Path.Combine(temp, "mails")}"
-        });
-        await _standIn.StartAsync();
-    }
+    public async Task InitializeAsync() => _standIn = await PoeStandIn.StartAsync();
 
-    public async Task DisposeAsync()
-    {
-        await _standIn.StopAsync();
-        await _standIn.DisposeAsync();
-    }
+    public async Task DisposeAsync() => await _standIn.DisposeAsync();
 
-    private JsonNode Data(PoEType type) => _switches.First(x => (string)x["type"] == type.ToString());
+    private JsonNode Data(PoEType type) => _standIn.Data(type);
 
-    private PoESwitch Switch(PoEType type, string password = null)
-    {
-        var sw = Data(type);
-        return new PoESwitch
-        {
-            Id = (int)sw["port"], Ip = "127.0.0.1", Port = (int)sw["port"], PoEType = type,
-            Username = (string)sw["username"], Password = password ?? (string)sw["password"]
-        };
-    }
+    private PoESwitch Switch(PoEType type, string password = null) => _standIn.Switch(type, password);
 
-    private List<string> Macs(PoEType type) =>
-        Data(type)["dev_list_table"]["device_list_table"][0]["device_list"].AsArray().Select(x => (string)x["mac"]).ToList();
+    private List<string> Macs(PoEType type) => _standIn.Macs(type);
 
     [Theory]
     [InlineData(PoEType.L2)]
@@ -81,6 +43,19 @@ public class PoEServiceTests : IAsyncLifetime
         Assert.Equal((string)Data(type)["sys_info"]["system"]["information"]["model_name"], info.system.information.model_name);
         Assert.Equal((int)Data(type)["poe_status"]["poe"]["total_power_used"], status.poe.total_power_used);
         Assert.Equal(Macs(type), devices.Select(x => x.mac));
+    }
+
+    [Theory]
+    [InlineData(PoEType.L2)]
+    [InlineData(PoEType.Lite)]
+    public async Task UnknownType_IsFoundBySigningIn(PoEType type)
+    {
+        // As PoEDrawer adds a switch: no type given.
+        var poESwitch = Switch(type);
+        poESwitch.PoEType = PoEType.Unknown;
+
+        Assert.NotNull((await _service.GetPoESystemInfo(poESwitch)).system);
+        Assert.Equal(type, poESwitch.PoEType);
     }
 
     [Theory]

@@ -2,6 +2,7 @@ using HealthMonitor.LocalStorage;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using SqlSugar;
 
 namespace HealthMonitor.Tests.Storage;
 
@@ -10,6 +11,8 @@ namespace HealthMonitor.Tests.Storage;
 /// </summary>
 public sealed class StorageHost : IDisposable
 {
+    private static readonly object Gate = new();
+
     public StorageHost(string dbPath = null, Action<IServiceCollection> configure = null, Dictionary<string, string> settings = null)
     {
         DbPath = dbPath ?? Directory.CreateTempSubdirectory().FullName;
@@ -17,9 +20,15 @@ public sealed class StorageHost : IDisposable
         settings["Server:DBPath"] = DbPath;
         Configuration = new ConfigurationBuilder().AddInMemoryCollection(settings).Build();
         var services = new ServiceCollection().AddLogging().AddSingleton(Configuration);
-        services.AddLocalContextSetup(Configuration);
-        configure?.Invoke(services);
-        Provider = services.BuildServiceProvider();
+        // The client takes the static StorageContext.ConnectionString when first resolved, so a
+        // host resolves its own before the next one (another test class) sets that.
+        lock (Gate)
+        {
+            services.AddLocalContextSetup(Configuration);
+            configure?.Invoke(services);
+            Provider = services.BuildServiceProvider();
+            Provider.GetRequiredService<ISqlSugarClient>();
+        }
         Scope = Provider.CreateScope();
     }
 
