@@ -17,7 +17,7 @@ public class ServerStartTests
         await using var vss = await VssStandIn.StartAsync();
         var port = SMTPHelperTests.FreePort();
         IServiceCollection registered = null;
-        await using var factory = new WebApplicationFactory<App>().WithWebHostBuilder(builder => builder
+        var factory = new WebApplicationFactory<App>().WithWebHostBuilder(builder => builder
             .ConfigureAppConfiguration((_, config) => config.AddInMemoryCollection(new Dictionary<string, string>
             {
                 ["Server:Port"] = port.ToString(), ["VMS:port"] = vss.Port.ToString(), ["VMS:UserName"] = "hm", ["VMS:Ticket"] = "cLNY5LS3x+aeElFE3ffREA=="
@@ -25,27 +25,40 @@ public class ServerStartTests
             .ConfigureServices(services => registered = services));
         factory.UseKestrel();
         factory.StartServer();
-
-        using var client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
-        var home = await client.GetStringAsync("/");
-        Assert.Contains("PoE Switch List", home);
-        Assert.Contains("System Information", home);
-        Assert.Contains(Environment.MachineName, home);
-        Assert.Contains("Local VSS", home);
-        foreach (var page in new[] { "/Report/Explore", "/Setting", "/PoESwitchList" })
+        try
         {
-            Assert.True((await client.GetAsync(page)).IsSuccessStatusCode, page);
-        }
+            using var client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
+            var home = await client.GetStringAsync("/");
+            Assert.Contains("PoE Switch List", home);
+            Assert.Contains("System Information", home);
+            Assert.Contains(Environment.MachineName, home);
+            Assert.Contains("Local VSS", home);
+            foreach (var page in new[] { "/Report/Explore", "/Setting", "/PoESwitchList" })
+            {
+                Assert.True((await client.GetAsync(page)).IsSuccessStatusCode, page);
+            }
 
-        using var scope = factory.Services.CreateScope();
-        foreach (var service in registered.Where(x => !x.ServiceType.IsGenericTypeDefinition && x.ServiceType.Namespace!.Split('.')[0] is "HealthMonitor" or "Meltalix"))
+            using var scope = factory.Services.CreateScope();
+            foreach (var service in registered.Where(x => !x.ServiceType.IsGenericTypeDefinition && x.ServiceType.Namespace!.Split('.')[0] is "HealthMonitor" or "Meltalix"))
+            {
+                Assert.NotNull(scope.ServiceProvider.GetService(service.ServiceType));
+            }
+
+            var scheduler = await factory.Services.GetRequiredService<ISchedulerFactory>().GetScheduler();
+            var jobs = await scheduler.GetJobKeys(Quartz.Impl.Matchers.GroupMatcher<JobKey>.AnyGroup());
+            Assert.Equal(7, jobs.Count);
+            Assert.All(jobs, job => Assert.NotEmpty(scheduler.GetTriggersOfJob(job).Result));
+        }
+        finally
         {
-            Assert.NotNull(scope.ServiceProvider.GetService(service.ServiceType));
+            try
+            {
+                await factory.DisposeAsync();
+            }
+            catch (ObjectDisposedException)
+            {
+                // The test host may dispose the services before a hosted service's StopAsync runs.
+            }
         }
-
-        var scheduler = await factory.Services.GetRequiredService<ISchedulerFactory>().GetScheduler();
-        var jobs = await scheduler.GetJobKeys(Quartz.Impl.Matchers.GroupMatcher<JobKey>.AnyGroup());
-        Assert.Equal(7, jobs.Count);
-        Assert.All(jobs, job => Assert.NotEmpty(scheduler.GetTriggersOfJob(job).Result));
     }
 }
