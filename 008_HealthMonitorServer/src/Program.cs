@@ -32,6 +32,9 @@ internal class Program
             };
 
             var builder = WebApplication.CreateBuilder(options);
+            // The packages' files (MudBlazor's css and js) are served from the build output in
+            // every environment, as dotnet run starts the program.
+            builder.WebHost.UseStaticWebAssets();
 
             // The INI file is optional: when it is missing, Server:Port falls back to 0 and the OS
             // picks a free port.
