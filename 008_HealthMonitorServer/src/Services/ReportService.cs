@@ -314,8 +314,8 @@ namespace HealthMonitor.Server.Services
             var rows = Row("Name", device.name)
                 + Row("IP", device.ip)
                 + Row("Model name", device.model)
-                + Row("Local Password Errors", $"{oldResp.localPasswordErrors} → {newoldResp.cyberSecurity.localPasswordErrors}")
-                + Row("Web Password Errors", $"{oldResp.webPasswordErrors} → {newoldResp.cyberSecurity.webPasswordErrors}");
+                + Row("Local Password Errors", $"{oldResp.localPasswordErrors} -> {newoldResp.cyberSecurity.localPasswordErrors}")
+                + Row("Web Password Errors", $"{oldResp.webPasswordErrors} -> {newoldResp.cyberSecurity.webPasswordErrors}");
             return await SendNotifyMail("NVR login failure", "Failed logins were counted on an NVR:", rows);
         }
 

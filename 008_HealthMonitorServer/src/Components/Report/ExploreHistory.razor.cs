@@ -49,7 +49,7 @@ namespace HealthMonitor.Server.Components.Report
         public ReportExploreFilter submitFilter { get; set; }
         private List<BreadcrumbItem> _items = new List<BreadcrumbItem>
     {
-        new BreadcrumbItem("Overview", href: "#"),
+        new BreadcrumbItem("Overview", href: "/"),
         new BreadcrumbItem("Report", href: "/Report/Explore", disabled: true),
     };
         public bool _loading { get; set; }

@@ -23,7 +23,7 @@ public partial class SettingLayout : IAsyncDisposable
     private MudBlazor.ISnackbar Snackbar { get; set; }
     List<BreadcrumbItem> _items = new List<BreadcrumbItem>
        {
-            new BreadcrumbItem("Overview", "#", disabled: false),
+            new BreadcrumbItem("Overview", "/", disabled: false),
             new BreadcrumbItem("Notification", "/Setting", disabled: true)
        };
     private MudForm form;
