@@ -17,11 +17,19 @@ public sealed class StorageHost : IDisposable
         settings["Server:DBPath"] = DbPath;
         Configuration = new ConfigurationBuilder().AddInMemoryCollection(settings).Build();
         var services = new ServiceCollection().AddLogging().AddSingleton(Configuration);
-        services.AddLocalContextSetup(Configuration);
-        configure?.Invoke(services);
-        Provider = services.BuildServiceProvider();
+        // The SqlSugar client takes the connection string the last StorageContext set, so hosts
+        // built in parallel resolve it at once, one at a time.
+        lock (Gate)
+        {
+            services.AddLocalContextSetup(Configuration);
+            configure?.Invoke(services);
+            Provider = services.BuildServiceProvider();
+            Provider.GetRequiredService<SqlSugar.ISqlSugarClient>();
+        }
         Scope = Provider.CreateScope();
     }
+
+    private static readonly object Gate = new();
 
     public string DbPath { get; }
     public IConfiguration Configuration { get; }
