@@ -5,6 +5,7 @@ using HealthMonitor.Shared.Persistence.Models;
 using HealthMonitor.Shared.Service;
 using Microsoft.Extensions.DependencyInjection;
 using Meltalix.Shared.Data.Data;
+using Meltalix.Shared.Data.Service;
 using Meltalix.Shared.ServiceAPILib.Services;
 using Meltalix.Shared.ServiceAPILib.Util;
 using RecordingMode = Meltalix.Shared.Data.Data.RecordingMode;
@@ -44,24 +45,24 @@ namespace HealthMonitor.Server.Services.Host
         }
 
         /// <summary>
-        /// Everything from the disk check onward sits inside the try, because an exception escaping
-        /// an async void timer callback is not observed by the caller.
+        /// Everything from the service resolution onward sits inside the try, because an exception
+        /// escaping an async void timer callback ends the process.
         /// </summary>
         private async void DoWork(object? state)
         {
             using (var scope = serviceProvider.CreateScope())
             { 
-                var VSSService = scope.ServiceProvider.GetRequiredService<IVSSService>();
-                var NVRService = scope.ServiceProvider.GetRequiredService<INVRService>();
-                var settingRespository = scope.ServiceProvider.GetRequiredService<ISettingRepository>();
-                var notifySetting = await settingRespository.GetNotifySetting();
-                var reportService = scope.ServiceProvider.GetRequiredService<IReportService>();
-                var agentReportService = scope.ServiceProvider.GetRequiredService<IAgentReportService>();
-                var VSSConfig = scope.ServiceProvider.GetRequiredService<IConfigManager>();
-                var agentStatusService = scope.ServiceProvider.GetRequiredService<IAgentStatusService>();
-
                 try
                 {
+                    var VSSService = scope.ServiceProvider.GetRequiredService<IVSSService>();
+                    var NVRService = scope.ServiceProvider.GetRequiredService<INVRService>();
+                    var settingRespository = scope.ServiceProvider.GetRequiredService<ISettingRepository>();
+                    var notifySetting = await settingRespository.GetNotifySetting();
+                    var reportService = scope.ServiceProvider.GetRequiredService<IReportService>();
+                    var agentReportService = scope.ServiceProvider.GetRequiredService<IAgentReportService>();
+                    var VSSConfig = scope.ServiceProvider.GetRequiredService<IConfigManager>();
+                    var agentStatusService = scope.ServiceProvider.GetRequiredService<IAgentStatusService>();
+
                     var localVSSHDD = await VSSService.GetLocalServerHDDInfos(VSSConfig.server,false);
 
                     var PerformanceService = scope.ServiceProvider.GetRequiredService<IPerformanceService>();
@@ -95,9 +96,9 @@ namespace HealthMonitor.Server.Services.Host
                                                     // drive letter and disk serial, counting only
                                                     // history after the notify setting's UpdatedAt.
                                                     // Saving the settings therefore opens a new window,
-                                                    // and a still-failing disk is mailed again once. The
-                                                    // cast needs UpdatedAt to be set.
-                                                    var notifyHistories = await settingRespository.GetVSSHDDNotifyHistories(vsshdd.recordingGroup, volume.driveLetter, hdd.Serial, (DateTime)notifySetting.UpdatedAt);
+                                                    // and a still-failing disk is mailed again once. A
+                                                    // row never updated counts from its CreatedAt.
+                                                    var notifyHistories = await settingRespository.GetVSSHDDNotifyHistories(vsshdd.recordingGroup, volume.driveLetter, hdd.Serial, notifySetting.UpdatedAt ?? notifySetting.CreatedAt);
                                                     if (!notifyHistories.Any())
                                                     {
                                                         var add = new NotifyHistory();
@@ -372,6 +373,11 @@ namespace HealthMonitor.Server.Services.Host
                     // Must run after every server branch has added to recordingModes; entries
                     // added later would not be stored.
                     var currentHistories = await deviceHistoryRepository.mergeHMDeviceTreeResp(HMdeviceTreeResp, recordingModes);
+                    // The connection timestamps the sub-device list below reads; devices gone from
+                    // the tree for a day are dropped.
+                    var connectionStateService = scope.ServiceProvider.GetRequiredService<IDeviceConnectionStateService>();
+                    connectionStateService.UpdateStates(currentHistories.Select(x => (x.nodeUID, x.connected)));
+                    connectionStateService.CleanupStaleDevices(TimeSpan.FromDays(1));
 
                     var NVRHistoryRepository = scope.ServiceProvider.GetRequiredService<INVRHistoryRepository>();
                     var statusConfiguration = await settingRespository.GetStatusConfiguration();
