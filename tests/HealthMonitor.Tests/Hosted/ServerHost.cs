@@ -2,7 +2,6 @@ using HealthMonitor.Server.DependencyInjection;
 using HealthMonitor.Tests.Storage;
 using HealthMonitor.Tests.VSS;
 using Microsoft.Extensions.DependencyInjection;
-using SqlSugar;
 
 namespace HealthMonitor.Tests.Hosted;
 
@@ -21,7 +20,6 @@ internal sealed class ServerHost : IAsyncDisposable
             ["VMS:UserName"] = "hm",
             ["VMS:Ticket"] = "cLNY5LS3x+aeElFE3ffREA=="
         });
-        Storage.Get<ISqlSugarClient>();
     }
 
     public VssStandIn StandIn { get; }
