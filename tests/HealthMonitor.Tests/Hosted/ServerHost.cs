@@ -6,6 +6,15 @@ using Microsoft.Extensions.DependencyInjection;
 namespace HealthMonitor.Tests.Hosted;
 
 /// <summary>
+/// The program's services keep process-wide state (the storage's connection string, StoreService's
+/// folder, AgentStatusService's payload, the first-pass flag), so these tests run alone.
+/// </summary>
+[CollectionDefinition("Hosted", DisableParallelization = true)]
+public class HostedCollection
+{
+}
+
+/// <summary>
 /// The stand-in and a temp storage with the program's services (AddHealthMonitorServices), the
 /// VMS section pointing at the stand-in with the account hm / "secret".
 /// </summary>

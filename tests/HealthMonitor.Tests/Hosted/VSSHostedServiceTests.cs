@@ -7,6 +7,7 @@ using Meltalix.Shared.ServiceAPILib.Services;
 
 namespace HealthMonitor.Tests.Hosted;
 
+[Collection("Hosted")]
 public class VSSHostedServiceTests
 {
     /// <summary>

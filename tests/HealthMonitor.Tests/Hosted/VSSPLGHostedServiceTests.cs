@@ -5,6 +5,7 @@ using Meltalix.Shared.ServiceAPILib.Services;
 
 namespace HealthMonitor.Tests.Hosted;
 
+[Collection("Hosted")]
 public class VSSPLGHostedServiceTests
 {
     [Fact]

@@ -2,7 +2,6 @@ using HealthMonitor.LocalStorage;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using SqlSugar;
 
 namespace HealthMonitor.Tests.Storage;
 
@@ -11,8 +10,6 @@ namespace HealthMonitor.Tests.Storage;
 /// </summary>
 public sealed class StorageHost : IDisposable
 {
-    private static readonly object Gate = new();
-
     public StorageHost(string dbPath = null, Action<IServiceCollection> configure = null, Dictionary<string, string> settings = null)
     {
         DbPath = dbPath ?? Directory.CreateTempSubdirectory().FullName;
@@ -20,15 +17,9 @@ public sealed class StorageHost : IDisposable
         settings["Server:DBPath"] = DbPath;
         Configuration = new ConfigurationBuilder().AddInMemoryCollection(settings).Build();
         var services = new ServiceCollection().AddLogging().AddSingleton(Configuration);
-        // The client takes StorageContext.ConnectionString, the file set up last, when it is first
-        // made, so hosts built by tests in parallel make theirs one at a time.
-        lock (Gate)
-        {
-            services.AddLocalContextSetup(Configuration);
-            configure?.Invoke(services);
-            Provider = services.BuildServiceProvider();
-            Provider.GetRequiredService<ISqlSugarClient>();
-        }
+        services.AddLocalContextSetup(Configuration);
+        configure?.Invoke(services);
+        Provider = services.BuildServiceProvider();
         Scope = Provider.CreateScope();
     }
 
