@@ -143,11 +143,8 @@ namespace HealthMonitor.Server.Components.Report
             var dialog = await DialogService.ShowAsync<EventSearchDialog>("Event Search", parameters, options);
             var result = await dialog.Result;
 
-            // Refresh events when dialog is closed
-            if (!result.Canceled)
-            {
-                await RefreshEvents();
-            }
+            // Refresh events when dialog is closed (it only ever closes as cancelled)
+            await RefreshEvents();
         }
 
         #endregion

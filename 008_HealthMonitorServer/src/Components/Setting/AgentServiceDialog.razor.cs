@@ -75,10 +75,10 @@ namespace HealthMonitor.Server.Components.Setting
 
                         RemoteAccess = clientConfig.enableRemoteAccess;
                     }
-                    // Clearing this swaps the skeleton placeholders for the real settings on the
-                    // next render.
-                    FirstRender = false;
                 }
+                // Clearing this swaps the skeleton placeholders for the real settings on the
+                // next render.
+                FirstRender = false;
                 
             }
         }

@@ -208,7 +208,7 @@ namespace HealthMonitor.Server.Components.LocalSystem.Dialog
                         // A device without history keeps the updateTime it had; if any lookup
                         // throws, the devices after it are left unchanged.
                         List<LocalStorage.Models.DeviceHistory>? deviceHistories = await deviceHistoryRepository.TakeDeviceHistories(device, 1);
-                        if (deviceHistories != null)
+                        if (deviceHistories?.Any() == true)
                             device.updateTime = deviceHistories.FirstOrDefault().CreatedAt;
                     }
                 }

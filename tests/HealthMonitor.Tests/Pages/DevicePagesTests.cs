@@ -1,0 +1,69 @@
+using AngleSharp.Dom;
+using Bunit;
+using HealthMonitor.Server.Components.VSS;
+using HealthMonitor.Server.Components.VSS.DeviceTree;
+using static HealthMonitor.Tests.Pages.PagesHost;
+
+namespace HealthMonitor.Tests.Pages;
+
+public class DevicePagesTests
+{
+    private static string[] Texts(IEnumerable<IElement> elements) => elements.Select(x => x.TextContent.Trim()).ToArray();
+
+    [Fact]
+    public async Task Tree_ListsTheServersDevices_AndFiltersBySearch()
+    {
+        await using var host = await StartAsync();
+        var tree = host.Render<VSSDeviceTree>();
+
+        tree.WaitForAssertion(() => Assert.Equal(new[] { "Local VSS", "Lobby", "Parking", "Warehouse NVR", "Dock", "Gate", "Branch VSS", "Entrance" },
+            Texts(tree.FindAll(".device-button"))), Wait);
+        tree.Find("input").Input("gate");
+        tree.WaitForAssertion(() => Assert.Equal(new[] { "Local VSS", "Warehouse NVR", "Gate" }, Texts(tree.FindAll(".device-button"))), Wait);
+    }
+
+    [Fact]
+    public async Task TreeNode_OpensItsStatusDialog_WithItsHistoryRows()
+    {
+        await using var host = await StartAsync();
+        await host.VssPassAsync();
+        var tree = host.Render<VSSDeviceTree>();
+
+        tree.WaitForAssertion(() => tree.FindAll(".device-button").Single(x => x.TextContent.Trim() == "Gate").Click(), Wait);
+        host.Dialogs.WaitForAssertion(() =>
+        {
+            Assert.Contains("Gate Status", host.Dialogs.Find(".mud-dialog-title").TextContent);
+            Assert.Contains("Local VSS > Warehouse NVR", host.Dialogs.Find(".mud-dialog-title").TextContent);
+            var row = Assert.Single(host.Dialogs.FindAll("#device-status tbody tr"));
+            Assert.Contains("ONLINE", row.TextContent);
+            Assert.Contains("192.0.2.22", row.TextContent);
+        }, Wait);
+    }
+
+    [Fact]
+    public async Task Overview_CountsTheServersTree_AndOpensTheDeviceListByTypeAndStatus()
+    {
+        await using var host = await StartAsync();
+        await host.VssPassAsync();
+        var overview = host.Render<VSSOverViewV2>();
+        overview.WaitForAssertion(() =>
+        {
+            Assert.Equal(new[] { "3", "5" }, Texts(overview.FindAll(".total-count-simple")));
+            Assert.Equal(new[] { "3", "0", "4", "1", "4" }, Texts(overview.FindAll(".status-number-large")));
+        }, Wait);
+
+        IElement TopDialog() => host.Dialogs.FindAll(".mud-dialog").Last();
+        string[] Names() => TopDialog().QuerySelectorAll("tbody tr").Select(x => x.QuerySelector("td").TextContent.Trim()).ToArray();
+        overview.FindAll(".total-count-simple")[0].Click();
+        host.Dialogs.WaitForAssertion(() => Assert.Equal(new[] { "Local VSS", "Warehouse NVR", "Branch VSS" }, Names()), Wait);
+        overview.FindAll(".offline-card")[1].Click();
+        host.Dialogs.WaitForAssertion(() => Assert.Equal(new[] { "Parking" }, Names()), Wait);
+
+        TopDialog().QuerySelector("tbody tr").Click();
+        host.Dialogs.WaitForAssertion(() =>
+        {
+            Assert.Contains("Parking Status", TopDialog().QuerySelector(".mud-dialog-title").TextContent);
+            Assert.Contains("OFFLINE", Assert.Single(TopDialog().QuerySelectorAll("#device-status tbody tr")).TextContent);
+        }, Wait);
+    }
+}
