@@ -23,20 +23,31 @@ public class DevicePagesTests
     }
 
     [Fact]
-    public async Task TreeNode_OpensItsStatusDialog_WithItsHistoryRows()
+    public async Task TreeNode_OpensItsStatusDialog_WhoseCountersPickAnotherDevice()
     {
         await using var host = await StartAsync();
         await host.VssPassAsync();
         var tree = host.Render<VSSDeviceTree>();
+        IElement Dialog() => host.Dialogs.FindAll(".mud-dialog").Last();
 
-        tree.WaitForAssertion(() => tree.FindAll(".device-button").Single(x => x.TextContent.Trim() == "Gate").Click(), Wait);
+        tree.WaitForAssertion(() => tree.FindAll(".device-button").Single(x => x.TextContent.Trim() == "Warehouse NVR").Click(), Wait);
         host.Dialogs.WaitForAssertion(() =>
         {
-            Assert.Contains("Gate Status", host.Dialogs.Find(".mud-dialog-title").TextContent);
-            Assert.Contains("Local VSS > Warehouse NVR", host.Dialogs.Find(".mud-dialog-title").TextContent);
-            var row = Assert.Single(host.Dialogs.FindAll("#device-status tbody tr"));
-            Assert.Contains("ONLINE", row.TextContent);
-            Assert.Contains("192.0.2.22", row.TextContent);
+            Assert.Contains("Warehouse NVR Status", Dialog().QuerySelector(".mud-dialog-title").TextContent);
+            Assert.Contains("Local VSS", Dialog().QuerySelector(".mud-dialog-title").TextContent);
+            Assert.Equal(new[] { "1", "2" }, Texts(Dialog().QuerySelectorAll(".total-count-simple")));
+            Assert.Contains("ND-400", Dialog().TextContent);
+            Assert.Contains("127.0.0.1", Assert.Single(Dialog().QuerySelectorAll("#device-status tbody tr")).TextContent);
+        }, Wait);
+
+        Dialog().QuerySelectorAll(".total-count-simple")[1].Click();
+        host.Dialogs.WaitForAssertion(() => Assert.Equal(new[] { "Dock", "Gate" }, Texts(Dialog().QuerySelectorAll("tbody tr td:first-child"))), Wait);
+        Dialog().QuerySelectorAll("tbody tr")[1].Click();
+        host.Dialogs.WaitForAssertion(() =>
+        {
+            Assert.Contains("Gate Status", Dialog().QuerySelector(".mud-dialog-title").TextContent);
+            Assert.Contains("00:02:D1:00:00:22", Dialog().TextContent);
+            Assert.Contains("192.0.2.22", Assert.Single(Dialog().QuerySelectorAll("#device-status tbody tr")).TextContent);
         }, Wait);
     }
 

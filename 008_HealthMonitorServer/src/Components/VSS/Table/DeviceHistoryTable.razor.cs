@@ -22,6 +22,7 @@ namespace HealthMonitor.Server.Components.VSS.Table
         public bool FirstRender { get; set; } = true;
         public List<DeviceHistory> DeviceHistories { get; set; } = new List<DeviceHistory>();
         public int startMinute { get; set; } = 60;
+        private string _loadedUID;
 
         protected async override Task OnInitializedAsync()
         {
@@ -33,6 +34,16 @@ namespace HealthMonitor.Server.Components.VSS.Table
                 _eventHasSubscribers = true;
                 await ClearAllandRefresh();
             }
+        }
+
+        /// <summary>
+        /// A device picked from the dialog's counters cascades here only after the dialog's UI
+        /// refresh has run (on the old device), so a new device is loaded here.
+        /// </summary>
+        protected async override Task OnParametersSetAsync()
+        {
+            if (_eventHasSubscribers && vSSDevice?.nodeUID != _loadedUID)
+                await ClearAllandRefresh();
         }
 
         protected async override Task OnAfterRenderAsync(bool firstRender)
@@ -65,6 +76,7 @@ namespace HealthMonitor.Server.Components.VSS.Table
         {
             try
             {
+                _loadedUID = vSSDevice?.nodeUID;
                 var historyList = await historyRepository.GetDeviceHistoriesByTimeRange(device: vSSDevice, startTime: DateTime.Now.AddMinutes(-startMinute));
                 DeviceHistories = historyList.OrderByDescending(x => x.CreatedAt).ToList();
                 await InvokeAsync(StateHasChanged);
