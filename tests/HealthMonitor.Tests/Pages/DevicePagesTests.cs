@@ -6,6 +6,7 @@ using static HealthMonitor.Tests.Pages.PagesHost;
 
 namespace HealthMonitor.Tests.Pages;
 
+[Collection("Pages")]
 public class DevicePagesTests
 {
     private static string[] Texts(IEnumerable<IElement> elements) => elements.Select(x => x.TextContent.Trim()).ToArray();

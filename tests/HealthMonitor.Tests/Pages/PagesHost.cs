@@ -14,6 +14,15 @@ using SqlSugar;
 namespace HealthMonitor.Tests.Pages;
 
 /// <summary>
+/// The storage keeps its connection string in a static that each new storage resets, so the page
+/// tests, which open storages, run alone.
+/// </summary>
+[CollectionDefinition("Pages", DisableParallelization = true)]
+public class PagesCollection
+{
+}
+
+/// <summary>
 /// A bUnit context holding the program's services as Program.cs registers them
 /// (AddLocalContextSetup, AddHealthMonitorServices, AddBlazorSetup) over a temp storage and the VSS
 /// stand-in, with the Mud providers rendered so that dialogs open.
@@ -40,12 +49,13 @@ internal sealed class PagesHost : BunitContext
         Services.AddBlazorSetup();
         // The storage's connection string is kept in a static: take the client while it names ours.
         Services.GetRequiredService<ISqlSugarClient>();
-        Render<MudPopoverProvider>();
+        Popovers = Render<MudPopoverProvider>();
         Dialogs = Render<MudDialogProvider>();
     }
 
     public VssStandIn StandIn { get; }
     public StorageHost Storage { get; }
+    public IRenderedComponent<MudPopoverProvider> Popovers { get; }
     public IRenderedComponent<MudDialogProvider> Dialogs { get; }
 
     public static async Task<PagesHost> StartAsync() => new(await VssStandIn.StartAsync());
