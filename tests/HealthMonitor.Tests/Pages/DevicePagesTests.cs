@@ -19,6 +19,12 @@ public class DevicePagesTests
 
         tree.WaitForAssertion(() => Assert.Equal(new[] { "Local VSS", "Lobby", "Parking", "Warehouse NVR", "Dock", "Gate", "Branch VSS", "Entrance" },
             Texts(tree.FindAll(".device-button"))), Wait);
+        // A recording camera's icon has its red dot; hovering a node shows its tooltip.
+        var lobby = tree.FindAll(".mud-list-item").Single(x => x.TextContent.Trim() == "Lobby");
+        Assert.Contains("#FF0000", lobby.InnerHtml);
+        lobby.QuerySelector(".mud-menu").PointerEnter();
+        host.Popovers.WaitForAssertion(() => Assert.Contains("192.0.2.11", host.Popovers.Find(".mud-popover-open").TextContent), Wait);
+
         tree.Find("input").Input("gate");
         tree.WaitForAssertion(() => Assert.Equal(new[] { "Local VSS", "Warehouse NVR", "Gate" }, Texts(tree.FindAll(".device-button"))), Wait);
     }
@@ -36,6 +42,8 @@ public class DevicePagesTests
         {
             Assert.Contains("Warehouse NVR Status", Dialog().QuerySelector(".mud-dialog-title").TextContent);
             Assert.Contains("Local VSS", Dialog().QuerySelector(".mud-dialog-title").TextContent);
+            Assert.Contains("NVR Status History", Dialog().QuerySelector(".mud-dialog-title").TextContent);
+            Assert.NotNull(Dialog().QuerySelector("#nvr-status"));
             Assert.Equal(new[] { "1", "2" }, Texts(Dialog().QuerySelectorAll(".total-count-simple")));
             Assert.Contains("ND-400", Dialog().TextContent);
             Assert.Contains("127.0.0.1", Assert.Single(Dialog().QuerySelectorAll("#device-status tbody tr")).TextContent);
@@ -71,7 +79,10 @@ public class DevicePagesTests
         overview.FindAll(".offline-card")[1].Click();
         host.Dialogs.WaitForAssertion(() => Assert.Equal(new[] { "Parking" }, Names()), Wait);
 
-        TopDialog().QuerySelector("tbody tr").Click();
+        // The row's server opens the server's status, the row its own.
+        TopDialog().QuerySelector("tbody tr .mud-link").Click();
+        host.Dialogs.WaitForAssertion(() => Assert.Contains("Local VSS Status", TopDialog().QuerySelector(".mud-dialog-title").TextContent), Wait);
+        host.Dialogs.FindAll(".mud-dialog")[1].QuerySelector("tbody tr").Click();
         host.Dialogs.WaitForAssertion(() =>
         {
             Assert.Contains("Parking Status", TopDialog().QuerySelector(".mud-dialog-title").TextContent);
