@@ -193,13 +193,13 @@ public class SignalRClientService : BackgroundService
     }
 
     /// <summary>
-    /// Stops and disposes the hub connection before stopping the remote access process.
-    /// ExecuteAsync may still be running its loop, and the hub connection is disposed at this
-    /// point.
+    /// Ends the loop of ExecuteAsync, then stops and disposes the hub connection before stopping
+    /// the remote access process.
     /// </summary>
     public override async Task StopAsync(CancellationToken stoppingToken)
     {
         _logger.LogInformation("SignalRClientService is stopping.");
+        await base.StopAsync(stoppingToken);
         using (var scope = _serviceProvider.CreateScope())
         {
             var connection = hMAgentService.GetHubConnection();
