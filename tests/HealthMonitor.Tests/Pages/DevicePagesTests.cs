@@ -6,7 +6,6 @@ using static HealthMonitor.Tests.Pages.PagesHost;
 
 namespace HealthMonitor.Tests.Pages;
 
-[Collection("Pages")]
 public class DevicePagesTests
 {
     private static string[] Texts(IEnumerable<IElement> elements) => elements.Select(x => x.TextContent.Trim()).ToArray();

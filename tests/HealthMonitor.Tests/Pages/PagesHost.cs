@@ -1,5 +1,4 @@
 using Bunit;
-using HealthMonitor.LocalStorage;
 using HealthMonitor.LocalStorage.Repository;
 using HealthMonitor.Server.Configuration;
 using HealthMonitor.Server.DependencyInjection;
@@ -9,23 +8,13 @@ using Meltalix.Shared.Data.Data;
 using Meltalix.Shared.ServiceAPILib.Services;
 using Microsoft.Extensions.DependencyInjection;
 using MudBlazor;
-using SqlSugar;
 
 namespace HealthMonitor.Tests.Pages;
 
 /// <summary>
-/// The storage keeps its connection string in a static that each new storage resets, so the page
-/// tests, which open storages, run alone.
-/// </summary>
-[CollectionDefinition("Pages", DisableParallelization = true)]
-public class PagesCollection
-{
-}
-
-/// <summary>
-/// A bUnit context holding the program's services as Program.cs registers them
-/// (AddLocalContextSetup, AddHealthMonitorServices, AddBlazorSetup) over a temp storage and the VSS
-/// stand-in, with the Mud providers rendered so that dialogs open.
+/// A bUnit context with MudBlazor's services (AddBlazorSetup) over the program's services
+/// (AddHealthMonitorServices) on a temp storage and the VSS stand-in, with the Mud providers
+/// rendered so that dialogs open.
 /// </summary>
 internal sealed class PagesHost : BunitContext
 {
@@ -34,21 +23,15 @@ internal sealed class PagesHost : BunitContext
     private PagesHost(VssStandIn standIn)
     {
         StandIn = standIn;
-        Storage = new StorageHost(settings: new Dictionary<string, string>
+        Storage = new StorageHost(configure: s => s.AddHttpClient().AddMemoryCache().AddHealthMonitorServices(), settings: new()
         {
             ["VMS:port"] = standIn.Port.ToString(),
             ["VMS:UserName"] = "hm",
             ["VMS:Ticket"] = "cLNY5LS3x+aeElFE3ffREA=="
         });
         JSInterop.Mode = JSRuntimeMode.Loose;
-        Services.AddSingleton(Storage.Configuration);
-        Services.AddHttpClient();
-        Services.AddMemoryCache();
-        Services.AddLocalContextSetup(Storage.Configuration);
-        Services.AddHealthMonitorServices();
         Services.AddBlazorSetup();
-        // The storage's connection string is kept in a static: take the client while it names ours.
-        Services.GetRequiredService<ISqlSugarClient>();
+        Services.AddFallbackServiceProvider(Storage.Scope.ServiceProvider);
         Popovers = Render<MudPopoverProvider>();
         Dialogs = Render<MudDialogProvider>();
     }

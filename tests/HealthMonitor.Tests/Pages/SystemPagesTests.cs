@@ -8,7 +8,6 @@ using static HealthMonitor.Tests.Pages.PagesHost;
 
 namespace HealthMonitor.Tests.Pages;
 
-[Collection("Pages")]
 public class SystemPagesTests
 {
     [Fact]
