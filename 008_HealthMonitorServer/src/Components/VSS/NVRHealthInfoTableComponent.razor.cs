@@ -63,6 +63,18 @@ namespace HealthMonitor.Server.Components.VSS
                 
             }
         }
+        /// <summary>
+        /// A device picked in the dialog arrives after the dialog's UI refresh, so the rows are
+        /// reloaded when the device changes.
+        /// </summary>
+        protected async override Task OnParametersSetAsync()
+        {
+            if (_loadedUID != null && vSSDevice?.nodeUID != _loadedUID)
+                await ClearAllandRefresh();
+            _loadedUID = vSSDevice?.nodeUID;
+        }
+        private string _loadedUID;
+
         protected async override Task OnAfterRenderAsync(bool firstRender)
         {
             try
