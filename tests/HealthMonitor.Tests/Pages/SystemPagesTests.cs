@@ -22,7 +22,7 @@ public class SystemPagesTests
             Assert.Equal(new[] { "Recording Group 1", "Recording Group 2" }, home.FindAll(".group-name").Select(x => x.TextContent.Trim()));
             Assert.NotEmpty(home.FindAll(".network-item"));
         }, Wait);
-        home.FindAll(".health-button")[0].Click();
+        await home.InvokeAsync(() => home.FindAll(".health-button")[0].Click());
         host.Dialogs.WaitForAssertion(() => Assert.Contains("S.M.A.R.T. Information", host.Dialogs.Find(".mud-dialog-content").TextContent), Wait);
     }
 
@@ -41,7 +41,7 @@ public class SystemPagesTests
 
         host.Storage.Sql("UPDATE SystemEvent SET CreatedAt = datetime(CreatedAt, '-2 hours')");
         await events.InsertSystemEvent(new SystemEvent { nodeUID = "NVR01", Type = "SERVER_LOGIN_FAILED", DeviceType = "LINUX_NVR" });
-        widget.Find("button").Click();
+        await widget.InvokeAsync(() => widget.Find("button").Click());
         host.Dialogs.WaitForAssertion(() => Assert.Contains("LINUX_NVR SERVER_LOGIN_FAILED : Warehouse NVR", Assert.Single(Rows(host.Dialogs))), Wait);
         host.Dialogs.Find(".mud-dialog-content button").Click();
         host.Popovers.WaitForAssertion(() => host.Popovers.FindAll(".mud-list-item").First(x => x.TextContent.Contains("Last 3 hour")).Click(), Wait);
