@@ -1,7 +1,6 @@
 // Stand-in for the SqlSugar ORM package (not served here): maps one entity the way SqlSugar
-// does: table named by [Table] or the class, IsIgnore columns left out, IsJson columns as JSON
+// does: table named by [Table] or the class (EF's own rule), IsIgnore columns left out, IsJson columns as JSON
 // text, enums as integers.
-using System.ComponentModel.DataAnnotations.Schema;
 using System.Reflection;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
