@@ -1,6 +1,6 @@
 // Stand-in for the local VSS server's HTTP API: device tree, recording groups (disks), recording
 // modes, SMTP servers and the Vortex device ID, all read from the data file (StandIn:VssData) on
-// each request, so an edit there (e.g. "connected": false on a camera) shows on the next call.
+// each request (the tree with each server node's statistics counted from it), so an edit there (e.g. "connected": false on a camera) shows on the next call.
 // Every call needs basic auth with StandIn:VssUser / StandIn:VssPassword.
 using System.Text;
 using System.Text.Json.Nodes;
@@ -13,7 +13,7 @@ public static class VssServer
     {
         var api = app.MapGroup("/api").AddEndpointFilter(async (context, next) =>
             Authorized(context.HttpContext) ? await next(context) : Results.Unauthorized());
-        api.MapGet("/deviceTree", (HttpContext c) => Results.Json(Load(c)["tree"]));
+        api.MapGet("/deviceTree", (HttpContext c) => Results.Json(WithStats(Load(c)["tree"]!)));
         api.MapGet("/hddInfos", (HttpContext c) => Results.Json(Load(c)["hddInfos"]));
         api.MapGet("/vortexDeviceId", (HttpContext c) => Results.Json((string)Load(c)["vortexDeviceId"]));
         api.MapGet("/recordingModes", (HttpContext c) =>
@@ -56,6 +56,40 @@ public static class VssServer
         var expected = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes($"{user}:{password}"));
         return context.Request.Headers.Authorization.ToString() == expected;
     }
+
+    /// <summary>
+    /// Gives each server node (a UID without '/') the statistics of itself and all below it: the
+    /// server nodes counted as servers, the others as cameras.
+    /// </summary>
+    private static JsonNode WithStats(JsonNode node)
+    {
+        foreach (var child in node["children"]?.AsArray() ?? [])
+        {
+            WithStats(child!);
+        }
+        if (!((string)node["nodeUID"]!).Contains('/'))
+        {
+            var all = Flatten(node).ToList();
+            var servers = all.Where(x => !((string)x["nodeUID"]!).Contains('/')).ToList();
+            var cameras = all.Except(servers).ToList();
+            node["DeviceStats"] = new JsonObject
+            {
+                ["serverCount"] = servers.Count,
+                ["connectedServerCount"] = servers.Count(Connected),
+                ["disconnectedServerCount"] = servers.Count(x => !Connected(x)),
+                ["deviceCount"] = cameras.Count,
+                ["connectedDeviceCount"] = cameras.Count(Connected),
+                ["disconnectedDeviceCount"] = cameras.Count(x => !Connected(x)),
+                ["recordingDeviceCount"] = cameras.Count(x => string.Equals((string)x["isRecording"], "true", StringComparison.OrdinalIgnoreCase))
+            };
+        }
+        return node;
+    }
+
+    private static bool Connected(JsonNode node) => (bool?)node["connected"] == true;
+
+    private static IEnumerable<JsonNode> Flatten(JsonNode node) =>
+        (node["children"]?.AsArray() ?? []).SelectMany(x => Flatten(x!)).Prepend(node);
 
     private static List<JsonNode> ModesUnder(JsonNode data, string uid, bool relative)
     {

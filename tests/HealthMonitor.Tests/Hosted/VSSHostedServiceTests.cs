@@ -27,7 +27,7 @@ public class VSSHostedServiceTests
     }
 
     [Fact]
-    public async Task Pass_StoresHistoryWithRecordingModes_AndConnectionTimestamps()
+    public async Task Pass_StoresHistoryWithRecordingModes_ServerCounts_AndConnectionTimestamps()
     {
         await using var host = await ServerHost.StartAsync();
         using var service = host.Create<VSSHostedService>();
@@ -39,6 +39,10 @@ public class VSSHostedServiceTests
         Assert.Equal("Continuous", await Mode("VSS01/cam_1"));
         Assert.Equal("Motion", await Mode("NVR01/cam_2"));
         Assert.Equal("Schedule", await Mode("RELAY01/cam_1"));
+        // The root counts itself, the NVR and the relay server, and the five cameras below them.
+        var stats = Assert.Single(await histories.TakeDeviceHistories("VSS01", 5)).DeviceStats;
+        Assert.Equal((3, 3, 0), (stats.serverCount, stats.connectedServerCount, stats.disconnectedServerCount));
+        Assert.Equal((5, 4, 1, 4), (stats.deviceCount, stats.connectedDeviceCount, stats.disconnectedDeviceCount, stats.recordingDeviceCount));
         var states = host.Storage.Get<IDeviceConnectionStateService>();
         Assert.NotNull(states.GetTimestamps("NVR01/cam_1").HealthCheckTime);
         var offline = states.GetTimestamps("VSS01/cam_2");

@@ -45,6 +45,8 @@ public class ExplorePageTests
         {
             var export = page.InvokeAsync(() => page.FindAll("button").First(x => x.TextContent.Contains("Export")).ClickAsync(new()));
             dialogs.WaitForAssertion(() => Assert.Contains("Would you like to receive reports", dialogs.Markup));
+            // The message is markup: its tags make line breaks rather than text.
+            Assert.DoesNotContain("<p>", dialogs.Find(".mud-dialog-content").TextContent);
             await dialogs.InvokeAsync(() => dialogs.FindAll("button").First(x => x.TextContent.Trim() == "Yes").ClickAsync(new()));
             await export;
             // The page hands the mail to a background task.

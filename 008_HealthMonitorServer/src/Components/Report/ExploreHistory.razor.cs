@@ -416,8 +416,8 @@ namespace HealthMonitor.Server.Components.Report
                             // The file path is placed into markup without encoding.
                             bool? result = await DialogService.ShowMessageBox(
                                 "Export Report",
-                                (MarkupString)$"<p>The report has been successfully created and saved to the following location:<br />{reportPath}<br /><br />" +
-                                $"<p>Would you like to receive reports through the SMTP server?</p>",
+                                (MarkupString)($"<p>The report has been successfully created and saved to the following location:<br />{reportPath}<br /><br />" +
+                                $"<p>Would you like to receive reports through the SMTP server?</p>"),
                                 yesText: "Yes",
                                 cancelText: "No",
                                 options: _maxWidth);
@@ -465,8 +465,8 @@ namespace HealthMonitor.Server.Components.Report
                         {
                             bool? result = await DialogService.ShowMessageBox(
                                 "Export Report",
-                                (MarkupString)$"<p>The report has been successfully created and saved to the following location:<br />{reportPath}<br /><br />" +
-                                $"<p>Would you like to receive reports through the SMTP server?</p>",
+                                (MarkupString)($"<p>The report has been successfully created and saved to the following location:<br />{reportPath}<br /><br />" +
+                                $"<p>Would you like to receive reports through the SMTP server?</p>"),
                                 yesText: "Yes",
                                 cancelText: "No",
                                 options: _maxWidth
@@ -511,8 +511,8 @@ namespace HealthMonitor.Server.Components.Report
                         {
                             bool? result = await DialogService.ShowMessageBox(
                                 "Export Report",
-                               (MarkupString)$"<p>The report has been successfully created and saved to the following location:<br />{reportPath}<br /><br />" +
-                                $"<p>Would you like to receive reports through the SMTP server?</p>",
+                               (MarkupString)($"<p>The report has been successfully created and saved to the following location:<br />{reportPath}<br /><br />" +
+                                $"<p>Would you like to receive reports through the SMTP server?</p>"),
                                 yesText: "Yes",
                                 cancelText: "No",
                                 options: _maxWidth
