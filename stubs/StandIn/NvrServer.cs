@@ -79,7 +79,10 @@ public static class NvrServer
         return (data, node);
     }
 
-    private static IEnumerable<JsonNode> Nodes(JsonNode parent)
+    /// <summary>
+    /// Every node below the parent, depth first.
+    /// </summary>
+    internal static IEnumerable<JsonNode> Nodes(JsonNode parent)
     {
         foreach (var child in parent["children"]?.AsArray() ?? new JsonArray())
         {

@@ -1,6 +1,7 @@
 // Stand-in for the local VSS server's HTTP API: device tree, recording groups (disks), recording
 // modes, SMTP servers and the Vortex device ID, all read from the data file (StandIn:VssData) on
-// each request (the tree with each server node's statistics counted from it), so an edit there (e.g. "connected": false on a camera) shows on the next call.
+// each request (the tree with each server node's statistics counted from it), so an edit there
+// (e.g. "connected": false on a camera) shows on the next call.
 // Every call needs basic auth with StandIn:VssUser / StandIn:VssPassword.
 using System.Text;
 using System.Text.Json.Nodes;
@@ -61,16 +62,12 @@ public static class VssServer
     /// Gives each server node (a UID without '/') the statistics of itself and all below it: the
     /// server nodes counted as servers, the others as cameras.
     /// </summary>
-    private static JsonNode WithStats(JsonNode node)
+    private static JsonNode WithStats(JsonNode tree)
     {
-        foreach (var child in node["children"]?.AsArray() ?? [])
+        foreach (var node in NvrServer.Nodes(tree).Prepend(tree).Where(IsServer).ToList())
         {
-            WithStats(child!);
-        }
-        if (!((string)node["nodeUID"]!).Contains('/'))
-        {
-            var all = Flatten(node).ToList();
-            var servers = all.Where(x => !((string)x["nodeUID"]!).Contains('/')).ToList();
+            var all = NvrServer.Nodes(node).Prepend(node).ToList();
+            var servers = all.Where(IsServer).ToList();
             var cameras = all.Except(servers).ToList();
             node["DeviceStats"] = new JsonObject
             {
@@ -83,13 +80,12 @@ public static class VssServer
                 ["recordingDeviceCount"] = cameras.Count(x => string.Equals((string)x["isRecording"], "true", StringComparison.OrdinalIgnoreCase))
             };
         }
-        return node;
+        return tree;
     }
 
     private static bool Connected(JsonNode node) => (bool?)node["connected"] == true;
 
-    private static IEnumerable<JsonNode> Flatten(JsonNode node) =>
-        (node["children"]?.AsArray() ?? []).SelectMany(x => Flatten(x!)).Prepend(node);
+    private static bool IsServer(JsonNode node) => !((string)node["nodeUID"]!).Contains('/');
 
     private static List<JsonNode> ModesUnder(JsonNode data, string uid, bool relative)
     {
