@@ -83,7 +83,7 @@ public class DMDevice
     }
     /// <summary>
     /// Instance method that ignores this and builds a new object. id is not restored, and a missing
-    /// key makes the indexer return null and the following call throw.
+    /// key leaves the matching property null.
     /// </summary>
     public DMDevice FromJObject(JObject jObject)
     {
@@ -91,9 +91,9 @@ public class DMDevice
             return null;
         return new DMDevice
         {
-            deviceType = jObject["deviceType"].ToString(),
-            device_info = jObject["device_info"].ToObject<DMDeviceInfo>(),
-            device_status = jObject["device_status"].ToObject<DMDeviceStatus>()
+            deviceType = jObject["deviceType"]?.ToString(),
+            device_info = jObject["device_info"]?.ToObject<DMDeviceInfo>(),
+            device_status = jObject["device_status"]?.ToObject<DMDeviceStatus>()
         };
     }
     /// <summary>
