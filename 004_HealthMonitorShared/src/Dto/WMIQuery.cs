@@ -27,10 +27,10 @@ public class WMIQuery {
     /// </summary>
     public const string OperatingSystem_Super_Lite = "SELECT CSName,LastBootUpTime FROM Win32_OperatingSystem";
     /// <summary>
-    /// Model is listed although Win32_OperatingSystem may not expose it; a caller reading it from
-    /// this result should allow for that.
+    /// Model is not listed because Win32_OperatingSystem does not expose it; a caller must not read
+    /// it from this result.
     /// </summary>
-    public const string OperatingSystem_Lite = "SELECT Model,Caption,CSName,LastBootUpTime,Manufacturer,OSArchitecture,SystemDrive,Version FROM Win32_OperatingSystem";
+    public const string OperatingSystem_Lite = "SELECT Caption,CSName,LastBootUpTime,Manufacturer,OSArchitecture,SystemDrive,Version FROM Win32_OperatingSystem";
     public const string ComputerSystem = "SELECT * FROM Win32_ComputerSystem";
     public const string LogicalDisks = "SELECT * FROM Win32_LogicalDisk";
 
