@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
+using System.Globalization;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
@@ -19,7 +20,7 @@ namespace HealthMonitor.Shared.Utils
             // Keeps only digits and dots, so a minus sign is dropped: "-12.5 kg" parses as 12.5.
             // Input with no digits left, or two dots, makes decimal.Parse throw.
             value = new string(value.Where(c => char.IsDigit(c) || c == '.').ToArray());
-            return decimal.Parse(value);
+            return decimal.Parse(value, CultureInfo.InvariantCulture);
         }
         /// <summary>
         /// Walks a property path like m =&gt; m.Address.City, following each property type, and
