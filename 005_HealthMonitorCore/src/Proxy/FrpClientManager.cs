@@ -104,6 +104,12 @@ public class FrpClientManager : IFrpClientManager
         await ClearFrpcRunning(_frpExePath);
             
         var hmaConnectionConfig = await _storeService.GetClientConnectionConfig();
+        if (_frpServer == null)
+        {
+            _logger.LogError("Remote access server config not found.");
+            OnError?.Invoke(this, "Remote access server config not found.");
+            return;
+        }
         // Public host is deviceId plus the server's proxy domain, e.g. "ab-12" and "proxy.example"
         // give "ab-12.proxy.example".
         _customDomain = hmaConnectionConfig.deviceId + "." + _frpServer.proxyDomain;
@@ -148,12 +154,22 @@ public class FrpClientManager : IFrpClientManager
             // Handle process exit
             _frpClientProcess.Exited += (sender, args) =>
             {
-                // The handler reads the static field, which may already be null or replaced by a
-                // later start or stop.
-                _logger.LogInformation($"FRPC process exited with code: {_frpClientProcess.ExitCode}");
+                // The handler reads the exiting process from sender; a stop may already have
+                // disposed it.
+                try
+                {
+                    _logger.LogInformation($"FRPC process exited with code: {((Process)sender!).ExitCode}");
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogWarning(ex, "FRPC process exited; exit code unavailable.");
+                }
             };
 
             _frpClientProcess.Start();
+            // Begin reading the output and error streams asynchronously
+            _frpClientProcess.BeginOutputReadLine();
+            _frpClientProcess.BeginErrorReadLine();
             // The hub is told the address only if it is connected at this moment; no retry is
             // made.
             var hubConnection = _hmAgentService.GetHubConnection();
@@ -166,9 +182,6 @@ public class FrpClientManager : IFrpClientManager
                 };
                 await hubConnection.InvokeAsync("remoteAccess", request);
             }
-            // Begin reading the output and error streams asynchronously
-            _frpClientProcess.BeginOutputReadLine();
-            _frpClientProcess.BeginErrorReadLine();
                 
         }
         catch (Exception ex)
