@@ -139,9 +139,18 @@ namespace HealthMonitor.Core.Services
                 _logger.LogInformation($"Starting download of file {fileName} from {downloadLink}");
 
                 // Fire-and-forget: the caller gets control back as soon as the download is queued.
-                // Any exception from StartDownloadFile is lost to this method, so the dictionaries
-                // and vortexFirmware.error are the only record of a background failure.
-                _ = Task.Run(() => StartDownloadFile(vortexFirmware, downloadLink.ToString(), filePath));
+                // A background failure is recorded in the error dictionary and vortexFirmware.error.
+                _ = Task.Run(async () =>
+                {
+                    try
+                    {
+                        await StartDownloadFile(vortexFirmware, downloadLink.ToString(), filePath);
+                    }
+                    catch (Exception ex)
+                    {
+                        RecordBackgroundDownloadError(vortexFirmware, ex);
+                    }
+                });
             }
             catch (Exception)
             {
@@ -149,6 +158,27 @@ namespace HealthMonitor.Core.Services
                 throw;
             }
            
+        }
+
+        /// <summary>
+        /// Records a failed background download in the error dictionary.
+        /// </summary>
+        private void RecordBackgroundDownloadError(VortexFirmware vortexFirmware, Exception ex)
+        {
+            shaAndDownloadingFilePath.TryRemove(vortexFirmware.Sha256, out _);
+            vortexFirmware._fileStatus = FileStatus.Error;
+            if (!(ex is CheckSumException || ex is VortexFirmwareServerException || ex is VortexFirmwareDownloadTimeoutException))
+            {
+                vortexFirmware.error = new Error()
+                {
+                    code = 406,
+                    detail = ex.Message,
+                    requestId = Guid.NewGuid().ToString(),
+                    timestamp = DateTime.UtcNow
+                };
+            }
+            shaAndErrorFilePath[vortexFirmware.Sha256] = vortexFirmware;
+            _logger.LogError(ex, "Error in StartDownloadFile");
         }
 
         /// <summary>
@@ -288,8 +318,7 @@ namespace HealthMonitor.Core.Services
             catch (Exception ex)
             {
                 // HttpClient reports its timeout as TaskCanceledException. It is turned into a
-                // timeout error here, but since this runs inside the detached task the rethrow
-                // reaches no caller.
+                // timeout error here, and the rethrow is recorded by the detached task's handler.
                 if (ex is TaskCanceledException)
                 {
                     // Remove the firmware from the download progress dictionary
