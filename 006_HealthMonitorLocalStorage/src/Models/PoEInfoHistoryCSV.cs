@@ -42,7 +42,7 @@ namespace HealthMonitor.LocalStorage.Models
             // This is null when informationHistory is missing, so the "0 %" default does not
             // survive.
             cpu_load = infoHistory.informationHistory?.cpu_load;
-            if (infoHistory.informationHistory != null)
+            if (infoHistory.informationHistory?.ram != null)
             {
                 ram = "Free : " + infoHistory.informationHistory.ram.free + " /Total : " + infoHistory.informationHistory.ram.total;
             }

@@ -305,15 +305,14 @@ public class PoEHistoryTable : ComponentBase, IAsyncDisposable
 
             // 記憶體
             columns.OpenComponent<PropertyColumn<PoEInfoHistory, decimal>>(47);
-            // Sorts by free memory only, though the cell shows free and total. A row with
-            // informationHistory set but ram null throws here and in the template.
-            columns.AddComponentParameter(48, "Property", (Expression<Func<PoEInfoHistory, decimal>>)(x => PageHelper.getDecimalValue(x.informationHistory == null ? null : x.informationHistory.ram.free)));
+            // Sorts by free memory only, though the cell shows free and total.
+            columns.AddComponentParameter(48, "Property", (Expression<Func<PoEInfoHistory, decimal>>)(x => PageHelper.getDecimalValue(x.informationHistory == null || x.informationHistory.ram == null ? null : x.informationHistory.ram.free)));
             columns.AddComponentParameter(49, "Title", PageHelper.GetDisplayName<PoEInformationHistory>(p => p.ram));
             columns.AddComponentParameter(50, "HeaderClass", "td-header");
             columns.AddComponentParameter(51, "CellStyle", "text-align:right");
             columns.AddComponentParameter(52, "CellTemplate", (RenderFragment<CellContext<PoEInfoHistory>>)(context => cell =>
             {
-                if (context.Item.informationHistory != null)
+                if (context.Item.informationHistory?.ram != null)
                 {
                     cell.AddContent(53, "Free : " + context.Item.informationHistory.ram.free + " /Total : " + context.Item.informationHistory.ram.total);
                 }

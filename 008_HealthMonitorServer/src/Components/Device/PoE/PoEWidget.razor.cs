@@ -138,8 +138,8 @@ namespace HealthMonitor.Server.Components.Device.PoE
                             // The unit suffixes are stripped before parsing. For example, "37%"
                             // becomes 37, and "524288KB" becomes 524288.
                             cpu = data.lastestHistory.informationHistory.cpu_load.Replace("%", "");
-                            freeRam = data.lastestHistory.informationHistory.ram.free.Replace("KB", "");
-                            totalRam = data.lastestHistory.informationHistory.ram.total.Replace("KB", "");
+                            freeRam = data.lastestHistory.informationHistory.ram?.free.Replace("KB", "");
+                            totalRam = data.lastestHistory.informationHistory.ram?.total.Replace("KB", "");
                         }
                         // An unparsable CPU string, such as an empty one, gives 0 instead of
                         // failing the whole load.

@@ -238,13 +238,13 @@ public class PoESwitchHistoryReportTable : ComponentBase, IAsyncDisposable
             columns.OpenComponent<PropertyColumn<PoEInfoHistory, decimal>>(66);
             // The column sorts by free memory only, even though the cell shows both free and
             // total.
-            columns.AddComponentParameter(67, "Property", (System.Linq.Expressions.Expression<Func<PoEInfoHistory, decimal>>)(x => PageHelper.getDecimalValue(x.informationHistory == null ? null : x.informationHistory.ram.free)));
+            columns.AddComponentParameter(67, "Property", (System.Linq.Expressions.Expression<Func<PoEInfoHistory, decimal>>)(x => PageHelper.getDecimalValue(x.informationHistory == null || x.informationHistory.ram == null ? null : x.informationHistory.ram.free)));
             columns.AddComponentParameter(68, "Title", PageHelper.GetDisplayName<PoEInformationHistory>(p => p.ram));
             columns.AddComponentParameter(69, "HeaderClass", "td-header");
             columns.AddComponentParameter(70, "CellStyle", "text-align:right");
             columns.AddComponentParameter(71, "CellTemplate", (RenderFragment<CellContext<PoEInfoHistory>>)(context => cell =>
             {
-                if (context.Item.informationHistory != null)
+                if (context.Item.informationHistory?.ram != null)
                 {
                     cell.AddContent(72, "Free : " + context.Item.informationHistory.ram.free + " /Total : " + context.Item.informationHistory.ram.total);
                     return;
