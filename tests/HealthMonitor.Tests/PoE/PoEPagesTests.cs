@@ -133,7 +133,7 @@ public class PoEPagesTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task DeviceDialog_RebootReachesSwitch()
+    public async Task DeviceDialog_RebootReachesSwitch_AndOneThatFailsIsToldSo()
     {
         var lite = await Store(PoEType.Lite);
         var mac = _standIn.Macs(PoEType.Lite)[0];
@@ -142,11 +142,21 @@ public class PoEPagesTests : IAsyncLifetime
         await cut.InvokeAsync(() => _ui.Services.GetRequiredService<IDialogService>().ShowAsync<PoEDeviceTableDialog>("PoE Device List",
             new DialogParameters<PoEDeviceTableDialog> { { x => x.poESwitch, lite }, { x => x.action, PoEDeviceTableAction.TakePoETableDeviceFromApi } }));
 
-        cut.WaitForAssertion(() => cut.FindAll("button").First(x => x.TextContent.Contains("Reboot")).Click());
-        cut.WaitForAssertion(() => cut.FindAll("button").First(x => x.TextContent.Contains("Yes, Restart")).Click());
-        cut.WaitForAssertion(() => Assert.Contains(_ui.Services.GetRequiredService<ISnackbar>().ShownSnackbars, x => x.Message.StartsWith("Reboot")));
+        void Reboot()
+        {
+            cut.WaitForAssertion(() => cut.FindAll("button").First(x => x.TextContent.Contains("Reboot")).Click());
+            cut.WaitForAssertion(() => cut.FindAll("button").First(x => x.TextContent.Contains("Yes, Restart")).Click());
+        }
+        var snackbar = _ui.Services.GetRequiredService<ISnackbar>();
+        Reboot();
+        cut.WaitForAssertion(() => Assert.Contains(snackbar.ShownSnackbars, x => x.Message.StartsWith("Reboot") && x.Message.EndsWith("success")));
 
         Assert.Equal("rebooting", (await Service.GetPoEDevListTableResp(lite)).Single(x => x.mac == mac).status);
+
+        // A switch that no longer answers: the reboot is told as failed.
+        lite.Port = SMTPHelperTests.FreePort();
+        Reboot();
+        cut.WaitForAssertion(() => Assert.Contains(snackbar.ShownSnackbars, x => x.Message.StartsWith("Reboot") && x.Message.EndsWith("failed")));
     }
 
     [Fact]

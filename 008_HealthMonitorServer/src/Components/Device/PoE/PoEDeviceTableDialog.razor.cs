@@ -144,9 +144,12 @@ namespace HealthMonitor.Server.Components.Device.PoE
 					await InvokeAsync(StateHasChanged);
 					bool response = await PoEService.SendTopologyCmd(poESwitch, poETableDevice.mac,TopologyChangeCMD.Reboot);
 
-					// The success message is added whatever SendTopologyCmd returns; the bool
-					// response is not checked, and only an exception skips it.
-					Snackbar.Add($"Reboot {poETableDevice.ip_addr} | {poETableDevice.model_name} success", Severity.Success);
+					// The success message is added only when SendTopologyCmd returns true;
+					// otherwise an error message is shown.
+					if (response)
+						Snackbar.Add($"Reboot {poETableDevice.ip_addr} | {poETableDevice.model_name} success", Severity.Success);
+					else
+						Snackbar.Add($"Reboot {poETableDevice.ip_addr} | {poETableDevice.model_name} failed", Severity.Error);
 				}
 
 			}
