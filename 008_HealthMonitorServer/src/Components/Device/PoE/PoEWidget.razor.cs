@@ -277,15 +277,14 @@ namespace HealthMonitor.Server.Components.Device.PoE
             builder.AddComponentParameter(3, "HeaderClass", "td-header");
             builder.CloseComponent();
 
-            // The status column reads lastestHistory.isOnline with no null check. Devices without
-            // a stored reading keep lastestHistory null.
+            // Devices without a stored reading keep lastestHistory null and show as offline.
             builder.OpenComponent<PropertyColumn<PoESwitchData, bool>>(4);
-            builder.AddComponentParameter(5, "Property", (System.Linq.Expressions.Expression<Func<PoESwitchData, bool>>)(x => x.lastestHistory.isOnline));
+            builder.AddComponentParameter(5, "Property", (System.Linq.Expressions.Expression<Func<PoESwitchData, bool>>)(x => x.lastestHistory != null && x.lastestHistory.isOnline));
             builder.AddComponentParameter(6, "Title", "Status");
             builder.AddComponentParameter(7, "HeaderClass", "td-header");
             builder.AddComponentParameter(8, "CellTemplate", (RenderFragment<CellContext<PoESwitchData>>)(context => cellBuilder =>
             {
-                bool online = context.Item.lastestHistory.isOnline;
+                bool online = context.Item.lastestHistory?.isOnline ?? false;
                 cellBuilder.OpenComponent<MudChip<PoESwitchData>>(0);
                 cellBuilder.AddComponentParameter(1, "Icon", online ? "fas fa-check" : "fas fa-times");
                 cellBuilder.AddComponentParameter(2, "Size", Size.Small);
@@ -324,7 +323,7 @@ namespace HealthMonitor.Server.Components.Device.PoE
                 // For offline devices both the bar and the text show 0. The colour, however, is
                 // still picked from the stored percentage, so an offline device whose last reading
                 // was above 90 gets a red empty bar.
-                bool online = context.Item.lastestHistory.isOnline;
+                bool online = context.Item.lastestHistory?.isOnline ?? false;
                 double value = online ? context.Item.MemoryUsagePercentValue : 0;
                 // The memory text is rounded to two decimals. For example, 75.456 shows as
                 // "75.46%".
