@@ -54,6 +54,6 @@ namespace HealthMonitor.Server.Components.Dtos
         /// This is an HTML attribute fragment, not a URL. It opens the form in a sized popup
         /// window, and its value must be inserted as raw markup.
         /// </summary>
-        public const string Become_A_Partner_Link_Click = "onclick=\"window.open('https://www.partner-portal.example/partner/form', '_blank', 'location=yes,height=570,width=520,scrollbars=yes,status=yes');";
+        public const string Become_A_Partner_Link_Click = "onclick=\"window.open('https://www.partner-portal.example/partner/form', '_blank', 'location=yes,height=570,width=520,scrollbars=yes,status=yes');\"";
     }
 }
