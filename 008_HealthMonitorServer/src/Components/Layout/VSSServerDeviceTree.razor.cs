@@ -381,7 +381,7 @@ public class VSSServerDeviceTree : ComponentBase, IAsyncDisposable
             // rendered unfiltered. Otherwise each child is checked on its own name and on its
             // direct children's names. The comparison lowercases both sides, so matching ignores
             // case.
-            if (string.IsNullOrEmpty(searchTerm) || hMdeviceTreeResp.name.ToLower().Contains(searchTerm.ToLower()))
+            if (string.IsNullOrEmpty(searchTerm) || (hMdeviceTreeResp.name?.ToLower().Contains(searchTerm.ToLower()) ?? false))
             {
                 RenderDeviceItem(builder, 0, device);
             }
