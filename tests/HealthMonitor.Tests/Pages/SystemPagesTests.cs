@@ -39,6 +39,8 @@ public class SystemPagesTests
         await events.InsertSystemEvent(new SystemEvent { nodeUID = "VSS01/cam_2", Type = "CAMERA_OFFLINE", DeviceType = "CAMERA" });
         widget.WaitForAssertion(() => Assert.Contains("Camera offline Parking SD-300 CAMERA CAMERA_OFFLINE : Parking", Assert.Single(Rows(widget))), Wait);
 
+        // One of a camera that the server no longer lists, so it has no device.
+        await events.InsertSystemEvent(new SystemEvent { nodeUID = "VSS01/cam_9", Type = "CAMERA_OFFLINE", DeviceType = "CAMERA" });
         host.Storage.Sql("UPDATE SystemEvent SET CreatedAt = datetime(CreatedAt, '-2 hours')");
         await events.InsertSystemEvent(new SystemEvent { nodeUID = "NVR01", Type = "SERVER_LOGIN_FAILED", DeviceType = "LINUX_NVR" });
         await widget.InvokeAsync(() => widget.Find("button").Click());
@@ -46,8 +48,11 @@ public class SystemPagesTests
         host.Dialogs.Find(".mud-dialog-content button").Click();
         host.Popovers.WaitForAssertion(() => host.Popovers.FindAll(".mud-list-item").First(x => x.TextContent.Contains("Last 3 hour")).Click(), Wait);
         host.Dialogs.FindAll("button").First(x => x.TextContent.Trim() == "Search").Click();
-        host.Dialogs.WaitForAssertion(() => Assert.Equal(new[] { "Server login failed", "Camera offline" },
+        host.Dialogs.WaitForAssertion(() => Assert.Equal(new[] { "Server login failed", "Camera offline", "Camera offline" },
             host.Dialogs.FindAll("tbody .mud-chip").Select(x => x.TextContent.Trim())), Wait);
+        // Sorted by device, the one without a device comes first.
+        host.Dialogs.FindAll(".sortable-column-header").First(x => x.TextContent == "Device").Click();
+        host.Dialogs.WaitForAssertion(() => Assert.StartsWith("Unknown Device", host.Dialogs.Find("tbody tr td:nth-child(3)").TextContent.Trim()), Wait);
 
         // Closing the search reloads the widget's last hour, which the aged event has left.
         host.Dialogs.FindAll("button").First(x => x.TextContent.Trim() == "Close").Click();

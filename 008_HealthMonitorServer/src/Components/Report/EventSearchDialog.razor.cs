@@ -331,7 +331,7 @@ namespace HealthMonitor.Server.Components.Report
                 // Search re-reads the current filter each time it is clicked. Clear resets the
                 // filter and then searches.
                 groupBuilder.AddComponentParameter(3, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, SearchEvents));
-                groupBuilder.AddComponentParameter(4, "Loading", "isLoading");
+                groupBuilder.AddComponentParameter(4, "Loading", isLoading);
                 groupBuilder.AddAttribute(5, "ChildContent", (RenderFragment)(buttonBuilder => buttonBuilder.AddContent(0, "Search")));
                 groupBuilder.CloseComponent();
 
@@ -399,9 +399,9 @@ namespace HealthMonitor.Server.Components.Report
             builder.CloseComponent();
 
             builder.OpenComponent<PropertyColumn<SystemEvent, string>>(10);
-            // The binding reads device.name directly for the column's property. The cell template
-            // guards against a missing device with "Unknown Device" and "N/A".
-            builder.AddComponentParameter(11, "Property", (Expression<Func<SystemEvent, string>>)(x => x.device.name));
+            // The binding reads device.name for the column's property, or null when there is no
+            // device. The cell template guards against a missing device with "Unknown Device" and "N/A".
+            builder.AddComponentParameter(11, "Property", (Expression<Func<SystemEvent, string>>)(x => x.device != null ? x.device.name : null));
             builder.AddComponentParameter(12, "Title", "Device");
             builder.AddComponentParameter(13, "HeaderClass", "td-header");
             builder.AddComponentParameter(14, "CellTemplate", (RenderFragment<CellContext<SystemEvent>>)(context =>
