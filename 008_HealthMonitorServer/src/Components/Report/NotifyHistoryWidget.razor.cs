@@ -269,11 +269,15 @@ namespace HealthMonitor.Server.Components.Report
                     if (IsWidget || MatchesCurrentFilters(notifyHistory))
                     {
                         notifyHistory!.device = await _vssService.QueryVSSDeviceFromCache(notifyHistory.nodeUID);
-                        NotifyHistories.Add(notifyHistory);
+                        await InvokeAsync(() =>
+                        {
+                            if (NotifyHistories.Any(x => x.Id == notifyHistory.Id))
+                                return;
 
-                        // 重新排序並更新UI
-                        NotifyHistories = NotifyHistories.OrderByDescending(x => x.CreatedAt).ToList();
-                        await InvokeAsync(StateHasChanged);
+                            // 重新排序並更新UI
+                            NotifyHistories = NotifyHistories.Append(notifyHistory).OrderByDescending(x => x.CreatedAt).ToList();
+                            StateHasChanged();
+                        });
                     }
                 }
             }
