@@ -173,41 +173,41 @@ namespace HealthMonitor.Server.Components.Report.Table
                 PageHelper.GetDisplayName<DeviceHistory>(p => p.nVRInfoHistory),
                 cell: item => b => AddStatusChip(b, item.nVRInfoHistory != null && item.nVRInfoHistory.isOnline));
 
-            AddColumn(builder, x => x.nVRInfoHistory.respStats.cpuUsage == null ? 0d : x.nVRInfoHistory.respStats.cpuUsage.usagePercentage,
+            AddColumn(builder, x => x.nVRInfoHistory == null || x.nVRInfoHistory.respStats.cpuUsage == null ? 0d : x.nVRInfoHistory.respStats.cpuUsage.usagePercentage,
                 PageHelper.GetDisplayName<NVRInfoHistory>(p => p.respStats.cpuUsage.usagePercentage), "text-align:right",
-                item => b => b.AddContent(0, Math.Round(item.nVRInfoHistory.respStats.cpuUsage?.usagePercentage ?? 0d, 2)));
-            AddColumn(builder, x => x.nVRInfoHistory.respStats.memoryUsage == null ? 0d : x.nVRInfoHistory.respStats.memoryUsage.used,
+                item => b => b.AddContent(0, Math.Round(item.nVRInfoHistory?.respStats.cpuUsage?.usagePercentage ?? 0d, 2)));
+            AddColumn(builder, x => x.nVRInfoHistory == null || x.nVRInfoHistory.respStats.memoryUsage == null ? 0d : x.nVRInfoHistory.respStats.memoryUsage.used,
                 "Memory usage", "text-align:right",
                 item => b => b.AddContent(0,
-                    Math.Round(PageHelper.ConvertSize(item.nVRInfoHistory.respStats.memoryUsage?.used ?? 0d, "GB"), 2) + " GB / " +
-                    Math.Round(PageHelper.ConvertSize(item.nVRInfoHistory.respStats.memoryUsage?.total ?? 0d, "GB"), 2) + " GB"));
+                    Math.Round(PageHelper.ConvertSize(item.nVRInfoHistory?.respStats.memoryUsage?.used ?? 0d, "GB"), 2) + " GB / " +
+                    Math.Round(PageHelper.ConvertSize(item.nVRInfoHistory?.respStats.memoryUsage?.total ?? 0d, "GB"), 2) + " GB"));
 
-            AddColumn(builder, x => x.nVRInfoHistory.respStats.cyberSecurity == null ? 0 : x.nVRInfoHistory.respStats.cyberSecurity.tcpSessions,
+            AddColumn(builder, x => x.nVRInfoHistory == null || x.nVRInfoHistory.respStats.cyberSecurity == null ? 0 : x.nVRInfoHistory.respStats.cyberSecurity.tcpSessions,
                 PageHelper.GetDisplayName<NVRInfoHistory>(p => p.respStats.cyberSecurity.tcpSessions), "text-align:right");
-            AddColumn(builder, x => x.nVRInfoHistory.respStats.cyberSecurity == null ? 0 : x.nVRInfoHistory.respStats.cyberSecurity.udpSessions,
+            AddColumn(builder, x => x.nVRInfoHistory == null || x.nVRInfoHistory.respStats.cyberSecurity == null ? 0 : x.nVRInfoHistory.respStats.cyberSecurity.udpSessions,
                 PageHelper.GetDisplayName<NVRInfoHistory>(p => p.respStats.cyberSecurity.udpSessions), "text-align:right");
-            AddColumn(builder, x => x.nVRInfoHistory.respStats.cyberSecurity == null ? "NaN" : x.nVRInfoHistory.respStats.cyberSecurity.tcpUpload,
+            AddColumn(builder, x => x.nVRInfoHistory == null || x.nVRInfoHistory.respStats.cyberSecurity == null ? "NaN" : x.nVRInfoHistory.respStats.cyberSecurity.tcpUpload,
                 PageHelper.GetDisplayName<NVRInfoHistory>(p => p.respStats.cyberSecurity.tcpUpload), "text-align:right");
-            AddColumn(builder, x => x.nVRInfoHistory.respStats.cyberSecurity == null ? "NaN" : x.nVRInfoHistory.respStats.cyberSecurity.tcpDownload,
+            AddColumn(builder, x => x.nVRInfoHistory == null || x.nVRInfoHistory.respStats.cyberSecurity == null ? "NaN" : x.nVRInfoHistory.respStats.cyberSecurity.tcpDownload,
                 PageHelper.GetDisplayName<NVRInfoHistory>(p => p.respStats.cyberSecurity.tcpDownload), "text-align:right");
-            AddColumn(builder, x => x.nVRInfoHistory.respStats.cyberSecurity == null ? "NaN" : x.nVRInfoHistory.respStats.cyberSecurity.udpUpload,
+            AddColumn(builder, x => x.nVRInfoHistory == null || x.nVRInfoHistory.respStats.cyberSecurity == null ? "NaN" : x.nVRInfoHistory.respStats.cyberSecurity.udpUpload,
                 PageHelper.GetDisplayName<NVRInfoHistory>(p => p.respStats.cyberSecurity.udpUpload), "text-align:right");
-            AddColumn(builder, x => x.nVRInfoHistory.respStats.cyberSecurity == null ? "NaN" : x.nVRInfoHistory.respStats.cyberSecurity.udpDownload,
+            AddColumn(builder, x => x.nVRInfoHistory == null || x.nVRInfoHistory.respStats.cyberSecurity == null ? "NaN" : x.nVRInfoHistory.respStats.cyberSecurity.udpDownload,
                 PageHelper.GetDisplayName<NVRInfoHistory>(p => p.respStats.cyberSecurity.udpDownload), "text-align:right");
-            AddColumn(builder, x => x.nVRInfoHistory.respStats.cyberSecurity == null ? 0 : x.nVRInfoHistory.respStats.cyberSecurity.localPasswordErrors,
+            AddColumn(builder, x => x.nVRInfoHistory == null || x.nVRInfoHistory.respStats.cyberSecurity == null ? 0 : x.nVRInfoHistory.respStats.cyberSecurity.localPasswordErrors,
                 PageHelper.GetDisplayName<NVRInfoHistory>(p => p.respStats.cyberSecurity.localPasswordErrors), "text-align:right");
-            AddColumn(builder, x => x.nVRInfoHistory.respStats.cyberSecurity == null ? 0 : x.nVRInfoHistory.respStats.cyberSecurity.webPasswordErrors,
+            AddColumn(builder, x => x.nVRInfoHistory == null || x.nVRInfoHistory.respStats.cyberSecurity == null ? 0 : x.nVRInfoHistory.respStats.cyberSecurity.webPasswordErrors,
                 PageHelper.GetDisplayName<NVRInfoHistory>(p => p.respStats.cyberSecurity.webPasswordErrors), "text-align:right");
 
-            AddColumn(builder, x => x.nVRInfoHistory.respStats.nvrInfo == null ? "Empty" : x.nVRInfoHistory.respStats.nvrInfo.nvrName,
+            AddColumn(builder, x => x.nVRInfoHistory == null || x.nVRInfoHistory.respStats.nvrInfo == null ? "Empty" : x.nVRInfoHistory.respStats.nvrInfo.nvrName,
                 PageHelper.GetDisplayName<NVRInfoHistory>(p => p.respStats.nvrInfo.nvrName), "text-align:right");
-            AddColumn(builder, x => x.nVRInfoHistory.respStats.nvrInfo == null ? "Empty" : x.nVRInfoHistory.respStats.nvrInfo.nvrFirmwareVersion,
+            AddColumn(builder, x => x.nVRInfoHistory == null || x.nVRInfoHistory.respStats.nvrInfo == null ? "Empty" : x.nVRInfoHistory.respStats.nvrInfo.nvrFirmwareVersion,
                 PageHelper.GetDisplayName<NVRInfoHistory>(p => p.respStats.nvrInfo.nvrFirmwareVersion));
-            AddColumn(builder, x => x.nVRInfoHistory.respStats.nvrInfo == null ? "Empty" : x.nVRInfoHistory.respStats.nvrInfo.DisplayNvrNicInfo,
+            AddColumn(builder, x => x.nVRInfoHistory == null || x.nVRInfoHistory.respStats.nvrInfo == null ? "Empty" : x.nVRInfoHistory.respStats.nvrInfo.DisplayNvrNicInfo,
                 PageHelper.GetDisplayName<NVRInfoHistory>(p => p.respStats.nvrInfo.DisplayNvrNicInfo),
                 cell: item => b =>
                 {
-                    if (item.nVRInfoHistory.respStats.nvrInfo != null)
+                    if (item.nVRInfoHistory?.respStats.nvrInfo != null)
                     {
                         b.AddContent(0, (MarkupString)item.nVRInfoHistory.respStats.nvrInfo.DisplayNvrNicInfo);
                     }
@@ -217,19 +217,19 @@ namespace HealthMonitor.Server.Components.Report.Table
                     }
                 });
 
-            AddColumn(builder, x => x.nVRInfoHistory.respStats.poeStatus == null ? 0 : x.nVRInfoHistory.respStats.poeStatus.ports.Count,
+            AddColumn(builder, x => x.nVRInfoHistory == null || x.nVRInfoHistory.respStats.poeStatus == null ? 0 : x.nVRInfoHistory.respStats.poeStatus.ports.Count,
                 PageHelper.GetDisplayName<NVRInfoHistory>(p => p.respStats.poeStatus.ports));
-            AddColumn(builder, x => x.nVRInfoHistory.respStats.storage == null ? 0 : x.nVRInfoHistory.respStats.storage.sataPorts,
+            AddColumn(builder, x => x.nVRInfoHistory == null || x.nVRInfoHistory.respStats.storage == null ? 0 : x.nVRInfoHistory.respStats.storage.sataPorts,
                 PageHelper.GetDisplayName<NVRInfoHistory>(p => p.respStats.storage.sataPorts));
-            AddColumn(builder, x => x.nVRInfoHistory.respStats.storage == null ? "Empty" : x.nVRInfoHistory.respStats.storage.DisksStatusDisplay,
+            AddColumn(builder, x => x.nVRInfoHistory == null || x.nVRInfoHistory.respStats.storage == null ? "Empty" : x.nVRInfoHistory.respStats.storage.DisksStatusDisplay,
                 PageHelper.GetDisplayName<NVRInfoHistory>(p => p.respStats.storage.DisksStatusDisplay));
-            AddColumn(builder, x => x.nVRInfoHistory.respStats.storage == null ? "Empty" : x.nVRInfoHistory.respStats.storage.VolumesStatusDisplay,
+            AddColumn(builder, x => x.nVRInfoHistory == null || x.nVRInfoHistory.respStats.storage == null ? "Empty" : x.nVRInfoHistory.respStats.storage.VolumesStatusDisplay,
                 PageHelper.GetDisplayName<NVRInfoHistory>(p => p.respStats.storage.VolumesStatusDisplay));
-            AddColumn(builder, x => x.nVRInfoHistory.respStats.nvrInfo == null ? 0L : x.nVRInfoHistory.respStats.nvrInfo.nvrLastBootTime,
+            AddColumn(builder, x => x.nVRInfoHistory == null || x.nVRInfoHistory.respStats.nvrInfo == null ? 0L : x.nVRInfoHistory.respStats.nvrInfo.nvrLastBootTime,
                 PageHelper.GetDisplayName<NVRInfoHistory>(p => p.respStats.nvrInfo.nvrLastBootTime), "text-align:right",
                 item => b =>
                 {
-                    if (item.nVRInfoHistory.respStats.nvrInfo != null)
+                    if (item.nVRInfoHistory?.respStats.nvrInfo != null)
                     {
                         b.AddContent(0, DateTimeOffset.FromUnixTimeSeconds(item.nVRInfoHistory.respStats.nvrInfo.nvrLastBootTime).DateTime);
                     }
