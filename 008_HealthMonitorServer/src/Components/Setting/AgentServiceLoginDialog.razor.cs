@@ -539,7 +539,14 @@ public class AgentServiceLoginDialog : ComponentBase, IAsyncDisposable
     {
         AddText(builder, 0, Typo.subtitle2, "Customer");
         AddSelect(builder, 1, "Select a customer", serviceOrganizationSiteForm.selectedOrganization,
-            value => serviceOrganizationSiteForm.selectedOrganization = value,
+            value =>
+            {
+                if (!Equals(serviceOrganizationSiteForm.selectedOrganization, value))
+                {
+                    serviceOrganizationSiteForm.selectedSite = null;
+                }
+                serviceOrganizationSiteForm.selectedOrganization = value;
+            },
             items =>
             {
                 if (serviceOrganizationSiteForm.organizations != null)
