@@ -68,14 +68,14 @@ public partial class SettingLayout : IAsyncDisposable
     }
 
     /// <summary>
-    /// Settings are loaded only after the first render, so the page first shows the skeleton and
-    /// spinner while FirstRender is true.
+    /// Settings are loaded after a render while FirstRender is true, so the page shows the skeleton
+    /// and spinner while FirstRender is true.
     /// </summary>
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
         try
         {
-            if (firstRender)
+            if (firstRender || FirstRender)
             {
                 // FirstRender is cleared before loading, so the StateHasChanged below swaps the
                 // skeleton for the loaded form.
