@@ -19,6 +19,9 @@ namespace HealthMonitor.Server.Components.VSS.DeviceTree
     public class VSSDeviceTreeNode : ComponentBase
     {
         private VSSDevice? _previousDevice;
+        private VSSDevice? _previousDeviceInstance;
+        private object? _previousChildren;
+        private int _previousChildrenCount;
         private int _previousTreeLevel;
 
         [Inject]
@@ -157,7 +160,11 @@ namespace HealthMonitor.Server.Components.VSS.DeviceTree
         }
         protected override bool ShouldRender()
         {
+            var childrenCount = Device.children?.Count() ?? 0;
             bool shouldRender = _previousDevice == null ||
+                                !ReferenceEquals(_previousDeviceInstance, Device) ||
+                                !ReferenceEquals(_previousChildren, Device.children) ||
+                                _previousChildrenCount != childrenCount ||
                                 _previousDevice.nodeUID != Device.nodeUID ||
                                 _previousDevice.connected != Device.connected ||
                                 _previousDevice.name != Device.name ||
@@ -176,6 +183,9 @@ namespace HealthMonitor.Server.Components.VSS.DeviceTree
                     name = Device.name,
                     isRecording = Device.isRecording
                 };
+                _previousDeviceInstance = Device;
+                _previousChildren = Device.children;
+                _previousChildrenCount = childrenCount;
                 _previousTreeLevel = TreeLevel;
             }
             return shouldRender;
@@ -195,9 +205,9 @@ namespace HealthMonitor.Server.Components.VSS.DeviceTree
                 builder.AddComponentParameter(2, "Icon", Icon);
                 builder.AddComponentParameter(3, "IconColor", IconColor);
                 builder.AddComponentParameter(4, "InitiallyExpanded", true);
-                // ShouldRender compares only a snapshot of nodeUID, connected, name and
-                // isRecording plus TreeLevel. A change to any other field, such as children or
-                // TreeList, does not re-render this node.
+                // ShouldRender compares a snapshot of nodeUID, connected, name and isRecording,
+                // the Device instance, the children list and its count, plus TreeLevel. A change
+                // to TreeList alone does not re-render this node.
                 builder.AddComponentParameter(5, "Dense", (bool?)true);
                 builder.AddAttribute(6, "ChildContent", (RenderFragment)(menuBuilder =>
                 {
