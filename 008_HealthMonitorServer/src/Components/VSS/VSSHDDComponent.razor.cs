@@ -139,8 +139,8 @@ namespace HealthMonitor.Server.Components.VSS
                     {
                         // Only the first two characters of the recording path are compared with
                         // each drive letter entry, so a path like "D:\Rec" matches "D:"; a path
-                        // shorter than two characters makes Substring throw during rendering.
-                        var cammerPath = volumeList.recordingPath.Substring(0, 2);
+                        // shorter than two characters is compared whole.
+                        var cammerPath = volumeList.recordingPath.Length >= 2 ? volumeList.recordingPath.Substring(0, 2) : volumeList.recordingPath;
                         if (driver == cammerPath)
                         {
                             var healthStatus = hDD;
