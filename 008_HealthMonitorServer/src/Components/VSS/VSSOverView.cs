@@ -51,22 +51,29 @@ namespace HealthMonitor.Server.Components.VSS
                 // The handlers are attached before this load, so a refresh signal arriving while
                 // the first load is still awaiting can run Refresh concurrently and overwrite
                 // these fields.
-                hMdeviceTreeResp = await vSSService.GetLocalHMdeviceTree(configManager.server, true);
-                treeList = new List<string>() { hMdeviceTreeResp.name };
-                localVSS = new VSSDevice()
+                try
                 {
-                    port = hMdeviceTreeResp.port,
-                    nodeUID = hMdeviceTreeResp.nodeUID,
-                    version = hMdeviceTreeResp.version,
-                    model = hMdeviceTreeResp.model,
-                    name = hMdeviceTreeResp.name,
-                    connected = hMdeviceTreeResp.connected,
-                    ip = hMdeviceTreeResp.ip,
-                    children = hMdeviceTreeResp.children
-                };
-                // Stats are asked for the freshly built localVSS, so the tree has to load before
-                // this call; until it returns respStats is null and the cards fall back to 0.
-                respStats = await vSSService.GetStats(localVSS);
+                    hMdeviceTreeResp = await vSSService.GetLocalHMdeviceTree(configManager.server, true);
+                    treeList = new List<string>() { hMdeviceTreeResp.name };
+                    localVSS = new VSSDevice()
+                    {
+                        port = hMdeviceTreeResp.port,
+                        nodeUID = hMdeviceTreeResp.nodeUID,
+                        version = hMdeviceTreeResp.version,
+                        model = hMdeviceTreeResp.model,
+                        name = hMdeviceTreeResp.name,
+                        connected = hMdeviceTreeResp.connected,
+                        ip = hMdeviceTreeResp.ip,
+                        children = hMdeviceTreeResp.children
+                    };
+                    // Stats are asked for the freshly built localVSS, so the tree has to load before
+                    // this call; until it returns respStats is null and the cards fall back to 0.
+                    respStats = await vSSService.GetStats(localVSS);
+                }
+                catch (Exception x)
+                {
+                    _logger.LogError(x, "VSSOverView OnInitializedAsync Exception :" + x.Message);
+                }
              }
         }
         protected override async Task OnAfterRenderAsync(bool firstRender)
