@@ -102,7 +102,7 @@ internal class Program
                 app.UseHsts();
             }
 
-            // Errors thrown further down are logged here and swallowed, so they never reach the
+            // Errors thrown further down are logged here and rethrown, so they still reach the
             // pipeline's exception handler. A response that has already started is left
             // half-written.
             app.Use(async (context, next) =>
@@ -114,6 +114,7 @@ internal class Program
                 catch (Exception ex)
                 {
                     Serilog.Log.Error(ex, "Error in Middleware");
+                    throw;
                 }
             });
 
