@@ -62,7 +62,7 @@ public class NotifyService : INotifyService
                 }
                 // Either Recover or Offline is always added once two records exist, even when the
                 // connected flag did not change.
-                if (deviceHistories.LastOrDefault().connected)
+                if (deviceHistories.FirstOrDefault().connected)
                 {
                     status |= NotificationStatus.Recover;
                 }
