@@ -1,4 +1,4 @@
-// Stand-in for the local desktop process that IPCServerService (part 005) writes notices to: a
+// Stand-in for the local desktop process that IPCServerService (HealthMonitor.Core) writes notices to: a
 // listener on the named pipe StandIn:PipeName (healthmonitor\vss, or healthmonitor\devicemanager;
 // on Linux the Unix socket CoreFxPipe_<name> in the temp folder). It prints each notice line. Off
 // unless StandIn:PipeName is set, because the pipe name is one per machine.

@@ -1,4 +1,4 @@
-// Part of the System.Management stand-in: the rows of each WMI class that 004 queries, read from
+// Part of the System.Management stand-in: the rows of each WMI class that HealthMonitor.Shared queries, read from
 // this machine (/proc, /sys, /etc, DriveInfo; S.M.A.R.T. from `smartctl -H -A -j` when smartctl is
 // installed and the disk answers). Property names and value types are those WMI gives.
 using System.Diagnostics;

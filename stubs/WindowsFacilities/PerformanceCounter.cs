@@ -1,5 +1,5 @@
 // Stand-in for the System.Diagnostics.PerformanceCounter package, which reads Windows counters only:
-// the Processor / % Processor Time counter that 004 reads, as the busy share of CPU time between
+// the Processor / % Processor Time counter that HealthMonitor.Shared reads, as the busy share of CPU time between
 // two readings of /proc/stat ("_Total" is the cpu line, instance "N" the cpuN line).
 namespace System.Diagnostics;
 

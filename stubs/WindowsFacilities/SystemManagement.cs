@@ -1,5 +1,5 @@
 // Stand-in for the System.Management package (WMI), which works on Windows only: the members that
-// 004's PerformanceService calls. Get() parses WQL of the form
+// HealthMonitor.Shared's PerformanceService calls. Get() parses WQL of the form
 // SELECT cols FROM Class [WHERE Property = 'value'] and takes the rows from MachineClasses, which
 // reads them from this machine.
 using System.Collections;
