@@ -317,11 +317,11 @@ namespace HealthMonitor.Shared.Service
         {
             try
             {
-                List<dynamic> A = GetAllObjects("SELECT * FROM Win32_LogicalDisk");
+                List<dynamic> diskRows = GetAllObjects("SELECT * FROM Win32_LogicalDisk");
                 List<LogicalDiskStatus> LogicalDiskStatuses = [];
-                foreach ( IDictionary<string, object> obj in A )
+                foreach ( IDictionary<string, object> obj in diskRows )
                 {
-                    LogicalDiskStatus OBJ = new LogicalDiskStatus();
+                    LogicalDiskStatus diskStatus = new LogicalDiskStatus();
                     foreach (var item in typeof(LogicalDiskStatus).GetProperties())
                     {
                         if(obj.ContainsKey(item.Name))
@@ -334,8 +334,8 @@ namespace HealthMonitor.Shared.Service
                                 {
                                     // WMI returns dates as DMTF strings, which ParseWmiDate turns
                                     // into DateTime values.
-                                    DateTime yourDateTime = PerformanceService.ParseWmiDate(obj[item.Name].ToString());
-                                    item.SetValue(OBJ,yourDateTime);
+                                    DateTime wmiDateTime = PerformanceService.ParseWmiDate(obj[item.Name].ToString());
+                                    item.SetValue(diskStatus,wmiDateTime);
                                 }
                                 else
                                 {
@@ -344,12 +344,12 @@ namespace HealthMonitor.Shared.Service
                                         // DriveType arrives as an integer code and is cast to the
                                         // enum, because ChangeType cannot convert to an enum.
                                         DriveType drivetype = (DriveType)int.Parse((obj[item.Name].ToString()));
-                                        item.SetValue(OBJ,drivetype);
+                                        item.SetValue(diskStatus,drivetype);
                                     }
                                     else
                                     {
                                         var value = Convert.ChangeType(obj[item.Name],t);
-                                        item.SetValue(OBJ,value);
+                                        item.SetValue(diskStatus,value);
                                     }
                                     
                 
@@ -358,9 +358,9 @@ namespace HealthMonitor.Shared.Service
                     }
                     // UsedSpace comes from Size minus FreeSpace; for example, a 500 GB disk with
                     // 200 GB free shows 300 GB used and a usage of 60%.
-                    OBJ.UsedSpace = OBJ.Size - OBJ.FreeSpace;
-                    OBJ.UsagePercent = (Math.Round((OBJ.UsedSpace/OBJ.Size)*100,2)).ToString() + "%";
-                    LogicalDiskStatuses.Add(OBJ);
+                    diskStatus.UsedSpace = diskStatus.Size - diskStatus.FreeSpace;
+                    diskStatus.UsagePercent = (Math.Round((diskStatus.UsedSpace/diskStatus.Size)*100,2)).ToString() + "%";
+                    LogicalDiskStatuses.Add(diskStatus);
                 }
                 return LogicalDiskStatuses;
             }
@@ -410,8 +410,8 @@ namespace HealthMonitor.Shared.Service
                         // adapter description, and parseInstanceName applies that mapping so the
                         // WHERE clause can match; single quotes are escaped so they do not end the
                         // WQL string literal.
-                        List<dynamic> GetRes = GetAllObjects("SELECT * FROM Win32_PerfFormattedData_Tcpip_NetworkInterface" + (networkStatus.Name!=null?$" WHERE Name = '{parseInstanceName(networkStatus.Name).Replace("'", "\\'")}'":""));
-                        foreach (IDictionary<string, object> item in GetRes)
+                        List<dynamic> counterRows = GetAllObjects("SELECT * FROM Win32_PerfFormattedData_Tcpip_NetworkInterface" + (networkStatus.Name!=null?$" WHERE Name = '{parseInstanceName(networkStatus.Name).Replace("'", "\\'")}'":""));
+                        foreach (IDictionary<string, object> item in counterRows)
                         {
                             // Counter columns whose names match NetworkStatus properties overwrite
                             // the adapter fields, so a column such as Name would replace the
@@ -424,8 +424,8 @@ namespace HealthMonitor.Shared.Service
                                     if(item[property.Name]!=null)
                                         if(t==typeof(DateTime))
                                         {
-                                            DateTime yourDateTime = PerformanceService.ParseWmiDate(item[property.Name].ToString());
-                                            property.SetValue(networkStatus,yourDateTime);
+                                            DateTime wmiDateTime = PerformanceService.ParseWmiDate(item[property.Name].ToString());
+                                            property.SetValue(networkStatus,wmiDateTime);
                                         }
                                         else
                                         {
@@ -535,7 +535,7 @@ namespace HealthMonitor.Shared.Service
             {
                 string query = "SELECT Model,Caption,CSName,LastBootUpTime,Manufacturer,OSArchitecture,SystemDrive,Version FROM Win32_OperatingSystem";
                 ManagementObjectSearcher win32_os = new ManagementObjectSearcher(query);
-                var operat = (IDictionary<string, object>)GetObject("SELECT * FROM Win32_OperatingSystem");
+                var osRow = (IDictionary<string, object>)GetObject("SELECT * FROM Win32_OperatingSystem");
                 var computer = (IDictionary<string, object>)GetObject("SELECT * FROM Win32_ComputerSystem");
                 OperatingSystemStatus operatingSystemStatus = new OperatingSystemStatus();
                 try
@@ -554,18 +554,18 @@ namespace HealthMonitor.Shared.Service
                 {
                     // Manufacturer is skipped on the operating system row so that the value comes
                     // from the computer-system row in the else branch.
-                    if(operat.ContainsKey(item.Name)&& item.Name!="Manufacturer")
+                    if(osRow.ContainsKey(item.Name)&& item.Name!="Manufacturer")
                     {
                         Type t = Nullable.GetUnderlyingType(item.PropertyType) ?? item.PropertyType;
-                        if(operat[item.Name]!=null)
+                        if(osRow[item.Name]!=null)
                             if(t==typeof(DateTime))
                             {
-                                DateTime yourDateTime = PerformanceService.ParseWmiDate(operat[item.Name].ToString());
-                                item.SetValue(operatingSystemStatus,yourDateTime);
+                                DateTime wmiDateTime = PerformanceService.ParseWmiDate(osRow[item.Name].ToString());
+                                item.SetValue(operatingSystemStatus,wmiDateTime);
                             }
                             else
                             {
-                                var value = Convert.ChangeType(operat[item.Name],t);
+                                var value = Convert.ChangeType(osRow[item.Name],t);
                                 item.SetValue(operatingSystemStatus,value);
                             }
                     }
@@ -577,8 +577,8 @@ namespace HealthMonitor.Shared.Service
                             if(computer[item.Name]!=null)
                                 if(t==typeof(DateTime))
                                 {
-                                    DateTime yourDateTime = PerformanceService.ParseWmiDate(computer[item.Name].ToString());
-                                    item.SetValue(operatingSystemStatus,yourDateTime);
+                                    DateTime wmiDateTime = PerformanceService.ParseWmiDate(computer[item.Name].ToString());
+                                    item.SetValue(operatingSystemStatus,wmiDateTime);
                                 }
                                 else
                                 {
@@ -683,8 +683,8 @@ namespace HealthMonitor.Shared.Service
                    
                 }
 
-                ManagementObjectSearcher searcher1 = new ManagementObjectSearcher("SELECT * FROM Win32_DiskDriveToDiskPartition");
-                foreach (ManagementObject instance in searcher1.Get())
+                ManagementObjectSearcher partitionSearcher = new ManagementObjectSearcher("SELECT * FROM Win32_DiskDriveToDiskPartition");
+                foreach (ManagementObject instance in partitionSearcher.Get())
                 {
                     foreach (HDD hD in HDDInfos)
                     {
@@ -697,14 +697,14 @@ namespace HealthMonitor.Shared.Service
                             // This association query is repeated for every matching partition, so
                             // a disk with n partitions runs it n times.
                             ManagementObjectSearcher search = new ManagementObjectSearcher("SELECT * FROM Win32_LogicalDiskToPartition");
-                            foreach (ManagementObject instance2 in search.Get())
+                            foreach (ManagementObject logicalDiskLink in search.Get())
                             {
-                                if (instance2["Antecedent"].ToString() == dependent)
+                                if (logicalDiskLink["Antecedent"].ToString() == dependent)
                                 {
                                     // Dependent is an object path, and the drive letter is the
                                     // quoted value after "DeviceID="; the quotes are removed, so a
                                     // path ending DeviceID="C:" yields C:.
-                                    string localDeviceID = instance2["Dependent"].ToString().Trim().ToString().Split("DeviceID=")[1].Replace(@"""","");
+                                    string localDeviceID = logicalDiskLink["Dependent"].ToString().Trim().ToString().Split("DeviceID=")[1].Replace(@"""","");
                                     hD.DriverLetters.Add(localDeviceID);
                                 }
                             }
@@ -713,9 +713,9 @@ namespace HealthMonitor.Shared.Service
 
                 }
 
-                ManagementObjectSearcher searcher3 = new ManagementObjectSearcher("SELECT * FROM Win32_PhysicalMedia");
+                ManagementObjectSearcher mediaSearcher = new ManagementObjectSearcher("SELECT * FROM Win32_PhysicalMedia");
 
-                foreach (ManagementObject disk in searcher3.Get())
+                foreach (ManagementObject disk in mediaSearcher.Get())
                 {
                     string diskDeviceID = disk["Tag"].ToString().Trim();
                     // Physical media are matched to drives by Tag against DeviceID, ignoring case;
@@ -898,8 +898,8 @@ namespace HealthMonitor.Shared.Service
                 {
                     if ( hDD.smartList.Any(x => x.ID == attr.Key) )
                     {
-                        Smart OBJ = hDD.smartList.Where(x=>x.ID == attr.Key).FirstOrDefault();
-                        hDD.Attributes[attr.Key]=   OBJ;
+                        Smart smartAttribute = hDD.smartList.Where(x=>x.ID == attr.Key).FirstOrDefault();
+                        hDD.Attributes[attr.Key]=   smartAttribute;
                     }
                  }
                 var health = hDD.healthStatus;
