@@ -66,7 +66,7 @@ namespace HealthMonitor.Core.Services
                     // Capture the exception details in the vortexFirmware.error property.
                     vortexFirmware.error = new Error()
                     {
-                        code = 406,
+                        code = ErrorCodeType.DOWNLOAD_ERROR,
                         detail = ex.Message,
                         requestId = Guid.NewGuid().ToString(),
                         timestamp = DateTime.UtcNow
@@ -114,7 +114,7 @@ namespace HealthMonitor.Core.Services
                 {
                     vortexFirmware.error = new Error
                     {
-                        code = 402,
+                        code = ErrorCodeType.INSUFFICIENT_SPACE,
                         detail = $"Not enough disk space. Required: {requiredSpace}, Available: {availableSpace}",
                         timestamp = DateTime.UtcNow
                     };
@@ -171,7 +171,7 @@ namespace HealthMonitor.Core.Services
             {
                 vortexFirmware.error = new Error()
                 {
-                    code = 406,
+                    code = ErrorCodeType.DOWNLOAD_ERROR,
                     detail = ex.Message,
                     requestId = Guid.NewGuid().ToString(),
                     timestamp = DateTime.UtcNow
@@ -214,7 +214,7 @@ namespace HealthMonitor.Core.Services
             {
                 vortexFirmware.error = new Error
                 {
-                    code = 401,
+                    code = ErrorCodeType.FILE_NOT_FOUND,
                     detail = "Firmware path not found for PID: " + vortexFirmware.Pid,
                     timestamp = DateTime.UtcNow
                 };
