@@ -99,18 +99,18 @@ namespace HealthMonitor.Shared.Job
                                 // The alert goes through the local VMS server, and its credentials
                                 // come from the "VMS" section. A missing or invalid port makes
                                 // int.Parse throw.
-                                string vssPassword = _configuration.GetSection("VMS")["Ticket"];
+                                string vssTicket = _configuration.GetSection("VMS")["Ticket"];
                                 string vssAdmin = _configuration.GetSection("VMS")["UserName"];
                                 int vssPort = int.Parse(_configuration.GetSection("VMS")["port"]);
                                 // The stored ticket is decrypted before it is used as the
                                 // password.
-                                string vssToken = AuthHelper.AesDecrypt(vssPassword);
+                                string vssPassword = AuthHelper.AesDecrypt(vssTicket);
                                 VSSServer vss = new VSSServer()
                                 {
                                     ip = "127.0.0.1",
                                     port = vssPort,
                                     account = vssAdmin,
-                                    password = vssToken,
+                                    password = vssPassword,
                                 };
                                 await _statusService.SendCPUAlertNotifyMail(performanceService.getLocalCPUStatusHistory(), vss);
                             }
