@@ -10,7 +10,7 @@ namespace Meltalix.Shared.ServiceAPILib.Services;
 /// </summary>
 public interface IPoEService
 {
-    Task<bool> RefreshSeid(PoESwitch poESwitch);
+    Task<bool> RefreshL2Session(PoESwitch poESwitch);
     Task<bool> RefreshLiteSession(PoESwitch poESwitch);
     
     Task<bool> VaildPoETypeAndRefreshSession(PoESwitch poESwitch);

@@ -35,7 +35,7 @@ public class PoEService : IPoEService
         _httpClientFactory = httpClientFactory;
     }
 
-    public async Task<bool> RefreshSeid(PoESwitch poESwitch)
+    public async Task<bool> RefreshL2Session(PoESwitch poESwitch)
     {
         var request = new PoELoginRequest { login = new PoELoginInfo { username = poESwitch.Username, password = poESwitch.Password } };
         using var response = await Send(poESwitch, HttpMethod.Post, $"cgi/set.cgi?cmd=login&sessid={poESwitch.sessid}", request);
@@ -44,7 +44,7 @@ public class PoEService : IPoEService
         var success = response.IsSuccessStatusCode && !poESwitch.needRefresh(body);
         if (!success)
         {
-            _logger.LogWarning("RefreshSeid failed for " + poESwitch.Ip + ":" + poESwitch.Port + " " + body);
+            _logger.LogWarning("RefreshL2Session failed for " + poESwitch.Ip + ":" + poESwitch.Port + " " + body);
         }
         return success;
     }
@@ -71,7 +71,7 @@ public class PoEService : IPoEService
         switch (poESwitch.PoEType)
         {
             case PoEType.L2:
-                return await RefreshSeid(poESwitch);
+                return await RefreshL2Session(poESwitch);
             case PoEType.Lite:
                 return await RefreshLiteSession(poESwitch);
             default:
@@ -85,7 +85,7 @@ public class PoEService : IPoEService
                         return true;
                     }
                     poESwitch.PoEType = PoEType.L2;
-                    if (await RefreshSeid(poESwitch))
+                    if (await RefreshL2Session(poESwitch))
                     {
                         return true;
                     }

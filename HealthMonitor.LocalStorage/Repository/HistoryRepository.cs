@@ -29,10 +29,10 @@ namespace HealthMonitor.LocalStorage.Repository
 				Task<List<NVRInfoHistory>> GetNVRHistoriesByTimeRange(VSSDevice device, DateTime startTime, DateTime? endTime = null);
 				Task<List<string>> GetNVRHistoriesDeviceUIDList();
 				/// <summary>
-				/// Reads the histories of one device up to the given end time.
+				/// Reads the histories of one device from the given start time on.
 				/// </summary>
-				Task<List<NVRInfoHistory>> GetCurrentNVRHistories(string deviceID, DateTime endTime);
-				Task<List<NVRInfoHistory>> GetAllNVRHistoriesByTimeRange(DateTime endTime);
+				Task<List<NVRInfoHistory>> GetCurrentNVRHistories(string deviceID, DateTime startTime);
+				Task<List<NVRInfoHistory>> GetAllNVRHistoriesByTimeRange(DateTime startTime);
 		}
 
 		/// <summary>

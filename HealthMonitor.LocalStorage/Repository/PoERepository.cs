@@ -124,10 +124,10 @@ namespace HealthMonitor.LocalStorage.Repository
                 // The Ticket is rebuilt from the plain fields on every write, so Password must be
                 // filled in; a changed Mac without rewriting the Ticket would stop decryption.
                 poESwitch.Ticket = CryptUtil.EncryptPassword(poESwitch.Username + ":"  + poESwitch.Password, poESwitch.Mac);
-                var insertCount = await db.Insertable(poESwitch).ExecuteReturnIdentityAsync();
+                var newId = await db.Insertable(poESwitch).ExecuteReturnIdentityAsync();
                 // The identity returned by the insert is the new row id, copied back so the caller
                 // can use it right away.
-                poESwitch.Id = insertCount;
+                poESwitch.Id = newId;
             }
             catch (Exception e)
             {
