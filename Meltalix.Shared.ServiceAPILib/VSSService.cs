@@ -126,12 +126,11 @@ public class VSSService : IVSSService
 
     public Task<List<VSSDevice>> FilterDeviceByType(List<VSSDevice> devices, DeviceFilterType deviceFilterType)
     {
-        var f = deviceFilterType;
         return Task.FromResult(devices.Where(x =>
-            (!f.HasFlag(DeviceFilterType.Connected) || x.connected) &&
-            (!f.HasFlag(DeviceFilterType.Disconnected) || !x.connected) &&
-            (!f.HasFlag(DeviceFilterType.Recording) || IsRecording(x)) &&
-            (!f.HasFlag(DeviceFilterType.NotRecording) || !IsRecording(x))).ToList());
+            (!deviceFilterType.HasFlag(DeviceFilterType.Connected) || x.connected) &&
+            (!deviceFilterType.HasFlag(DeviceFilterType.Disconnected) || !x.connected) &&
+            (!deviceFilterType.HasFlag(DeviceFilterType.Recording) || IsRecording(x)) &&
+            (!deviceFilterType.HasFlag(DeviceFilterType.NotRecording) || !IsRecording(x))).ToList());
     }
 
     public Task InvokeLocalVSSRequestRefreshAsync() => Invoke(AsyncLocalVSSRefreshRequested);

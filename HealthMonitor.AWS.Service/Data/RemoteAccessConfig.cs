@@ -51,8 +51,7 @@ namespace HealthMonitor.AWS.Service.Data
             }
             // Prefers an exact version match, then falls back to an entry whose hmaCoreVersion is
             // null, i.e. the default for any version.
-            var client = frpClients.FirstOrDefault(x => x.hmaCoreVersion == hmaCoreVersion) ?? frpClients.FirstOrDefault(x => x.hmaCoreVersion == null);
-            return client ?? null;
+            return frpClients.FirstOrDefault(x => x.hmaCoreVersion == hmaCoreVersion) ?? frpClients.FirstOrDefault(x => x.hmaCoreVersion == null);
         }
         public bool ValidateFrpClient(string fileName, string sha256, string hmaCoreVersion) 
         {
