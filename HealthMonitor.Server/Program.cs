@@ -40,7 +40,7 @@ internal class Program
             // picks a free port.
             builder.Configuration.AddIniFile("config.ini", optional: true, reloadOnChange: true);
 
-            string _logPath = builder.Configuration.GetValue<string>("Server:LogPath") as string;
+            string _logPath = builder.Configuration.GetValue<string>("Server:LogPath");
             if (string.IsNullOrEmpty(_logPath))
             {
                 _logPath = Path.Combine(AppContext.BaseDirectory, "Logs");

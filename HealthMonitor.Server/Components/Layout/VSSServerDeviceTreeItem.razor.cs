@@ -234,7 +234,7 @@ namespace HealthMonitor.Server.Components.Layout
             if (FirstRender)
             {
                 __builder.OpenComponent<MudListItemExtended<VSSDevice>>(0);
-                __builder.AddComponentParameter(1, "Dense", (object)true);
+                __builder.AddComponentParameter(1, "Dense", true);
                 __builder.AddAttribute(2, "ChildContent", (RenderFragment)((__builder2) => {
                     __builder2.OpenComponent<MudSkeleton>(3);
                     __builder2.CloseComponent();
@@ -251,28 +251,28 @@ namespace HealthMonitor.Server.Components.Layout
                 if (VSSDevice.name != "Removed Cameras")
                 {
                     __builder.OpenComponent<MudListItemExtended<VSSDevice>>(4);
-                    __builder.AddComponentParameter(5, "Style", (object)TreeLevelPadding);
-                    __builder.AddComponentParameter(6, "Icon", (object)Icon);
-                    __builder.AddComponentParameter(7, "IconColor", (object)IconColor);
-                    __builder.AddComponentParameter(8, "InitiallyExpanded", (object)true);
-                    __builder.AddComponentParameter(9, "Dense", (object)true);
+                    __builder.AddComponentParameter(5, "Style", TreeLevelPadding);
+                    __builder.AddComponentParameter(6, "Icon", Icon);
+                    __builder.AddComponentParameter(7, "IconColor", IconColor);
+                    __builder.AddComponentParameter(8, "InitiallyExpanded", true);
+                    __builder.AddComponentParameter(9, "Dense", true);
                     __builder.AddAttribute(10, "ChildContent", (RenderFragment)((__builder2) => {
                         __builder2.OpenComponent<MudMenu>(11);
                         // The right-click menu holds the tooltip. A left click on the activator
                         // button opens the history dialog instead.
-                        __builder2.AddComponentParameter(12, "ActivationEvent", (object)MouseEvent.RightClick);
-                        __builder2.AddComponentParameter(13, "AnchorOrigin", (object)Origin.CenterRight);
-                        __builder2.AddComponentParameter(14, "TransformOrigin", (object)Origin.TopLeft);
+                        __builder2.AddComponentParameter(12, "ActivationEvent", MouseEvent.RightClick);
+                        __builder2.AddComponentParameter(13, "AnchorOrigin", Origin.CenterRight);
+                        __builder2.AddComponentParameter(14, "TransformOrigin", Origin.TopLeft);
                         __builder2.AddAttribute(15, "ActivatorContent", (RenderFragment)((__builder3) => {
                             __builder3.OpenComponent<MudButton>(16);
-                            __builder3.AddComponentParameter(17, "onclick", (object)EventCallback.Factory.Create<MouseEventArgs>(this, ShowDialog));
-                            __builder3.AddComponentParameter(18, "Class", (object)"pa-0 device-button justify-start");
+                            __builder3.AddComponentParameter(17, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ShowDialog));
+                            __builder3.AddComponentParameter(18, "Class", "pa-0 device-button justify-start");
                             // The button cannot be clicked while the device is busy, so no dialog
                             // opens for it.
-                            __builder3.AddComponentParameter(19, "Disabled", (object)VSSDevice.processBusy);
+                            __builder3.AddComponentParameter(19, "Disabled", VSSDevice.processBusy);
                             __builder3.AddAttribute(20, "ChildContent", (RenderFragment)((__builder4) => {
                                 __builder4.OpenComponent<MudText>(21);
-                                __builder4.AddComponentParameter(22, "Typo", (object)Typo.subtitle1);
+                                __builder4.AddComponentParameter(22, "Typo", Typo.subtitle1);
                                 __builder4.AddAttribute(23, "ChildContent", (RenderFragment)((__builder5) => {
                                     __builder5.AddContent(24, VSSDevice.name);
                                 }));
@@ -282,7 +282,7 @@ namespace HealthMonitor.Server.Components.Layout
                         }));
                         __builder2.AddAttribute(25, "ChildContent", (RenderFragment)((__builder3) => {
                             __builder3.OpenComponent<VSSServerDeviceTreeItemTooltip>(26);
-                            __builder3.AddComponentParameter(27, "vSSDevice", (object)VSSDevice);
+                            __builder3.AddComponentParameter(27, "vSSDevice", VSSDevice);
                             __builder3.CloseComponent();
                         }));
                         __builder2.CloseComponent();
@@ -309,9 +309,9 @@ namespace HealthMonitor.Server.Components.Layout
                             if (string.IsNullOrEmpty(SearchTerm) || VSSDevice.name.ToLower().Contains(SearchTerm.ToLower()))
                             {
                                 __builder2.OpenComponent<VSSServerDeviceTreeItem>(29);
-                                __builder2.AddComponentParameter(30, "VSSDevice", (object)childDevice);
-                                __builder2.AddComponentParameter(31, "TreeLevel", (object)secondTreeLevel);
-                                __builder2.AddComponentParameter(32, "TreeList", (object)subtreeList);
+                                __builder2.AddComponentParameter(30, "VSSDevice", childDevice);
+                                __builder2.AddComponentParameter(31, "TreeLevel", secondTreeLevel);
+                                __builder2.AddComponentParameter(32, "TreeList", subtreeList);
                                 __builder2.CloseComponent();
                             }
                             else
@@ -320,16 +320,16 @@ namespace HealthMonitor.Server.Components.Layout
                                 // cascaded again under the same "searchTerm" name that descendants
                                 // read.
                                 __builder2.OpenComponent<CascadingValue<string>>(33);
-                                __builder2.AddComponentParameter(34, "Value", (object)SearchTerm);
-                                __builder2.AddComponentParameter(35, "Name", (object)"searchTerm");
+                                __builder2.AddComponentParameter(34, "Value", SearchTerm);
+                                __builder2.AddComponentParameter(35, "Name", "searchTerm");
                                 __builder2.AddComponentParameter(36, "ChildContent", (RenderFragment)((__builder3) => {
                                     // A child is kept if its own name matches.
                                     if (childDevice.name.ToLower().Contains(SearchTerm.ToLower()))
                                     {
                                         __builder3.OpenComponent<VSSServerDeviceTreeItem>(37);
-                                        __builder3.AddComponentParameter(38, "VSSDevice", (object)childDevice);
-                                        __builder3.AddComponentParameter(39, "TreeLevel", (object)secondTreeLevel);
-                                        __builder3.AddComponentParameter(40, "TreeList", (object)subtreeList);
+                                        __builder3.AddComponentParameter(38, "VSSDevice", childDevice);
+                                        __builder3.AddComponentParameter(39, "TreeLevel", secondTreeLevel);
+                                        __builder3.AddComponentParameter(40, "TreeList", subtreeList);
                                         __builder3.CloseComponent();
                                         return;
                                     }
@@ -340,9 +340,9 @@ namespace HealthMonitor.Server.Components.Layout
                                     if (childDevice.children != null && childDevice.children.Any(x => x.name.ToLower().Contains(SearchTerm.ToLower())))
                                     {
                                         __builder3.OpenComponent<VSSServerDeviceTreeItem>(41);
-                                        __builder3.AddComponentParameter(42, "VSSDevice", (object)childDevice);
-                                        __builder3.AddComponentParameter(43, "TreeLevel", (object)secondTreeLevel);
-                                        __builder3.AddComponentParameter(44, "TreeList", (object)subtreeList);
+                                        __builder3.AddComponentParameter(42, "VSSDevice", childDevice);
+                                        __builder3.AddComponentParameter(43, "TreeLevel", secondTreeLevel);
+                                        __builder3.AddComponentParameter(44, "TreeList", subtreeList);
                                         __builder3.CloseComponent();
                                     }
                                 }));
@@ -356,33 +356,33 @@ namespace HealthMonitor.Server.Components.Layout
             else if (VSSDevice.name != "Removed Cameras")
             {
                 __builder.OpenComponent<MudListItemExtended<VSSDevice>>(45);
-                __builder.AddComponentParameter(46, "Style", (object)TreeLevelPadding);
-                __builder.AddComponentParameter(47, "Icon", (object)Icon);
-                __builder.AddComponentParameter(48, "IconColor", (object)IconColor);
-                __builder.AddComponentParameter(49, "Dense", (object)true);
+                __builder.AddComponentParameter(46, "Style", TreeLevelPadding);
+                __builder.AddComponentParameter(47, "Icon", Icon);
+                __builder.AddComponentParameter(48, "IconColor", IconColor);
+                __builder.AddComponentParameter(49, "Dense", true);
                 __builder.AddAttribute(50, "ChildContent", (RenderFragment)((__builder2) => {
                     __builder2.OpenComponent<MudMenu>(51);
-                    __builder2.AddComponentParameter(52, "ActivationEvent", (object)MouseEvent.RightClick);
-                    __builder2.AddComponentParameter(53, "AnchorOrigin", (object)Origin.CenterRight);
-                    __builder2.AddComponentParameter(54, "TransformOrigin", (object)Origin.TopLeft);
+                    __builder2.AddComponentParameter(52, "ActivationEvent", MouseEvent.RightClick);
+                    __builder2.AddComponentParameter(53, "AnchorOrigin", Origin.CenterRight);
+                    __builder2.AddComponentParameter(54, "TransformOrigin", Origin.TopLeft);
                     __builder2.AddAttribute(55, "ActivatorContent", (RenderFragment)((__builder3) => {
                         __builder3.OpenComponent<MudButton>(56);
-                        __builder3.AddComponentParameter(57, "onclick", (object)EventCallback.Factory.Create<MouseEventArgs>(this, ShowDialog));
-                        __builder3.AddComponentParameter(58, "Class", (object)"device-button pa-0 justify-start");
-                        __builder3.AddComponentParameter(59, "Disabled", (object)VSSDevice.processBusy);
+                        __builder3.AddComponentParameter(57, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ShowDialog));
+                        __builder3.AddComponentParameter(58, "Class", "device-button pa-0 justify-start");
+                        __builder3.AddComponentParameter(59, "Disabled", VSSDevice.processBusy);
                         __builder3.AddAttribute(60, "ChildContent", (RenderFragment)((__builder4) => {
                             // Leaf devices also show a spinner before the name while busy. Parent
                             // items show only the disabled button.
                             if (VSSDevice.processBusy)
                             {
                                 __builder4.OpenComponent<MudProgressCircular>(61);
-                                __builder4.AddComponentParameter(62, "Class", (object)"ms-n1");
-                                __builder4.AddComponentParameter(63, "Size", (object)Size.Small);
-                                __builder4.AddComponentParameter(64, "Indeterminate", (object)true);
+                                __builder4.AddComponentParameter(62, "Class", "ms-n1");
+                                __builder4.AddComponentParameter(63, "Size", Size.Small);
+                                __builder4.AddComponentParameter(64, "Indeterminate", true);
                                 __builder4.CloseComponent();
                             }
                             __builder4.OpenComponent<MudText>(65);
-                            __builder4.AddComponentParameter(66, "Typo", (object)Typo.subtitle1);
+                            __builder4.AddComponentParameter(66, "Typo", Typo.subtitle1);
                             __builder4.AddAttribute(67, "ChildContent", (RenderFragment)((__builder5) => {
                                 __builder5.AddContent(68, VSSDevice.name);
                             }));
@@ -392,7 +392,7 @@ namespace HealthMonitor.Server.Components.Layout
                     }));
                     __builder2.AddAttribute(69, "ChildContent", (RenderFragment)((__builder3) => {
                         __builder3.OpenComponent<VSSServerDeviceTreeItemTooltip>(70);
-                        __builder3.AddComponentParameter(71, "vSSDevice", (object)VSSDevice);
+                        __builder3.AddComponentParameter(71, "vSSDevice", VSSDevice);
                         __builder3.CloseComponent();
                     }));
                     __builder2.CloseComponent();

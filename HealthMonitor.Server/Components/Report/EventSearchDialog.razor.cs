@@ -353,7 +353,7 @@ namespace HealthMonitor.Server.Components.Report
             {
                 paperBuilder.OpenComponent<MudDataGrid<SystemEvent>>(0);
                 paperBuilder.AddComponentParameter(1, "Loading", isLoading);
-                paperBuilder.AddComponentParameter(2, "Items", (IEnumerable<SystemEvent>)searchResults);
+                paperBuilder.AddComponentParameter(2, "Items", searchResults);
                 paperBuilder.AddComponentParameter(3, "Dense", true);
                 paperBuilder.AddComponentParameter(4, "Striped", true);
                 paperBuilder.AddComponentParameter(5, "Hover", true);

@@ -145,7 +145,7 @@ public class PoESwitchHistoryReportTable : ComponentBase, IAsyncDisposable
         }
 
         builder.OpenComponent<MudDataGrid<PoEInfoHistory>>(4);
-        builder.AddComponentParameter(5, "Items", (IEnumerable<PoEInfoHistory>)deviceHistories);
+        builder.AddComponentParameter(5, "Items", deviceHistories);
         builder.AddComponentParameter(6, "Hover", true);
         builder.AddComponentParameter(7, "Dense", true);
         builder.AddComponentParameter(8, "LoadingProgressColor", Color.Info);
