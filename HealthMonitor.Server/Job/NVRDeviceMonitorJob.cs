@@ -50,11 +50,11 @@ namespace HealthMonitor.Server.Job
                 var settingRepository = scope.ServiceProvider.GetRequiredService<ISettingRepository>();
                 var systemEventRepository = scope.ServiceProvider.GetRequiredService<ISystemEventRepository>();
                 try {
-                    var list = await VSSService.GetLocalHMdeviceTree(configManager.server, true);
+                    var deviceTree = await VSSService.GetLocalHMdeviceTree(configManager.server, true);
                     var tasks = new List<Task>();
                     // Only children that are server models and expose the health API are polled;
                     // other nodes in the tree get no history row at all.
-                    foreach (VSSDevice item in list.children) {
+                    foreach (VSSDevice item in deviceTree.children) {
                         //處理 Server level
                         if (VSSHelper.CheckModelNameIsServerByUID(item.nodeUID) && item.hasNVRHealthAPI) { 
                             tasks.Add(ProcessDevice(item, nvrService, nvrHistoryRepository, settingRepository, reportService, systemEventRepository));

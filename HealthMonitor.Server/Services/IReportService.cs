@@ -37,7 +37,7 @@ namespace HealthMonitor.Server.Services
         /// <summary>
         /// Takes both the previous and the new recorder status, so the alert can compare them.
         /// </summary>
-        Task<bool> SendNVRLoginNotifyMail(VSSDevice device, CyberSecurity oldResp, NvrHealthStatusResp newoldResp);
+        Task<bool> SendNVRLoginNotifyMail(VSSDevice device, CyberSecurity oldResp, NvrHealthStatusResp newResp);
         Task<bool> SendDeviceConnectedNotifyMail(List<VSSDevice> devices);
         Task<bool> SendLocalVMSConnectedNotifyMail();
         Task<bool> SendLocalVSSLoginErrorNotifyMail(List<NotifyHistory> notifyHistories);

@@ -309,13 +309,13 @@ namespace HealthMonitor.Server.Services
             return await SendNotifyMail("S.M.A.R.T. disk alert", $"A recording disk of {Environment.MachineName} reports an unhealthy S.M.A.R.T. status:", rows);
         }
 
-        public async Task<bool> SendNVRLoginNotifyMail(VSSDevice device, CyberSecurity oldResp, NvrHealthStatusResp newoldResp)
+        public async Task<bool> SendNVRLoginNotifyMail(VSSDevice device, CyberSecurity oldResp, NvrHealthStatusResp newResp)
         {
             var rows = Row("Name", device.name)
                 + Row("IP", device.ip)
                 + Row("Model name", device.model)
-                + Row("Local Password Errors", $"{oldResp.localPasswordErrors} -> {newoldResp.cyberSecurity.localPasswordErrors}")
-                + Row("Web Password Errors", $"{oldResp.webPasswordErrors} -> {newoldResp.cyberSecurity.webPasswordErrors}");
+                + Row("Local Password Errors", $"{oldResp.localPasswordErrors} -> {newResp.cyberSecurity.localPasswordErrors}")
+                + Row("Web Password Errors", $"{oldResp.webPasswordErrors} -> {newResp.cyberSecurity.webPasswordErrors}");
             return await SendNotifyMail("NVR login failure", "Failed logins were counted on an NVR:", rows);
         }
 

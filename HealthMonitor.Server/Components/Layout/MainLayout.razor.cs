@@ -297,13 +297,13 @@ namespace HealthMonitor.Server.Components.Layout
                 switch (notifyEvent.status)
                 {
                     case HealthStatus.Healthy:
-                        _snackBar.Add(ConvertToHtml(notifyEvent), Severity.Success);
+                        _snackBar.Add(FormatNotifyText(notifyEvent), Severity.Success);
                         break;
                     case HealthStatus.Warning:
-                        _snackBar.Add(ConvertToHtml(notifyEvent), Severity.Warning);
+                        _snackBar.Add(FormatNotifyText(notifyEvent), Severity.Warning);
                         break;
                     case HealthStatus.Critical:
-                        _snackBar.Add(ConvertToHtml(notifyEvent), Severity.Error);
+                        _snackBar.Add(FormatNotifyText(notifyEvent), Severity.Error);
                         break;
                 }
             }
@@ -357,7 +357,7 @@ namespace HealthMonitor.Server.Components.Layout
             await Task.CompletedTask;
         }
 
-        private string ConvertToHtml(NotifyEvent notifyEvent)
+        private string FormatNotifyText(NotifyEvent notifyEvent)
         {
             // Produces plain text rather than markup, prefixed with the event time, for example
             // "[hh:mm] Disconnected from …", using the helper's hour and minute format.

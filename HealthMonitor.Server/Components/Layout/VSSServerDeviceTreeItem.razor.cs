@@ -150,8 +150,8 @@ namespace HealthMonitor.Server.Components.Layout
 
             // True only when the device is connected and has at least one child. A null children
             // list counts as false.
-            bool haveDisconnectedCamera = VSSDevice.connected && VSSDevice.children?.Any() == true;
-            if (!haveDisconnectedCamera)
+            bool connectedWithChildren = VSSDevice.connected && VSSDevice.children?.Any() == true;
+            if (!connectedWithChildren)
             {
                 return totalLevel + 6;
             }

@@ -93,13 +93,13 @@ public partial class NetworkInfoComponent : ComponentBase, IAsyncDisposable
     {
         try
         {
-            var temp_networkStatuses = await performanceService.GetLocalNetworkStatuses();
+            var latestStatuses = await performanceService.GetLocalNetworkStatuses();
             // SequenceEqual uses NetworkStatus equality, so a re-render happens only when a
             // fetched entry differs from the shown one; with reference equality every fetch counts
             // as a change.
-            if (!networkStatuses.SequenceEqual(temp_networkStatuses))
+            if (!networkStatuses.SequenceEqual(latestStatuses))
             {
-                networkStatuses = temp_networkStatuses;
+                networkStatuses = latestStatuses;
                 await InvokeAsync(StateHasChanged);
             }
         }

@@ -386,7 +386,7 @@ namespace HealthMonitor.Server.Components.Report
         [Inject] private IDialogService DialogService { get; set; }
         string state = "Message box hasn't been opened yet";
 
-        private readonly DialogOptions _maxWidth =
+        private readonly DialogOptions _exportDialogOptions =
     new DialogOptions { MaxWidth = MaxWidth.Medium, FullWidth = true };
 
         /// <summary>
@@ -420,7 +420,7 @@ namespace HealthMonitor.Server.Components.Report
                                 $"<p>Would you like to receive reports through the SMTP server?</p>"),
                                 yesText: "Yes",
                                 cancelText: "No",
-                                options: _maxWidth);
+                                options: _exportDialogOptions);
 
 
 
@@ -439,7 +439,7 @@ namespace HealthMonitor.Server.Components.Report
                             bool ? result = await DialogService.ShowMessageBox(
                                   "Export Report",
                                    (MarkupString)$"Report successfully generated at:<br />{reportPath}",
-                                  yesText: "OK!", options: _maxWidth);
+                                  yesText: "OK!", options: _exportDialogOptions);
                             StateHasChanged();
                         }
                     }
@@ -448,7 +448,7 @@ namespace HealthMonitor.Server.Components.Report
                         await DialogService.ShowMessageBox(
                                "Export Report",
                                 "Report failed!",
-                               yesText: "OK!", options: _maxWidth
+                               yesText: "OK!", options: _exportDialogOptions
                                );
                     }
                 }
@@ -469,7 +469,7 @@ namespace HealthMonitor.Server.Components.Report
                                 $"<p>Would you like to receive reports through the SMTP server?</p>"),
                                 yesText: "Yes",
                                 cancelText: "No",
-                                options: _maxWidth
+                                options: _exportDialogOptions
                                 );
 
 
@@ -486,7 +486,7 @@ namespace HealthMonitor.Server.Components.Report
                             bool? result = await DialogService.ShowMessageBox(
                                   "Export Report",
                                    (MarkupString)$"Report successfully generated at:<br />{reportPath}",
-                                  yesText: "OK!", options: _maxWidth
+                                  yesText: "OK!", options: _exportDialogOptions
                                  );
                             StateHasChanged();
                         }
@@ -496,7 +496,7 @@ namespace HealthMonitor.Server.Components.Report
                         await DialogService.ShowMessageBox(
                                "Export Report",
                                 "Report failed!",
-                               yesText: "OK!", options: _maxWidth
+                               yesText: "OK!", options: _exportDialogOptions
                                );
                     }
                 }
@@ -515,7 +515,7 @@ namespace HealthMonitor.Server.Components.Report
                                 $"<p>Would you like to receive reports through the SMTP server?</p>"),
                                 yesText: "Yes",
                                 cancelText: "No",
-                                options: _maxWidth
+                                options: _exportDialogOptions
                                 );
 
 
@@ -534,7 +534,7 @@ namespace HealthMonitor.Server.Components.Report
                             bool? result = await DialogService.ShowMessageBox(
                                   "Export Report",
                                    (MarkupString)$"Report successfully generated at:<br />{reportPath}",
-                                  yesText: "OK!", options: _maxWidth);
+                                  yesText: "OK!", options: _exportDialogOptions);
                             StateHasChanged();
                         }
                     }
@@ -543,7 +543,7 @@ namespace HealthMonitor.Server.Components.Report
                         await DialogService.ShowMessageBox(
                                "Export Report",
                                 "Report failed!",
-                               yesText: "OK!", options: _maxWidth);
+                               yesText: "OK!", options: _exportDialogOptions);
                     }
                 }
                 else
@@ -551,7 +551,7 @@ namespace HealthMonitor.Server.Components.Report
                     await DialogService.ShowMessageBox(
                            "Export Report",
                             "No data available to generate the report",
-                           yesText: "OK", options: _maxWidth);
+                           yesText: "OK", options: _exportDialogOptions);
                 }
 
                 // This is reached after every branch of the export. An exception is only logged,
@@ -577,8 +577,8 @@ namespace HealthMonitor.Server.Components.Report
 
             try
             {
-                string pathWithFile = Path.GetFileName(reportPath);
-                await JS.InvokeVoidAsync("downloadFileFromStream", pathWithFile, streamRef);
+                string fileName = Path.GetFileName(reportPath);
+                await JS.InvokeVoidAsync("downloadFileFromStream", fileName, streamRef);
 
             }
             finally
@@ -721,10 +721,10 @@ namespace HealthMonitor.Server.Components.Report
 
                     // The mail goes to a single recipient with an empty CC list. Sender and
                     // recipient are read fresh from the stored notify setting.
-                    var notifyMail = await settingRepository.GetNotifySetting();
+                    var notifySetting = await settingRepository.GetNotifySetting();
                     // This call is not awaited. Only exceptions it throws synchronously reach the
                     // catch below.
-                    SMTPHelper.SendMailWithAttachment(smtpServer, new List<string>() { notifyMail.Recipient }, new List<string>(), notifyMail.Sender, mailTitle, mailContent, reportPath);
+                    SMTPHelper.SendMailWithAttachment(smtpServer, new List<string>() { notifySetting.Recipient }, new List<string>(), notifySetting.Sender, mailTitle, mailContent, reportPath);
 
                 }
 

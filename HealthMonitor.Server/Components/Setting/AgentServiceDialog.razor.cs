@@ -130,11 +130,11 @@ namespace HealthMonitor.Server.Components.Setting
                 {
                     // Turning access on first fetches or updates the tunnel component; the overlay
                     // shown by OTAInProgress covers the switch while this runs.
-                    var resultOld = await _frpClientManager.ProcessFrpOTADownload();
+                    var downloaded = await _frpClientManager.ProcessFrpOTADownload();
                     // The switch follows the download result, not the operator's request: if the
                     // component cannot be fetched the toggle falls back to off.
-                    RemoteAccess = resultOld;
-                    if (!resultOld)
+                    RemoteAccess = downloaded;
+                    if (!downloaded)
                     {
                         _snackBar.Add("Failed to enable Remote Access. A required component is missing or unavailable."
                             , Severity.Error

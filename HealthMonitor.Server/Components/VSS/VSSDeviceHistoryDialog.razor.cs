@@ -110,11 +110,11 @@ public partial class VSSDeviceHistoryDialog : ComponentBase, IAsyncDisposable
         }
         try
         {
-            VSSDevice? tmp = await vSSService.QueryVSSDeviceFromCache(vSSDevice.nodeUID);
-            if (tmp is not null)
+            VSSDevice? cachedDevice = await vSSService.QueryVSSDeviceFromCache(vSSDevice.nodeUID);
+            if (cachedDevice is not null)
             {
                 // Swapping the instance re-cascades the new device to the history and NVR tables.
-                vSSDevice = tmp;
+                vSSDevice = cachedDevice;
                 respStats = await vSSService.GetStats(vSSDevice);
                 StateHasChanged();
             }
@@ -164,13 +164,13 @@ public partial class VSSDeviceHistoryDialog : ComponentBase, IAsyncDisposable
             var instanceRef = await DialogService.ShowAsync<VSSDeviceDialog>("Device Information", parameters, options);
             var result = await instanceRef.Result;
 
-            if (!result.Canceled && result.Data is VSSDevice tmpDevice)
+            if (!result.Canceled && result.Data is VSSDevice pickedDevice)
             {
                 // Shows the skeleton in place of the tables while stats for the new device are
                 // fetched.
                 loadingRender = true;
 
-                vSSDevice = tmpDevice;
+                vSSDevice = pickedDevice;
 
                 StateHasChanged();
                 //執行對應事件，更新UI資料

@@ -66,7 +66,7 @@ namespace HealthMonitor.Server.Services.Host
                     var localVSSHDD = await VSSService.GetLocalServerHDDInfos(VSSConfig.server,false);
 
                     var PerformanceService = scope.ServiceProvider.GetRequiredService<IPerformanceService>();
-                    var ip = await PerformanceService.GetMachineUUID();
+                    var machineUUID = await PerformanceService.GetMachineUUID();
                     var hdds = await PerformanceService.GetLocalHDDSMARTInfoLists();
                     bool smartErrorFlag = false;
                     if (hdds.Any())

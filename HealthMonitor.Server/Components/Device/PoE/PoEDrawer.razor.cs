@@ -260,10 +260,10 @@ public partial class PoEDrawer : ComponentBase, IAsyncDisposable
                 }
 
             }
-            catch (Exception adex)
+            catch (Exception ex)
             {
                 Snackbar.Add($"No response from device", MudBlazor.Severity.Warning);
-                _logger.LogError(adex, $"PoEDrawer Submit Exception :{adex.Message}");
+                _logger.LogError(ex, $"PoEDrawer Submit Exception :{ex.Message}");
             }
         }
         // Reset on every path, including an invalid form, so the button never stays in its loading

@@ -135,16 +135,16 @@ namespace HealthMonitor.Server.Components.LocalSystem.Dialog
         /// Adds, depth first, the nodeUID of every server in the tree, descending only below nodes
         /// that count as servers. The list may end up with duplicates.
         /// </summary>
-        public void parseUID(List<string> UIDLIst, List<VSSDevice>? Vdevices)
+        public void parseUID(List<string> uidList, List<VSSDevice>? nodes)
         {
-            if (Vdevices != null)
+            if (nodes != null)
             {
-                foreach (VSSDevice VSDevice2 in Vdevices)
+                foreach (VSSDevice device in nodes)
                 {
-                    if (VSSHelper.CheckModelNameIsServerByUID(VSDevice2.nodeUID))
+                    if (VSSHelper.CheckModelNameIsServerByUID(device.nodeUID))
                     {
-                        UIDLIst.Add(VSDevice2.nodeUID);
-                        parseUID(UIDLIst, VSDevice2.children);
+                        uidList.Add(device.nodeUID);
+                        parseUID(uidList, device.children);
                     }
                 }
             }

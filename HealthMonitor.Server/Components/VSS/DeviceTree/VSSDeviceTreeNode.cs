@@ -155,8 +155,8 @@ namespace HealthMonitor.Server.Components.VSS.DeviceTree
                 return Device.name;
             }
 
-            var groupDashArray = string.Join(" / ", TreeList);
-            return $"{groupDashArray} / {Device.name}";
+            var parentPath = string.Join(" / ", TreeList);
+            return $"{parentPath} / {Device.name}";
         }
         protected override bool ShouldRender()
         {
