@@ -2,6 +2,7 @@ using HealthMonitor.LocalStorage.Models;
 using HealthMonitor.LocalStorage.Repository;
 using HealthMonitor.Server.Components.Device.PoE.Dto;
 using HealthMonitor.Shared.Utils;
+using Meltalix.Shared.Data.Models;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.Extensions.Logging;
@@ -114,8 +115,8 @@ namespace HealthMonitor.Server.Components.Device.PoE
                 // only the rows added before the failure, and an empty list when nothing was
                 // loaded.
                 switchDatas = new List<PoESwitchData>();
-                // Devices whose PoETypeInt is 2 are left out of this widget.
-                var datas = (await PoERepository.GetAllPoESwitchDevice()).Where(x=>x.PoETypeInt != 2)
+                // Lite switches are left out of this widget.
+                var datas = (await PoERepository.GetAllPoESwitchDevice()).Where(x=>x.PoEType != PoEType.Lite)
                     .ToList();
                 foreach (var item in datas)
                 {
