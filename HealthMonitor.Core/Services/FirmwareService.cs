@@ -51,32 +51,7 @@ namespace HealthMonitor.Core.Services
             }
             catch (Exception ex)
             {
-
-                vortexFirmware._fileStatus = FileStatus.Error;
-
-                if (ex is InsufficientSpaceException || ex is FirmwareNotFoundException || ex is CheckSumException || ex is VortexFirmwareServerException || ex is VortexFirmwareDownloadTimeoutException)
-                {
-                    // These typed exceptions are raised only after the failing step has already
-                    // set vortexFirmware.error, so here it is only recorded. Note that TryAdd
-                    // keeps an existing entry if one is already stored for this SHA.
-                    shaAndErrorFilePath.TryAdd(vortexFirmware.Sha256, vortexFirmware);
-                }
-                else
-                {
-                    // Capture the exception details in the vortexFirmware.error property.
-                    vortexFirmware.error = new Error()
-                    {
-                        code = ErrorCodeType.DOWNLOAD_ERROR,
-                        detail = ex.Message,
-                        requestId = Guid.NewGuid().ToString(),
-                        timestamp = DateTime.UtcNow
-                    };
-
-                    // Any other exception still leaves the firmware in the error dictionary, with
-                    // a generic 406 error built from the exception message.
-                    shaAndErrorFilePath.TryAdd(vortexFirmware.Sha256, vortexFirmware);
-                }
-
+                RecordDownloadError(vortexFirmware, ex);
                 _logger.LogError(ex, "Error in DownloadVortexFirmware");
             }
         }
@@ -148,7 +123,9 @@ namespace HealthMonitor.Core.Services
                     }
                     catch (Exception ex)
                     {
-                        RecordBackgroundDownloadError(vortexFirmware, ex);
+                        shaAndDownloadingFilePath.TryRemove(vortexFirmware.Sha256, out _);
+                        RecordDownloadError(vortexFirmware, ex);
+                        _logger.LogError(ex, "Error in StartDownloadFile");
                     }
                 });
             }
@@ -161,14 +138,23 @@ namespace HealthMonitor.Core.Services
         }
 
         /// <summary>
-        /// Records a failed background download in the error dictionary.
+        /// Marks a failed download as an error and records it in the error dictionary, with a
+        /// generic error when the failing step set none.
         /// </summary>
-        private void RecordBackgroundDownloadError(VortexFirmware vortexFirmware, Exception ex)
+        private void RecordDownloadError(VortexFirmware vortexFirmware, Exception ex)
         {
-            shaAndDownloadingFilePath.TryRemove(vortexFirmware.Sha256, out _);
             vortexFirmware._fileStatus = FileStatus.Error;
-            if (!(ex is CheckSumException || ex is VortexFirmwareServerException || ex is VortexFirmwareDownloadTimeoutException))
+
+            if (ex is InsufficientSpaceException || ex is FirmwareNotFoundException || ex is CheckSumException || ex is VortexFirmwareServerException || ex is VortexFirmwareDownloadTimeoutException)
             {
+                // These typed exceptions are raised only after the failing step has already
+                // set vortexFirmware.error, so here it is only recorded. Note that TryAdd
+                // keeps an existing entry if one is already stored for this SHA.
+                shaAndErrorFilePath.TryAdd(vortexFirmware.Sha256, vortexFirmware);
+            }
+            else
+            {
+                // Capture the exception details in the vortexFirmware.error property.
                 vortexFirmware.error = new Error()
                 {
                     code = ErrorCodeType.DOWNLOAD_ERROR,
@@ -176,9 +162,11 @@ namespace HealthMonitor.Core.Services
                     requestId = Guid.NewGuid().ToString(),
                     timestamp = DateTime.UtcNow
                 };
+
+                // Any other exception still leaves the firmware in the error dictionary, with
+                // a generic 406 error built from the exception message.
+                shaAndErrorFilePath.TryAdd(vortexFirmware.Sha256, vortexFirmware);
             }
-            shaAndErrorFilePath[vortexFirmware.Sha256] = vortexFirmware;
-            _logger.LogError(ex, "Error in StartDownloadFile");
         }
 
         /// <summary>
