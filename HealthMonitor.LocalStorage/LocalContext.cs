@@ -97,7 +97,6 @@ namespace HealthMonitor.LocalStorage
             using (var context = new StorageContext(Path.Combine(baseStoragePath, "HistoryStorage.db")))
             {
                 context.Database.EnsureCreated();
-                context.Database.Migrate();
             }
             services.AddSingleton<ISqlSugarClient>(s =>
             {

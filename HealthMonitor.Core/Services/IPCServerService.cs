@@ -53,8 +53,9 @@ public class IPCServerService : IIPCServerService
                 PipeOptions.Asynchronous, 
                 System.Security.Principal.TokenImpersonationLevel.Impersonation
             );
-            // With no timeout, this waits until a server creates the pipe.
-            await _client.ConnectAsync(); // 非同步連接伺服器
+            // Waits up to a second for a server on the pipe; with none, the timeout lands in the
+            // catch below.
+            await _client.ConnectAsync(1000); // 非同步連接伺服器
             // The writer wraps this client stream. A new writer is created on every successful
             // connect.
             _writer = new StreamWriter(_client, Encoding.UTF8);

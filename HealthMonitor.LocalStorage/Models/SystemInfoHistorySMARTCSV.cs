@@ -99,9 +99,9 @@ namespace HealthMonitor.LocalStorage.Models
         public HealthStatus healthStatus { get { 
                 if (customThreshold)
                 {
-                    // For these IDs, positive Data is checked before IsOK. So an attribute that is
-                    // not OK but has Data above 0 reports Warning, not Unhealthy.
-                    if (Data > 0)
+                    // For these IDs, an attribute that is OK but has Data above 0 reports Warning;
+                    // one that is not OK reports Unhealthy whatever its Data.
+                    if (IsOK && Data > 0)
                         return HealthStatus.Warning;
                     if (!IsOK)
                         return HealthStatus.Unhealthy;

@@ -120,14 +120,14 @@ namespace HealthMonitor.Server.Components.LocalSystem
         }
 
         /// <summary>
-        /// With a custom threshold, any Data above 0 shows Warning, even when IsOK is false. In
+        /// With a custom threshold, Data above 0 on an attribute that is OK shows Warning. In
         /// every other case, IsOK false gives Error and true gives Info.
         /// </summary>
         public Color getColor(Smart smart)
         {
             if (smart.customThreshold)
             {
-                if (smart.Data > 0)
+                if (smart.IsOK && smart.Data > 0)
                 {
                     return Color.Warning;
                 }

@@ -108,9 +108,17 @@ public class PortalTests(PortalHost host)
     }
 
     [Fact]
-    public async Task NotifyEvent_ReachesThePipePeer()
+    public async Task NotifyEvent_ReachesThePipePeer_AndWithoutOneStillReturns()
     {
         var peer = host.App.Services.GetRequiredService<PipePeer>();
+        // No desktop process on the pipe: the send gives up instead of waiting for one.
+        await peer.StopAsync(CancellationToken.None);
+        using (var scope = host.Services.CreateScope())
+        {
+            await scope.ServiceProvider.GetRequiredService<IIPCServerService>().SendNotifyEvent(new NotifyEvent { eventType = "Service" }).WaitAsync(Wait);
+        }
+        await peer.StartAsync(CancellationToken.None);
+
         await host.Get<IIPCServerService>().SendNotifyEvent(new NotifyEvent { eventType = "Service", eventDescription = "Disconnected from portal" }).WaitAsync(Wait);
         var deadline = DateTime.UtcNow + Wait;
         while (!peer.Lines.Any(x => x.Contains("Description: Disconnected from portal")) && DateTime.UtcNow < deadline)

@@ -1,9 +1,14 @@
+using HealthMonitor.LocalStorage;
 using HealthMonitor.LocalStorage.Models;
 using HealthMonitor.LocalStorage.Repository;
 using HealthMonitor.LocalStorage.Service;
+using HealthMonitor.Server.Components.LocalSystem;
+using HealthMonitor.Server.Components.Report.Table.Detail;
 using Meltalix.Shared.Data.Data;
 using Meltalix.Shared.Data.Dto;
 using Meltalix.Shared.Data.Models;
+using Microsoft.Extensions.Configuration;
+using MudBlazor;
 using Newtonsoft.Json.Linq;
 
 namespace HealthMonitor.Tests.Storage;
@@ -152,6 +157,23 @@ public class StorageTests : IDisposable
         Assert.Equal(3, Assert.Single(smart.hddContent.Attributes).Value.Data);
         Assert.Equal(HealthStatus.Warning, smart.hddContent.healthStatus);
         Assert.Equal("3", new SMARTDiskInfoHistory(smart).smartDisk.Split("\"Data\":")[1].Split(',')[0]);
+
+        // The same attribute failing: the disk is critical and the attribute red wherever it shows.
+        disk.Attributes[5].IsOK = false;
+        Assert.Equal(HealthStatus.Critical, disk.healthStatus);
+        Assert.Equal(Color.Error, new SMARTAttributeDetail().getColor(disk.Attributes[5]));
+        Assert.Equal(Color.Error, new DiskSMARTInfoComponent().getColor(disk.Attributes[5]));
+    }
+
+    [Fact]
+    public async Task DMSetup_FirstStart_MakesTheSchemaItsRepositoriesWrite()
+    {
+        var dbPath = Directory.CreateTempSubdirectory().FullName;
+        var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string> { ["Server:DBPath"] = dbPath }).Build();
+        using var host = new StorageHost(dbPath, services => services.AddLocalDMContextSetup(config));
+        await host.Get<ISettingRepository>().UpdateNetworkSessionDefaultMin(600);
+        Assert.True(File.Exists(Path.Combine(dbPath, "DM Health Monitoring", "HistoryStorage.db")));
+        Assert.Equal(600, (await host.Get<ISettingRepository>().GetStatusConfiguration()).NetworkSessionDefaultMin);
     }
 
     [Fact]

@@ -17,8 +17,8 @@ namespace HealthMonitor.Server.Components.Report.Table.Detail
         private NavigationManager _navigationManager { get; set; }
 
         /// <summary>
-        /// Attributes with a custom threshold show yellow once Data is above zero, even when IsOK
-        /// is true; otherwise red when not OK, blue when OK. Non-custom attributes only switch
+        /// Attributes with a custom threshold show yellow once Data is above zero while IsOK is
+        /// true; otherwise red when not OK, blue when OK. Non-custom attributes only switch
         /// between red and blue on IsOK.
         /// </summary>
         public MudBlazor.Color getColor(Smart smart)
@@ -27,7 +27,7 @@ namespace HealthMonitor.Server.Components.Report.Table.Detail
             if (smart.customThreshold) 
             {
             // smart.Data > 0 表示 Attribute 已經出現錯誤
-                return smart.Data > 0 ? Color.Warning : !smart.IsOK ? Color.Error : Color.Info;
+                return smart.IsOK && smart.Data > 0 ? Color.Warning : !smart.IsOK ? Color.Error : Color.Info;
             }
 
             // IsOK == false 則是 device 官方 threshold，顏色要紅色
